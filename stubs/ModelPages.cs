@@ -1,0 +1,48 @@
+// Stand-in, not the real device: the web-configuration pages of one printer model, as the agent's
+// printer class for that model calls them. PrinterStandIn serves them over HTTPS on IP:443.
+using System.Collections.Specialized;
+
+namespace BriviBex.Stubs
+{
+    public class PageRequest
+    {
+        public string Method = "GET";                               // GET or POST
+        public string Path = "/";                                   // without the query, e.g. /webconfig/info_general.cgi
+        public NameValueCollection Query = new NameValueCollection(); // query string values
+        public NameValueCollection Form = new NameValueCollection();  // url-encoded POST body values
+        public byte[] Body = new byte[0];                           // raw request body
+        public string ContentType = "";
+    }
+
+    public class PageReply
+    {
+        public int Status = 200;
+        public string ContentType = "text/html";
+        public string Body = "";
+    }
+
+    public abstract class ModelPages
+    {
+        /// <summary>True when the model's class calls REST with "Digest", false for "Basic".</summary>
+        public abstract bool UsesDigest { get; }
+
+        /// <summary>Fills printer.Values with the model's factory defaults.</summary>
+        public abstract void SetDefaults(PrinterStandIn printer);
+
+        /// <summary>Answers one authenticated request; null means 404.</summary>
+        public abstract PageReply Handle(PrinterStandIn printer, PageRequest request);
+
+        public static ModelPages For(string model)
+        {
+            switch (model)
+            {
+                case "TM-T88V-i": return new T88ViPages();
+                case "TM-T88VI": return new T88VIPages();
+                case "TM-T88VI-iHub": return new T88VIiHubPages();
+                case "UB-E03": return new UBE03Pages();
+                case "UB-E04": return new UBE04Pages();
+                default: return null;
+            }
+        }
+    }
+}

@@ -4,7 +4,6 @@ using System.Text;
 
 using System.Net.Sockets;
 
-using Mivolix.MivolixSocket;
 
 namespace BriviBex
 {

@@ -20,7 +20,7 @@ namespace BriviBex
             // The printer's change form wants the current password in W_TN1 and the new one twice
             // in W_TN2 and W_TN3. The stored password is encrypted, so it is decrypted with the
             // same key, salt, hash, iteration count, vector and key size that Encrypt uses below.
-            string parameters = "W_TN1=" + EncodeQueryValue(Mivolix.Encryption.AESEncryption.Decrypt(Password, Mivolix.REST.REST.PasswordKey, "<PASSWORD_SALT>", "SHA1", 2, "<INIT_VECTOR>", 256)) + "&W_TN2=" + EncodeQueryValue(newPassword) + "&W_TN3=" + EncodeQueryValue(newPassword);
+            string parameters = "W_TN1=" + EncodeQueryValue(Mivolix.Encryption.AESEncryption.Decrypt(Password, Mivolix.REST.REST.PasswordKey, "SALT_PLACEHOLDER", "SHA1", 2, "IV_PLACEHOLDER16", 256)) + "&W_TN2=" + EncodeQueryValue(newPassword) + "&W_TN3=" + EncodeQueryValue(newPassword);
             // The request authenticates with the stored Password as it stands, before it is
             // replaced, because the printer still expects the old credentials here.
             string response = Mivolix.REST.REST.SendToPrinter(Mivolix.REST.REST.HTTPVerbs.GET, GeneralInfo.IPAddress + "/webconfig/change_pas.cgi?" + parameters, "", UserName, Password, "Basic", 60000);
@@ -33,7 +33,7 @@ namespace BriviBex
                 // The new password is stored encrypted with the same parameters used to decrypt it
                 // above. Changing any of them here without changing them there would make later
                 // decryption fail.
-                Password = Mivolix.Encryption.AESEncryption.Encrypt(newPassword, Mivolix.REST.REST.PasswordKey, "<PASSWORD_SALT>", "SHA1", 2, "<INIT_VECTOR>", 256);
+                Password = Mivolix.Encryption.AESEncryption.Encrypt(newPassword, Mivolix.REST.REST.PasswordKey, "SALT_PLACEHOLDER", "SHA1", 2, "IV_PLACEHOLDER16", 256);
                 m_IsUpdated = true;
                 result = 0;
             }
@@ -206,7 +206,7 @@ namespace BriviBex
             // only if the change succeeded.
             if (WritePasswordToPrinter("mivolix") == 0)
             {
-                Password = Mivolix.Encryption.AESEncryption.Encrypt("mivolix", Mivolix.REST.REST.PasswordKey, "<PASSWORD_SALT>", "SHA1", 2, "<INIT_VECTOR>", 256);
+                Password = Mivolix.Encryption.AESEncryption.Encrypt("mivolix", Mivolix.REST.REST.PasswordKey, "SALT_PLACEHOLDER", "SHA1", 2, "IV_PLACEHOLDER16", 256);
                 Database.Instance.UpdatePrinter(this);
             }
             // The factory reset request is sent even if the password change failed. Its response

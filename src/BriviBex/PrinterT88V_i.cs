@@ -18,7 +18,7 @@ namespace BriviBex
             Configuration configuration = Configuration.Instance;
             String jsonResponse = "";
 
-            postData = "OldPassword=" + Mivolix.Encryption.AESEncryption.Decrypt(this.Password, Mivolix.REST.REST.PasswordKey, "SALT_PLACEHOLDER", "SHA1", 2, "IV_PLACEHOLDER_1", 256);
+            postData = "OldPassword=" + Mivolix.Encryption.AESEncryption.Decrypt(this.Password, Mivolix.REST.REST.PasswordKey, "SALT_PLACEHOLDER", "SHA1", 2, "IV_PLACEHOLDER16", 256);
             postData = postData + "&NewPassword=" + newPassword;
             postData = postData + "&ReinputPassword=" + newPassword;
             jsonResponse = Mivolix.REST.REST.SendToPrinter(Mivolix.REST.REST.HTTPVerbs.POST, this.GeneralInfo.IPAddress + "/webconfig/set_password.cgi", postData, this.UserName, this.Password, "Digest", 60000);
@@ -26,7 +26,7 @@ namespace BriviBex
             if (jsonResponse.IndexOf("OK") > -1)
             {
                 this.WriteToLogFile("Password change was successful.", "None");
-                this.Password = Mivolix.Encryption.AESEncryption.Encrypt(newPassword, Mivolix.REST.REST.PasswordKey, "SALT_PLACEHOLDER", "SHA1", 2, "IV_PLACEHOLDER_1", 256);
+                this.Password = Mivolix.Encryption.AESEncryption.Encrypt(newPassword, Mivolix.REST.REST.PasswordKey, "SALT_PLACEHOLDER", "SHA1", 2, "IV_PLACEHOLDER16", 256);
                 base.m_IsUpdated = true;
                 returnCode = 0;
             }
@@ -136,7 +136,7 @@ namespace BriviBex
 
             if (this.WritePasswordToPrinter("mivolix") == 0)  //We need a clean password to do the factory-reset!
             {
-                this.Password = Mivolix.Encryption.AESEncryption.Encrypt("mivolix", Mivolix.REST.REST.PasswordKey, "SALT_PLACEHOLDER", "SHA1", 2, "IV_PLACEHOLDER_1", 256);
+                this.Password = Mivolix.Encryption.AESEncryption.Encrypt("mivolix", Mivolix.REST.REST.PasswordKey, "SALT_PLACEHOLDER", "SHA1", 2, "IV_PLACEHOLDER16", 256);
                 Database.Instance.UpdatePrinter(this);
             }
 

@@ -11,8 +11,8 @@ namespace BriviBex
 {
     public sealed class PrinterUB_E04 : Printer
     {
-        private const string PasswordSalt = "<password-salt>";
-        private const string InitialVector = "<initial-vector>";
+        private const string PasswordSalt = "SALT_PLACEHOLDER";
+        private const string InitialVector = "IV_PLACEHOLDER16";
 
         public PrinterUB_E04(string ipAddress, string printerID, PrinterStatus status) : base(ipAddress, printerID, status)
         { }

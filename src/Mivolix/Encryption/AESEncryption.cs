@@ -10,7 +10,7 @@ namespace Mivolix.Encryption
 	/// </summary>
 	public static class AESEncryption
 	{
-		public static string Encrypt(string PlainText, string Password, string Salt = "SALT_PLACEHOLDER", string HashAlgorithm = "SHA1", int PasswordIterations = 2, string InitialVector = "IV_PLACEHOLDER00", int KeySize = 256)
+		public static string Encrypt(string PlainText, string Password, string Salt = "SALT_PLACEHOLDER", string HashAlgorithm = "SHA1", int PasswordIterations = 2, string InitialVector = "IV_PLACEHOLDER16", int KeySize = 256)
 		{
 			if (string.IsNullOrEmpty(PlainText))
 				return "";
@@ -45,7 +45,7 @@ namespace Mivolix.Encryption
 			return Convert.ToBase64String(cipherTextBytes);
 		}
 
-		public static string Decrypt(string CipherText, string Password, string Salt = "SALT_PLACEHOLDER", string HashAlgorithm = "SHA1", int PasswordIterations = 2, string InitialVector = "IV_PLACEHOLDER00", int KeySize = 256)
+		public static string Decrypt(string CipherText, string Password, string Salt = "SALT_PLACEHOLDER", string HashAlgorithm = "SHA1", int PasswordIterations = 2, string InitialVector = "IV_PLACEHOLDER16", int KeySize = 256)
 		{
 			if (string.IsNullOrEmpty(CipherText))
 				return "";

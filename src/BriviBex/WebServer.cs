@@ -315,6 +315,15 @@ namespace BriviBex
 
                             if (text == "logfiles")
                             {
+                                WriteToLogFile("Received agent GET command: logfiles. Sending the last lines of the log file.");
+
+                                byte[] buf1 = System.Text.Encoding.UTF8.GetBytes(Tools.GetLastNLines(LogFile.ReadLogFile(), 100));
+                                response.StatusCode = (int)HttpStatusCode.OK;
+                                response.ContentLength64 = buf1.Length;
+                                response.OutputStream.Write(buf1, 0, buf1.Length);
+                                response.OutputStream.Close();
+                                response.Close();
+                                response = null;
                             }
                             else if (text == "AllStoredPrinters")
                             {

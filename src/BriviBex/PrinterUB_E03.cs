@@ -134,7 +134,7 @@ namespace BriviBex
             // method returns 0 whatever the printer answered.
             result = Mivolix.REST.REST.SendToPrinter
                 (Mivolix.REST.REST.HTTPVerbs.POST, this.GeneralInfo.IPAddress + "/set_reset.cgi",
-                postData, "mivolix", this.Password, "Digest", 120000);
+                postData, this.UserName, this.Password, "Digest", 120000);
             WriteToLogFile("Factory-reset done.", "None");
             retVal = 0;
             m_PrinterIsResetting = false;

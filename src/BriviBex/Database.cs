@@ -256,11 +256,10 @@ namespace BriviBex
                     // insert printers into external database
                     foreach ( Printer p in Printers )
                     {
-                        // Only changed printers that have both a serial number and an ID are
-                        // written. Printers removed from the list are never deleted from the table
-                        // here.
-                        if ( p.IsUpdated == true &&
-                            ( p.GeneralInfo.SerialNumber != "" && p.GeneralInfo.PrinterID != "" ) )
+                        // Printers that have both a serial number and an ID are written (not only
+                        // those marked updated: the heartbeat clears that mark before this runs).
+                        // Printers removed from the list are never deleted from the table here.
+                        if ( p.GeneralInfo.SerialNumber != "" && p.GeneralInfo.PrinterID != "" )
                         {
                             string sqlQuery = "INSERT INTO printers (PrinterStatus, SerialNumber, PrinterModel, UIBModel, PrinterID, FriendlyName, " +
                                 "MACAddressWired, MACAddressWireless, BluetoothAddress, IPAddress, TimeStamp, LoginUserName, LoginPassword) VALUES " +

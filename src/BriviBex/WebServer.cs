@@ -1503,9 +1503,9 @@ namespace BriviBex
         {
             string newMessage;
 
-            // The message must be non-empty. A leading "@" marks JSON output, and the marker is
-            // kept in front of the header.
-            if (message.Substring(0, 1) != "@")
+            // A leading "@" marks JSON output, and the marker is kept in front of the header. An
+            // empty message (an empty request body) is logged as it is.
+            if (!message.StartsWith("@"))
             {
                 // only add header if it is a text file (not JSON)
                 newMessage = "Webserver: " + message;

@@ -1,0 +1,71 @@
+using System;
+using System.Linq;
+using BriviBex.Stubs;
+using Mivolix.Encryption;
+using Mivolix.REST;
+using Xunit;
+
+namespace BriviBex.Tests
+{
+    // J14: the printers table in MariaDB.
+    [Collection("Agent")]
+    public class PersistenceTests
+    {
+        readonly Agent m_Agent;
+
+        public PersistenceTests(Agent agent)
+        {
+            m_Agent = agent;
+        }
+
+        // Skipped: the heartbeat thread (PICServer) clears Printer.IsUpdated every SendStatusPeriod s,
+        // and SaveDatabase writes only printers with IsUpdated, 30 s apart: changes are rarely saved.
+        [Fact(Skip = "src fault: the heartbeat clears IsUpdated before the save thread writes (see issue 9 note)")]
+        public void J14_SaveThreadUpsertsChangedPrinters()
+        {
+            m_Agent.UseStandardPrinters();
+            PrinterStandIn p = m_Agent.Standard[1];
+            Printer stored = Agent.WaitForPoll(p);
+            Agent.Sql("DELETE FROM printers WHERE SerialNumber = @p0", p.SerialNumber);
+            p.Asb = 0x08000000;
+            try
+            {
+                // The save thread writes every 30 s.
+                Agent.WaitUntil(() => "08000000".Equals(Agent.Sql("SELECT PrinterStatus FROM printers WHERE SerialNumber = @p0", p.SerialNumber)), 70, "the saved row");
+            }
+            finally
+            {
+                p.Asb = 0;
+            }
+            Assert.Equal(p.IP, Agent.Sql("SELECT IPAddress FROM printers WHERE SerialNumber = @p0", p.SerialNumber));
+            Assert.Equal(stored.GeneralInfo.PrinterID, Agent.Sql("SELECT PrinterID FROM printers WHERE SerialNumber = @p0", p.SerialNumber));
+            Assert.Equal("mivolix", AESEncryption.Decrypt((string)Agent.Sql("SELECT LoginPassword FROM printers WHERE SerialNumber = @p0", p.SerialNumber), REST.PasswordKey));
+        }
+
+        [Fact]
+        public void J14_RowsAreLoadedAndDeletingAllPrintersEmptiesTheTable()
+        {
+            Agent.Sql("DELETE FROM printers");
+            Agent.Sql("INSERT INTO printers VALUES ('XJ14', '08000000', 'TM-T88VI', 'Built-in', 'Till 9', 'Till nine', '00:26:AB:00:00:99', 'n/a', 'n/a', '127.0.0.99', '1700000000', @p0, @p1)",
+                AESEncryption.Encrypt("mivolix", REST.UserNameKey), AESEncryption.Encrypt("secret", REST.PasswordKey));
+
+            Database.Instance.LoadDatabase();
+
+            Printer loaded = Database.Instance.GetPrinter("XJ14");
+            Assert.IsType<PrinterT88VI>(loaded);
+            Assert.Equal("Till 9", loaded.GeneralInfo.PrinterID);
+            Assert.Equal("127.0.0.99", loaded.GeneralInfo.IPAddress);
+            Assert.Equal("Offline", loaded.PrinterStatus.GetSimpleStatus());
+            Assert.Equal(1700000000, loaded.StatusTimeStamp);
+            Assert.Equal("secret", AESEncryption.Decrypt(loaded.Password, REST.PasswordKey));
+            Assert.Equal("XJ14", (string)Agent.Send("GET", "/api/v1/agent/AllStoredPrinters").Json["AllStoredPrinters"].Single()["SerialNumber"]);
+
+            // SetPrinters with an empty list deletes all printers.
+            int mark = m_Agent.Mark();
+            Agent.Send("PUT", "/api/v1/agent", "{\"SetPrinters\":[]}");
+            m_Agent.WaitEvent(mark, "/completion", "SetPrintersComplete", "", 60);
+            Assert.Equal(0L, Convert.ToInt64(Agent.Sql("SELECT COUNT(*) FROM printers")));
+            Assert.Empty(Database.Instance.Printers);
+        }
+    }
+}

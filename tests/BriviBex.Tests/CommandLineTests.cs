@@ -1,3 +1,4 @@
+using System;
 using System.Diagnostics;
 using System.IO;
 using Xunit;
@@ -7,14 +8,14 @@ namespace BriviBex.Tests
     // J1: the built agent's command line.
     public class CommandLineTests
     {
-        internal static string RunAgent(string arguments, string workingFolder = null)
+        static string RunAgent(string arguments)
         {
-            string exe = Path.Combine(Path.GetDirectoryName(typeof(CommandLineTests).Assembly.Location), "BriviBex.exe");
+            string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "BriviBex.exe");
             ProcessStartInfo info = new ProcessStartInfo("mono", "\"" + exe + "\" " + arguments)
             {
                 UseShellExecute = false,
                 RedirectStandardOutput = true,
-                WorkingDirectory = workingFolder ?? Path.GetTempPath()
+                WorkingDirectory = Path.GetTempPath()
             };
             using (Process process = Process.Start(info))
             {

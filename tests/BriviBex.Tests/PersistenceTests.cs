@@ -18,9 +18,7 @@ namespace BriviBex.Tests
             m_Agent = agent;
         }
 
-        // Skipped: the heartbeat thread (PICServer) clears Printer.IsUpdated every SendStatusPeriod s,
-        // and SaveDatabase writes only printers with IsUpdated, 30 s apart: changes are rarely saved.
-        [Fact(Skip = "src fault: the heartbeat clears IsUpdated before the save thread writes (see issue 9 note)")]
+        [Fact]
         public void J14_SaveThreadUpsertsChangedPrinters()
         {
             m_Agent.UseStandardPrinters();

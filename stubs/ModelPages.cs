@@ -32,6 +32,37 @@ namespace BriviBex.Stubs
         /// <summary>Answers one authenticated request; null means 404.</summary>
         public abstract PageReply Handle(PrinterStandIn printer, PageRequest request);
 
+        /// <summary>
+        /// The set_password.cgi form (OldPassword, NewPassword, ReinputPassword): changes the
+        /// password and returns null, else returns why not.
+        /// </summary>
+        protected static string ChangePassword(PrinterStandIn printer, PageRequest request)
+        {
+            string newPassword = request.Form["NewPassword"] ?? "";
+            if (request.Form["OldPassword"] != printer.Password)
+            {
+                return "Operation has failed. The current password is wrong.";
+            }
+            if (newPassword != request.Form["ReinputPassword"])
+            {
+                return "Operation has failed. The new passwords differ.";
+            }
+            printer.Password = newPassword;
+            return null;
+        }
+
+        /// <summary>Stores the posted fields that the model knows (its defaults name them).</summary>
+        protected static void Store(PrinterStandIn printer, string prefix, PageRequest request)
+        {
+            foreach (string key in request.Form.AllKeys)
+            {
+                if (key != null && printer.Values.ContainsKey(prefix + key))
+                {
+                    printer.Values[prefix + key] = request.Form[key];
+                }
+            }
+        }
+
         public static ModelPages For(string model)
         {
             switch (model)

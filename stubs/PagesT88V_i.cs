@@ -137,21 +137,12 @@ namespace BriviBex.Stubs
                 ",\"AdhocChannel\":" + Q(v["Wireless.AdhocChannel"]) + ",\"AccessPoint\":\"\",\"SignalCondition\":\"Unavailable\"}}";
         }
 
-        // The old password must match; new and re-input must agree. The class looks for "OK", which
-        // REST's "Response Status: OK" line also holds: a refusal is answered 400.
+        // The class looks for "OK", which REST's "Response Status: OK" line also holds: a refusal is
+        // answered 400.
         static PageReply SetPassword(PrinterStandIn printer, PageRequest request)
         {
-            string newPassword = request.Form["NewPassword"] ?? "";
-            if (request.Form["OldPassword"] != printer.Password)
-            {
-                return Failed("Password", "Operation has failed. The current password is wrong.");
-            }
-            if (newPassword != request.Form["ReinputPassword"])
-            {
-                return Failed("Password", "Operation has failed. The new passwords differ.");
-            }
-            printer.Password = newPassword;
-            return Page("Password", "OK. The password has been changed.");
+            string refusal = ChangePassword(printer, request);
+            return refusal == null ? Page("Password", "OK. The password has been changed.") : Failed("Password", refusal);
         }
 
         // ---------- Firmware update (FirmwareUpdateT88V_i) ----------
@@ -231,18 +222,6 @@ namespace BriviBex.Stubs
         }
 
         // ---------- Helpers ----------
-
-        // Stores the posted fields that the printer knows (defaults name them).
-        static void Store(PrinterStandIn printer, string prefix, PageRequest request)
-        {
-            foreach (string key in request.Form.AllKeys)
-            {
-                if (key != null && printer.Values.ContainsKey(prefix + key))
-                {
-                    printer.Values[prefix + key] = request.Form[key];
-                }
-            }
-        }
 
         static string Fields(PrinterStandIn printer, string prefix, string[] names)
         {

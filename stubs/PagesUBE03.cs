@@ -130,33 +130,12 @@ namespace BriviBex.Stubs
             }
         }
 
-        // The old password must match; new and re-input must agree. The class looks for "OK", which
-        // REST's "Response Status: OK" line also holds: a refusal is answered 400.
+        // The class looks for "OK", which REST's "Response Status: OK" line also holds: a refusal is
+        // answered 400.
         static PageReply SetPassword(PrinterStandIn printer, PageRequest request)
         {
-            string newPassword = request.Form["NewPassword"] ?? "";
-            if (request.Form["OldPassword"] != printer.Password)
-            {
-                return Failed("Password", "<tr><td>Operation has failed. The current password is wrong.</td></tr>");
-            }
-            if (newPassword != request.Form["ReinputPassword"])
-            {
-                return Failed("Password", "<tr><td>Operation has failed. The new passwords differ.</td></tr>");
-            }
-            printer.Password = newPassword;
-            return Page("Password", "<tr><td>OK. The password has been changed.</td></tr>");
-        }
-
-        // Stores the posted fields that the board knows (defaults name them).
-        static void Store(PrinterStandIn printer, string prefix, PageRequest request)
-        {
-            foreach (string key in request.Form.AllKeys)
-            {
-                if (key != null && printer.Values.ContainsKey(prefix + key))
-                {
-                    printer.Values[prefix + key] = request.Form[key];
-                }
-            }
+            string refusal = ChangePassword(printer, request);
+            return refusal == null ? Page("Password", "<tr><td>OK. The password has been changed.</td></tr>") : Failed("Password", "<tr><td>" + refusal + "</td></tr>");
         }
 
         // ---------- HTML: each row as PrinterUB_E03 scrapes it ----------

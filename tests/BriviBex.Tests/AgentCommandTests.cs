@@ -58,7 +58,9 @@ namespace BriviBex.Tests
                 string uuid = m_Agent.Subscribe(type, "/j10-" + type, "t1");
                 Assert.StartsWith(Configuration.Instance.PICAgentID + "-", uuid);
                 Assert.Equal(uuid, m_Agent.Subscribe(type, "/j10-" + type, "t2"));
-                Reply gone = Agent.Send("POST", "/api/v1/agent", "{\"UnSubscribe\":{\"EventType\":\"" + type + "\",\"SubscriberUUID\":\"" + uuid + "\"}}");
+                // As with Subscribe, the agent answers an empty body when the subscriber list is busy.
+                Reply gone = null;
+                Agent.WaitUntil(() => (gone = Agent.Send("POST", "/api/v1/agent", "{\"UnSubscribe\":{\"EventType\":\"" + type + "\",\"SubscriberUUID\":\"" + uuid + "\"}}")).Body != "", 10, "an unsubscription");
                 Assert.Equal(uuid + ": successfully unsubscribed from " + type + " events.", (string)gone.Json["Success"]["Description"]);
             }
             // The unsubscribed heartbeat path gets nothing more.

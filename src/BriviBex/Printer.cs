@@ -552,7 +552,7 @@ namespace BriviBex
             }
 
             if (retrieveLogFile != null)
-                return Mivolix.JSON.JSONTools.CreateSuccessMessage(true, Mivolix.Tools.Tools.GetLastNLines(Mivolix.Logging.LogFile.ReadLogFile(), 100));
+                return Mivolix.JSON.JSONTools.CreateSuccessMessage(true, Convert.ToBase64String(Encoding.UTF8.GetBytes(Mivolix.Tools.Tools.GetLastNLines(Mivolix.Logging.LogFile.ReadLogFile(), 100))));
 
             return "Error: CommandUnknown: the request names no printer command.";
         }

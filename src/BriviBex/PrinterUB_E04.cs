@@ -312,7 +312,7 @@ namespace BriviBex
                                 "\"DNSServerSettingMethod\": \"" + dnsServerSettingMethod + "\", " +
                                 "\"DNSServerIPAddress1\": \"" + dnsServerIPAddress1 + "\", " +
                                 "\"DNSServerIPAddress2\": \"" + dnsServerIPAddress2 + "\", " +
-                                "\"DNSServerIPAddress3\": \"" + dnsServerIPAddress3 + "\", } }";
+                                "\"DNSServerIPAddress3\": \"" + dnsServerIPAddress3 + "\" } }";
 
                     serialized = serialized.Replace("Enable", "true");
                     serialized = serialized.Replace("Disable", "false");

@@ -45,7 +45,9 @@ namespace BriviBex.Tests
                 Assert.Equal(p.SerialNumber, (string)general["SerialNumber"]);
                 Assert.Equal(p.MACAddress, (string)general["MACAddressWired"]);
                 Assert.Equal(p.FirmwareVersion, (string)general["FirmwareVersion"]);
-                Assert.Equal(p.IP, (string)Agent.Send("GET", Url(p) + "/WiredLan").Json["WiredLan"]["IPAddress"]);
+                Reply wired = Agent.Send("GET", Url(p) + "/WiredLan");
+                Assert.DoesNotContain("\", }", wired.Body);
+                Assert.Equal(p.IP, (string)wired.Json["WiredLan"]["IPAddress"]);
                 Assert.NotEmpty((string)Agent.Send("GET", Url(p) + "/WirelessLan").Json["WirelessLan"]["NetworkMode"]);
                 Assert.False((bool)Agent.Send("GET", Url(p) + "/PrinterStatus").Json["PrinterStatus"]["NoResponse"]);
             }
@@ -137,12 +139,15 @@ namespace BriviBex.Tests
                 AESEncryption.Encrypt("mivolix", REST.UserNameKey), AESEncryption.Encrypt("mivolix", REST.PasswordKey));
             Database.Instance.AddPrinter(staged);
 
+            // A printer error in the log must not turn the log's answer into an error.
+            Agent.Send("POST", Url(p), "{\"ChangePrinterPassword\":{\"OldPassword\":\"wrong\",\"NewPassword\":\"new1\"}}");
             Success(Agent.Send("POST", "/api/v1/printer/XJ11DEL", "{\"DeletePrinter\":{}}"), true);
             Assert.Null(Database.Instance.GetPrinter("XJ11DEL"));
-            Assert.DoesNotContain("XJ11DEL", Agent.Send("GET", "/api/v1/agent/AllStoredPrinters").Body);
 
-            string log = (string)Success(Agent.Send("POST", Url(p), "{\"RetrieveLogFile\":{\"LogFileType\":\"Agent\"}}"), true)["Success"]["Description"];
+            string log = Encoding.UTF8.GetString(Convert.FromBase64String((string)Success(Agent.Send("POST", Url(p), "{\"RetrieveLogFile\":{\"LogFileType\":\"Agent\"}}"), true)["Success"]["Description"]));
             Assert.Contains("Deleting printer SerialNo='XJ11DEL'", log);
+            Assert.Contains("Error", log);
+            Assert.DoesNotContain("XJ11DEL", Agent.Send("GET", "/api/v1/agent/AllStoredPrinters").Body);
 
             Assert.Equal("CommandUnknown", (string)Agent.Send("POST", Url(p), "").Json["Error"]["ErrorType"]);
         }

@@ -87,10 +87,7 @@ namespace BriviBex.Tests
             PrinterStandIn p = m_Agent.Standard[4];
             Agent.WaitForPoll(p);
 
-            // The GET branch wraps its own error JSON (it starts with "Error") into OtherError.
-            Reply unknown = Agent.Send("GET", "/api/v1/printer/NOSUCH/General");
-            Assert.Equal("OtherError", ErrorType(unknown));
-            Assert.Equal("PrinterUnknown", (string)JObject.Parse((string)unknown.Json["Error"]["Description"])["Error"]["ErrorType"]);
+            Assert.Equal("PrinterUnknown", ErrorType(Agent.Send("GET", "/api/v1/printer/NOSUCH/General")));
             Assert.Equal("PrinterUnknown", ErrorType(Agent.Send("PUT", "/api/v1/printer/NOSUCH", "{\"WiredLan\":{\"IPAddress\":\"127.0.0.99\"}}")));
             Assert.Equal("OtherError", ErrorType(Agent.Send("GET", "/api/v1/printer/" + p.SerialNumber + "/NoSuchGroup")));
             Assert.Equal(400, Agent.Send("PUT", "/api/v1/other", "{}").Status);

@@ -1,9 +1,13 @@
+using System.Globalization;
+using System.IO;
+using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
 namespace Mivolix.JSON
 {
     /// <summary>
     /// Builds the JSON messages the agent sends: errors, successes, completion and alert events.
+    /// Their line breaks are "\r\n" on every platform.
     /// </summary>
     public static class JSONTools
     {
@@ -12,7 +16,7 @@ namespace Mivolix.JSON
             JObject json = new JObject(new JProperty("Error", new JObject(
                 new JProperty("ErrorType", errorType),
                 new JProperty("Description", description))));
-            return json.ToString();
+            return ToText(json);
         }
 
         public static string CreateSuccessMessage(bool completed, string description)
@@ -20,7 +24,7 @@ namespace Mivolix.JSON
             JObject json = new JObject(new JProperty("Success", new JObject(
                 new JProperty("Completed", completed),
                 new JProperty("Description", description))));
-            return json.ToString();
+            return ToText(json);
         }
 
         public static string CreateCompletionMessageSOTI(string eventUUID, string subscriberUUID, string agentID, string serialNumber,
@@ -47,7 +51,14 @@ namespace Mivolix.JSON
                 new JProperty("EventType", eventType),
                 new JProperty("Severity", severity),
                 new JProperty("Description", description))));
-            return json.ToString();
+            return ToText(json);
+        }
+
+        private static string ToText(JObject json)
+        {
+            StringWriter writer = new StringWriter(CultureInfo.InvariantCulture) { NewLine = "\r\n" };
+            json.WriteTo(new JsonTextWriter(writer) { Formatting = Formatting.Indented });
+            return writer.ToString();
         }
     }
 }

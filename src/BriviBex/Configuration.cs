@@ -68,12 +68,18 @@ namespace BriviBex
             {
                 // Connecting a UDP socket only picks the local interface the OS would route
                 // through toward that address. No traffic reaches it, and the port number has no
-                // effect on the choice.
-                socket.Connect("8.8.8.8", 65530);
-                IPEndPoint endPoint = socket.LocalEndPoint as IPEndPoint;
-                // MyIPAddress is JsonIgnore, so the detected address is never saved and is found
-                // again on every run.
-                MyIPAddress = endPoint.Address.ToString();
+                // effect on the choice. With no route it throws, and MyIPAddress stays "".
+                try
+                {
+                    socket.Connect("8.8.8.8", 65530);
+                    IPEndPoint endPoint = socket.LocalEndPoint as IPEndPoint;
+                    // MyIPAddress is JsonIgnore, so the detected address is never saved and is
+                    // found again on every run.
+                    MyIPAddress = endPoint.Address.ToString();
+                }
+                catch (SocketException)
+                {
+                }
             }
         }
         #endregion
@@ -85,7 +91,7 @@ namespace BriviBex
         #region Static Methods
         /// <summary>
         /// Created on first access only. Every later call returns the same object, and the file is
-        /// not read again.
+        /// not read again. Null when the file is there but cannot be read; it is then left as it is.
         /// </summary>
         public static Configuration Instance
         {
@@ -97,7 +103,10 @@ namespace BriviBex
                     // Writing straight back after loading puts every serialized field into the
                     // file, so settings that were missing from it show up with their default
                     // values.
-                    m_instance.WriteConfiguration();
+                    if (m_instance != null)
+                    {
+                        m_instance.WriteConfiguration();
+                    }
                 }
                 return m_instance;
             }
@@ -108,19 +117,23 @@ namespace BriviBex
         {
             // Create a new instance of Configuration
             Configuration instance = null;
-            // Any read or parse failure, such as a missing file or bad JSON, gives the defaults
-            // from the private constructor.
+            // A missing or empty file gives the defaults from the private constructor; any other
+            // read or parse failure, such as bad JSON, gives null.
             try
             {
                 // Read the JSON configuration file from disk
                 string json = File.ReadAllText(CONFIG_FILENAME);
-                instance = JsonConvert.DeserializeObject<Configuration>(json);
+                instance = JsonConvert.DeserializeObject<Configuration>(json) ?? new Configuration();
             }
-            catch (Exception)
+            catch (FileNotFoundException)
             {
-                // If unable to read the configuration from disk, fallback to default configuration
+                // If there is no configuration on disk, fallback to default configuration
                 LogFile.WriteToLogFile("Couldn't read config file from disk. Setting everything to default.", "Info");
                 instance = new Configuration();
+            }
+            catch (Exception ex)
+            {
+                LogFile.WriteToLogFile("Couldn't read config file from disk: " + ex.Message, "Error");
             }
             return instance;
         }

@@ -254,47 +254,51 @@ namespace BriviBex
                     IDbCommand dbCmd = dbConnection.CreateCommand();
 
                     // insert printers into external database
-                    foreach ( Printer p in Printers )
+                    // Under the lock, so no printer is added or deleted while the list is written.
+                    lock ( s_DatabaseLock )
                     {
-                        // Printers that have both a serial number and an ID are written (not only
-                        // those marked updated: the heartbeat clears that mark before this runs).
-                        // Printers removed from the list are never deleted from the table here.
-                        if ( p.GeneralInfo.SerialNumber != "" && p.GeneralInfo.PrinterID != "" )
+                        foreach ( Printer p in Printers )
                         {
-                            string sqlQuery = "INSERT INTO printers (PrinterStatus, SerialNumber, PrinterModel, UIBModel, PrinterID, FriendlyName, " +
-                                "MACAddressWired, MACAddressWireless, BluetoothAddress, IPAddress, TimeStamp, LoginUserName, LoginPassword) VALUES " +
-                                "(@PrinterStatus,@SerialNumber,@PrinterModel,@UIBModel,@PrinterID,@FriendlyName," +
-                                "@MACAddressWired,@MACAddressWireless,@BluetoothAddress,@IPAddress,@TimeStamp,@LoginUserName,@LoginPassword) " +
-                                "ON DUPLICATE KEY UPDATE " +
-                                "PrinterStatus = @PrinterStatus," +
-                                "PrinterID = @PrinterID," +
-                                "FriendlyName = @FriendlyName," +
-                                "MACAddressWired = @MACAddressWired," +
-                                "MACAddressWireless = @MACAddressWireless," +
-                                "BluetoothAddress = @BluetoothAddress," +
-                                "IPAddress = @IPAddress," +
-                                "TimeStamp = @TimeStamp," +
-                                "LoginUserName = @LoginUserName," +
-                                "LoginPassword = @LoginPassword;";
+                            // Printers that have both a serial number and an ID are written (not only
+                            // those marked updated: the heartbeat clears that mark before this runs).
+                            // Printers removed from the list are never deleted from the table here.
+                            if ( p.GeneralInfo.SerialNumber != "" && p.GeneralInfo.PrinterID != "" )
+                            {
+                                string sqlQuery = "INSERT INTO printers (PrinterStatus, SerialNumber, PrinterModel, UIBModel, PrinterID, FriendlyName, " +
+                                    "MACAddressWired, MACAddressWireless, BluetoothAddress, IPAddress, TimeStamp, LoginUserName, LoginPassword) VALUES " +
+                                    "(@PrinterStatus,@SerialNumber,@PrinterModel,@UIBModel,@PrinterID,@FriendlyName," +
+                                    "@MACAddressWired,@MACAddressWireless,@BluetoothAddress,@IPAddress,@TimeStamp,@LoginUserName,@LoginPassword) " +
+                                    "ON DUPLICATE KEY UPDATE " +
+                                    "PrinterStatus = @PrinterStatus," +
+                                    "PrinterID = @PrinterID," +
+                                    "FriendlyName = @FriendlyName," +
+                                    "MACAddressWired = @MACAddressWired," +
+                                    "MACAddressWireless = @MACAddressWireless," +
+                                    "BluetoothAddress = @BluetoothAddress," +
+                                    "IPAddress = @IPAddress," +
+                                    "TimeStamp = @TimeStamp," +
+                                    "LoginUserName = @LoginUserName," +
+                                    "LoginPassword = @LoginPassword;";
 
-                            dbCmd.CommandText = sqlQuery;
-                            dbCmd.Parameters.Clear();
-                            // An invalid status is stored as "", which the string constructor
-                            // reads back as no response.
-                            AddParameter( dbCmd, "@PrinterStatus", p.PrinterStatus.GetASBStatusHex() );
-                            AddParameter( dbCmd, "@SerialNumber", p.GeneralInfo.SerialNumber );
-                            AddParameter( dbCmd, "@PrinterModel", p.GeneralInfo.PrinterModel );
-                            AddParameter( dbCmd, "@UIBModel", p.GeneralInfo.UIBModel );
-                            AddParameter( dbCmd, "@PrinterID", p.GeneralInfo.PrinterID );
-                            AddParameter( dbCmd, "@FriendlyName", p.GeneralInfo.FriendlyName );
-                            AddParameter( dbCmd, "@MACAddressWired", p.GeneralInfo.MACAddressWired );
-                            AddParameter( dbCmd, "@MACAddressWireless", p.GeneralInfo.MACAddressWireless );
-                            AddParameter( dbCmd, "@BluetoothAddress", p.GeneralInfo.BluetoothAddress );
-                            AddParameter( dbCmd, "@IPAddress", p.GeneralInfo.IPAddress );
-                            AddParameter( dbCmd, "@TimeStamp", p.StatusTimeStamp.ToString() );
-                            AddParameter( dbCmd, "@LoginUserName", p.UserName );
-                            AddParameter( dbCmd, "@LoginPassword", p.Password );
-                            dbCmd.ExecuteNonQuery();
+                                dbCmd.CommandText = sqlQuery;
+                                dbCmd.Parameters.Clear();
+                                // An invalid status is stored as "", which the string constructor
+                                // reads back as no response.
+                                AddParameter( dbCmd, "@PrinterStatus", p.PrinterStatus.GetASBStatusHex() );
+                                AddParameter( dbCmd, "@SerialNumber", p.GeneralInfo.SerialNumber );
+                                AddParameter( dbCmd, "@PrinterModel", p.GeneralInfo.PrinterModel );
+                                AddParameter( dbCmd, "@UIBModel", p.GeneralInfo.UIBModel );
+                                AddParameter( dbCmd, "@PrinterID", p.GeneralInfo.PrinterID );
+                                AddParameter( dbCmd, "@FriendlyName", p.GeneralInfo.FriendlyName );
+                                AddParameter( dbCmd, "@MACAddressWired", p.GeneralInfo.MACAddressWired );
+                                AddParameter( dbCmd, "@MACAddressWireless", p.GeneralInfo.MACAddressWireless );
+                                AddParameter( dbCmd, "@BluetoothAddress", p.GeneralInfo.BluetoothAddress );
+                                AddParameter( dbCmd, "@IPAddress", p.GeneralInfo.IPAddress );
+                                AddParameter( dbCmd, "@TimeStamp", p.StatusTimeStamp.ToString() );
+                                AddParameter( dbCmd, "@LoginUserName", p.UserName );
+                                AddParameter( dbCmd, "@LoginPassword", p.Password );
+                                dbCmd.ExecuteNonQuery();
+                            }
                         }
                     }
 
@@ -520,7 +524,8 @@ namespace BriviBex
 
         /// <summary>
         /// Matching is by serial number only, so prn does not have to be the same object as the
-        /// stored one. The row stays in the external table, because SaveDatabase only writes rows.
+        /// stored one. Its row is deleted from the external table here, because SaveDatabase only
+        /// writes rows.
         /// </summary>
         public int DeletePrinter( Printer prn )
         {
@@ -545,6 +550,26 @@ namespace BriviBex
 
                         Printers.Remove( deletePrinter );
                         m_bSignalSaveDatabase = true;
+                        if ( m_Config.UseExternalDatabase == true )
+                        {
+                            IDbConnection dbConnection = new MySqlConnection( m_Config.DatabaseConnectString );
+                            try
+                            {
+                                dbConnection.Open();
+                                IDbCommand dbCmd = dbConnection.CreateCommand();
+                                dbCmd.CommandText = "DELETE FROM printers WHERE SerialNumber = @SerialNumber;";
+                                AddParameter( dbCmd, "@SerialNumber", deletePrinter.GeneralInfo.SerialNumber );
+                                dbCmd.ExecuteNonQuery();
+                            }
+                            catch ( Exception ex )
+                            {
+                                WriteToLogFile( "Error deleting the printer from the database: " + ex.Message, "ERROR" );
+                            }
+                            finally
+                            {
+                                dbConnection.Close();
+                            }
+                        }
                         errCode = 0;
                     }
                 }

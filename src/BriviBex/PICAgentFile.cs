@@ -65,9 +65,9 @@ namespace BriviBex
 
         /// <summary>
         /// Returns 0 when the file is on disk, -1 when another download holds the mutex or the
-        /// download or write fails. The disk file is overwritten, but an existing entry in the
-        /// static caches under the same name is left alone, so Data and RCXFile may keep serving
-        /// the old content.
+        /// download or write fails. The disk file is overwritten, and after a successful download
+        /// the entries in the static caches under the same name are dropped, so Data and RCXFile
+        /// read the new content.
         /// </summary>
         public int DownloadFile(string downloadURL, string username, string password)
         {
@@ -127,6 +127,8 @@ namespace BriviBex
             if (ret == 0)
             {
                 m_FileIsOnDisk = true;
+                s_FileDictionary.Remove(FileName);
+                s_RCXFileDictionary.Remove(FileName);
                 // FileDate drives expiry, so a successful download restarts the one-day validity
                 // window.
                 FileDate = DateTime.Now;

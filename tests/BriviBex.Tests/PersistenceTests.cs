@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Threading;
 using BriviBex.Stubs;
 using Mivolix.Encryption;
 using Mivolix.REST;
@@ -38,6 +39,26 @@ namespace BriviBex.Tests
             Assert.Equal(p.IP, Agent.Sql("SELECT IPAddress FROM printers WHERE SerialNumber = @p0", p.SerialNumber));
             Assert.Equal(stored.GeneralInfo.PrinterID, Agent.Sql("SELECT PrinterID FROM printers WHERE SerialNumber = @p0", p.SerialNumber));
             Assert.Equal("mivolix", AESEncryption.Decrypt((string)Agent.Sql("SELECT LoginPassword FROM printers WHERE SerialNumber = @p0", p.SerialNumber), REST.PasswordKey));
+        }
+
+        [Fact]
+        public void J14_SaveWritesEveryPrinterWhilePrintersAreAddedAndDeleted()
+        {
+            Func<string, Printer> staged = serial => Printer.CreateNewPrinter(serial, "00000000", "TM-T88V", "UB-E04", "Till " + serial, "", "", "", "", "127.0.0.97", "0",
+                AESEncryption.Encrypt("mivolix", REST.UserNameKey), AESEncryption.Encrypt("mivolix", REST.PasswordKey));
+            string[] serials = Enumerable.Range(10, 40).Select(i => "XJ14S" + i).ToArray();
+            Agent.Sql("DELETE FROM printers WHERE SerialNumber LIKE 'XJ14S%'");
+            serials.ToList().ForEach(serial => Database.Instance.AddPrinter(staged(serial)));
+
+            Thread save = new Thread(() => Database.Instance.SaveDatabase());
+            save.Start();
+            while (save.IsAlive)
+            {
+                Database.Instance.AddPrinter(staged("XJ14SX"));
+                Database.Instance.DeletePrinter(staged("XJ14SX"));
+            }
+            Assert.Equal(40L, Convert.ToInt64(Agent.Sql("SELECT COUNT(*) FROM printers WHERE SerialNumber LIKE 'XJ14S__'")));
+            serials.ToList().ForEach(serial => Database.Instance.DeletePrinter(staged(serial)));
         }
 
         [Fact]

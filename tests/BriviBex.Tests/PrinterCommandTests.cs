@@ -6,6 +6,7 @@ using System.Linq;
 using System.Text;
 using BriviBex.Stubs;
 using Mivolix.Encryption;
+using Mivolix.FirmwareUpdate;
 using Mivolix.REST;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -138,11 +139,14 @@ namespace BriviBex.Tests
             Printer staged = Printer.CreateNewPrinter("XJ11DEL", "00000000", "TM-T88V", "UB-E04", "Till 98", "Till 98", "00:26:AB:00:00:98", "", "", "127.0.0.98", "0",
                 AESEncryption.Encrypt("mivolix", REST.UserNameKey), AESEncryption.Encrypt("mivolix", REST.PasswordKey));
             Database.Instance.AddPrinter(staged);
+            Database.Instance.SaveDatabase();
+            Assert.Equal(1L, Convert.ToInt64(Agent.Sql("SELECT COUNT(*) FROM printers WHERE SerialNumber = 'XJ11DEL'")));
 
             // A printer error in the log must not turn the log's answer into an error.
             Agent.Send("POST", Url(p), "{\"ChangePrinterPassword\":{\"OldPassword\":\"wrong\",\"NewPassword\":\"new1\"}}");
             Success(Agent.Send("POST", "/api/v1/printer/XJ11DEL", "{\"DeletePrinter\":{}}"), true);
             Assert.Null(Database.Instance.GetPrinter("XJ11DEL"));
+            Assert.Equal(0L, Convert.ToInt64(Agent.Sql("SELECT COUNT(*) FROM printers WHERE SerialNumber = 'XJ11DEL'")));
 
             string log = Encoding.UTF8.GetString(Convert.FromBase64String((string)Success(Agent.Send("POST", Url(p), "{\"RetrieveLogFile\":{\"LogFileType\":\"Agent\"}}"), true)["Success"]["Description"]));
             Assert.Contains("Deleting printer SerialNo='XJ11DEL'", log);
@@ -193,6 +197,22 @@ namespace BriviBex.Tests
             UpdateFirmware(p, "j11-t88vi.rcx", "Info", "The printer firmware update has been completed.", 240);
             Assert.Equal(rcx, Agent.Read(p, x => x.FirmwareUploads.Single()));
             Assert.Matches("FIRMWARE UPDATE STARTED(.|\n)*FIRMWARE UPDATE COMPLETED", Agent.Read(p, x => x.Printed.ToString()));
+        }
+
+        [Fact]
+        public void J11_AFirmwareFileDownloadedAgainIsReadAnew()
+        {
+            string served = Path.Combine(Agent.Folder, "files", "j11-again.rcx");
+            PICAgentFile file = new PICAgentFile("j11-again.rcx");
+            File.WriteAllBytes(served, Rcx("TMiBasic"));
+            Assert.Equal(0, file.DownloadFile("https://localhost:8143/files/j11-again.rcx", null, null));
+            Assert.Equal(RCXFile.PrinterModels.TM_T88V, file.RCXFile.PrinterModel);
+            Assert.Equal(File.ReadAllBytes(served), file.Data);
+
+            File.WriteAllBytes(served, Rcx("TM-T88VI"));
+            Assert.Equal(0, file.DownloadFile("https://localhost:8143/files/j11-again.rcx", null, null));
+            Assert.Equal(RCXFile.PrinterModels.TM_T88VI, file.RCXFile.PrinterModel);
+            Assert.Equal(File.ReadAllBytes(served), file.Data);
         }
 
         void UpdateFirmware(PrinterStandIn p, string file, string severity, string description, int seconds)

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Text;
 using BriviBex.Stubs;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -105,6 +106,60 @@ namespace BriviBex.Tests
             Assert.Equal(5, (int)configuration["MaxConcurrentFirmwareUpdates"]);
             Assert.Null(configuration["DatabaseConnectString"]);
             Assert.Contains("AuthenticationPassword=****", File.ReadAllText(Path.Combine(folder, "BriviBex.log")));
+        }
+
+        [Fact]
+        public void J2_AConfigurationFileThatDoesNotParseIsKeptAndTheStartStops()
+        {
+            string configuration = "{\"PICAgentID\":\"J2Kept\" \"SendStatusPeriod\":5}";
+            string output = RunUntilConfigured("j2-bad", configuration, false);
+            Assert.Contains("Could not read or create configuration file.", output);
+            Assert.Equal(configuration, File.ReadAllText(Path.Combine(Agent.Folder, "j2-bad", "BriviBex_Configuration.json")));
+        }
+
+        [Fact]
+        public void J2_AnEmptyConfigurationFileGivesTheDefaults()
+        {
+            Assert.Contains("PICAgentID=PICAgent1", RunUntilConfigured("j2-empty", "", false));
+        }
+
+        [Fact]
+        public void J2_StartsWithoutANetworkRoute()
+        {
+            Assert.Contains("PICAgentID=PICAgent1", RunUntilConfigured("j2-offline", null, true));
+        }
+
+        // Runs the built agent in a folder of its own (in a network namespace with no route when
+        // asked) until it exits or has logged its configuration; returns its console output.
+        static string RunUntilConfigured(string name, string configuration, bool noRoute)
+        {
+            Agent.EnterFolder();
+            string folder = Path.Combine(Agent.Folder, name);
+            Directory.CreateDirectory(folder);
+            if (configuration != null)
+            {
+                File.WriteAllText(Path.Combine(folder, "BriviBex_Configuration.json"), configuration);
+            }
+            string exe = "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "BriviBex.exe") + "\"";
+            ProcessStartInfo info = noRoute ? new ProcessStartInfo("unshare", "-n mono " + exe) : new ProcessStartInfo("mono", exe);
+            info.UseShellExecute = false;
+            info.RedirectStandardOutput = true;
+            info.WorkingDirectory = folder;
+            StringBuilder output = new StringBuilder();
+            using (Process agent = new Process { StartInfo = info })
+            {
+                agent.OutputDataReceived += (sender, e) => { lock (output) { output.AppendLine(e.Data); } };
+                agent.Start();
+                agent.BeginOutputReadLine();
+                Func<string> text = () => { lock (output) { return output.ToString(); } };
+                Agent.WaitUntil(() => agent.HasExited || text().Contains("PICAgentID="), 60, "the agent's configuration");
+                if (!agent.HasExited)
+                {
+                    agent.Kill();
+                }
+                agent.WaitForExit();
+                return text();
+            }
         }
     }
 }

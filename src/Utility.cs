@@ -21,7 +21,7 @@ public class KeyValuePair
         bool bRet = true;
         string s2 = s.Replace("\"", "");
         int idx = s2.IndexOf("=");
-        if (idx == 0)
+        if (idx == 0 && s2.Length > 1)
         {
             Key = "";
             Value = s2.Substring(1, s2.Length - 1);

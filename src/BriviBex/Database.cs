@@ -160,6 +160,10 @@ namespace BriviBex
 
                         WriteToLogFile( "Creating Printer table - done.", "INFO" );
                     }
+                    else
+                    {
+                        throw;
+                    }
                 }
             }
             catch ( Exception ex )
@@ -185,9 +189,12 @@ namespace BriviBex
                      if ( m_bSignalSaveDatabase == true )
                      {
                          // The flag is cleared before saving, so a change made during the save
-                         // triggers another save on the next pass.
+                         // triggers another save on the next pass, and so does a failed save.
                          m_bSignalSaveDatabase = false;
-                         SaveDatabase();
+                         if ( SaveDatabase() != 0 )
+                         {
+                             m_bSignalSaveDatabase = true;
+                         }
                      }
 
                      System.Threading.Thread.Sleep( 30 * 1000 );
@@ -307,6 +314,7 @@ namespace BriviBex
                 catch ( Exception ex )
                 {
                     WriteToLogFile( "Error saving the database: " + ex.Message, "ERROR" );
+                    errCode = -1;
                 }
                 finally
                 {
@@ -607,9 +615,9 @@ namespace BriviBex
                 }
             }
 
-            // This goes through m_instance rather than this, and the table is cleared even when
-            // taking the lock failed and the list was left as it was.
-            if ( m_instance.m_Config.UseExternalDatabase == true )
+            // This goes through m_instance rather than this. The table is cleared only when the
+            // list was.
+            if ( success == true && m_instance.m_Config.UseExternalDatabase == true )
             {
                 ClearDatabase();
             }

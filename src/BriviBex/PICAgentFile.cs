@@ -95,22 +95,24 @@ namespace BriviBex
                 {
                     // FileMode.Create truncates an existing file, so a failed write can leave a
                     // partial or empty file while m_FileIsOnDisk stays false.
-                    FileStream fs = File.Open(FileName, FileMode.Create);
-                    BinaryWriter writer = new BinaryWriter(fs);
-                    if (writer != null)
+                    using (FileStream fs = File.Open(FileName, FileMode.Create))
                     {
-                        writer.Write(Data);
-                        writer.Close();
-                        fs.Close();
-                        ret = 0;
-                        WriteToLogFile("Downloading the file successfully completed. Bytes downloaded: " + Data.GetLength(0));
-                        Data = null;
-                    }
-                    else
-                    {
-                        WriteToLogFile("Error writing file to disk: BinaryWriter returned null.");
-                        fs.Close();
-                        ret = -1;
+                        BinaryWriter writer = new BinaryWriter(fs);
+                        if (writer != null)
+                        {
+                            writer.Write(Data);
+                            writer.Close();
+                            fs.Close();
+                            ret = 0;
+                            WriteToLogFile("Downloading the file successfully completed. Bytes downloaded: " + Data.GetLength(0));
+                            Data = null;
+                        }
+                        else
+                        {
+                            WriteToLogFile("Error writing file to disk: BinaryWriter returned null.");
+                            fs.Close();
+                            ret = -1;
+                        }
                     }
                 }
                 catch (Exception ex)
@@ -200,9 +202,10 @@ namespace BriviBex
                                 // relied on to fill the whole buffer.
                                 int filelength = (int)info.Length;
                                 byte[] data = new byte[filelength];
-                                BinaryReader br = new BinaryReader(File.OpenRead(FileName));
-                                br.Read(data, 0, filelength);
-                                br.Close();
+                                using (BinaryReader br = new BinaryReader(File.OpenRead(FileName)))
+                                {
+                                    br.Read(data, 0, filelength);
+                                }
 
                                 // A leading '@' is stripped by WriteToLogFile and moved in front
                                 // of the prefix.
@@ -288,9 +291,10 @@ namespace BriviBex
                                     FileInfo info = new FileInfo(FileName);
                                     int filelength = (int)info.Length;
                                     byte[] data = new byte[filelength];
-                                    BinaryReader br = new BinaryReader(File.OpenRead(FileName));
-                                    br.Read(data, 0, filelength);
-                                    br.Close();
+                                    using (BinaryReader br = new BinaryReader(File.OpenRead(FileName)))
+                                    {
+                                        br.Read(data, 0, filelength);
+                                    }
                                     RCXFile f = new RCXFile();
                                     if (f.LoadRCXFileFromMemory(data) != 0)
                                     {

@@ -254,6 +254,7 @@ namespace BriviBex
                 WriteToLogFile( "Saving data to external database...", "INFO" );
 
                 IDbConnection dbConnection = new MySqlConnection( m_Config.DatabaseConnectString );
+                bool lockTaken = false;
 
                 try
                 {
@@ -262,50 +263,48 @@ namespace BriviBex
 
                     // insert printers into external database
                     // Under the lock, so no printer is added or deleted while the list is written.
-                    lock ( s_DatabaseLock )
+                    Monitor.Enter( s_DatabaseLock, ref lockTaken );
+                    foreach ( Printer p in Printers )
                     {
-                        foreach ( Printer p in Printers )
+                        // Printers that have both a serial number and an ID are written (not only
+                        // those marked updated: the heartbeat clears that mark before this runs).
+                        // Printers removed from the list are never deleted from the table here.
+                        if ( p.GeneralInfo.SerialNumber != "" && p.GeneralInfo.PrinterID != "" )
                         {
-                            // Printers that have both a serial number and an ID are written (not only
-                            // those marked updated: the heartbeat clears that mark before this runs).
-                            // Printers removed from the list are never deleted from the table here.
-                            if ( p.GeneralInfo.SerialNumber != "" && p.GeneralInfo.PrinterID != "" )
-                            {
-                                string sqlQuery = "INSERT INTO printers (PrinterStatus, SerialNumber, PrinterModel, UIBModel, PrinterID, FriendlyName, " +
-                                    "MACAddressWired, MACAddressWireless, BluetoothAddress, IPAddress, TimeStamp, LoginUserName, LoginPassword) VALUES " +
-                                    "(@PrinterStatus,@SerialNumber,@PrinterModel,@UIBModel,@PrinterID,@FriendlyName," +
-                                    "@MACAddressWired,@MACAddressWireless,@BluetoothAddress,@IPAddress,@TimeStamp,@LoginUserName,@LoginPassword) " +
-                                    "ON DUPLICATE KEY UPDATE " +
-                                    "PrinterStatus = @PrinterStatus," +
-                                    "PrinterID = @PrinterID," +
-                                    "FriendlyName = @FriendlyName," +
-                                    "MACAddressWired = @MACAddressWired," +
-                                    "MACAddressWireless = @MACAddressWireless," +
-                                    "BluetoothAddress = @BluetoothAddress," +
-                                    "IPAddress = @IPAddress," +
-                                    "TimeStamp = @TimeStamp," +
-                                    "LoginUserName = @LoginUserName," +
-                                    "LoginPassword = @LoginPassword;";
+                            string sqlQuery = "INSERT INTO printers (PrinterStatus, SerialNumber, PrinterModel, UIBModel, PrinterID, FriendlyName, " +
+                                "MACAddressWired, MACAddressWireless, BluetoothAddress, IPAddress, TimeStamp, LoginUserName, LoginPassword) VALUES " +
+                                "(@PrinterStatus,@SerialNumber,@PrinterModel,@UIBModel,@PrinterID,@FriendlyName," +
+                                "@MACAddressWired,@MACAddressWireless,@BluetoothAddress,@IPAddress,@TimeStamp,@LoginUserName,@LoginPassword) " +
+                                "ON DUPLICATE KEY UPDATE " +
+                                "PrinterStatus = @PrinterStatus," +
+                                "PrinterID = @PrinterID," +
+                                "FriendlyName = @FriendlyName," +
+                                "MACAddressWired = @MACAddressWired," +
+                                "MACAddressWireless = @MACAddressWireless," +
+                                "BluetoothAddress = @BluetoothAddress," +
+                                "IPAddress = @IPAddress," +
+                                "TimeStamp = @TimeStamp," +
+                                "LoginUserName = @LoginUserName," +
+                                "LoginPassword = @LoginPassword;";
 
-                                dbCmd.CommandText = sqlQuery;
-                                dbCmd.Parameters.Clear();
-                                // An invalid status is stored as "", which the string constructor
-                                // reads back as no response.
-                                AddParameter( dbCmd, "@PrinterStatus", p.PrinterStatus.GetASBStatusHex() );
-                                AddParameter( dbCmd, "@SerialNumber", p.GeneralInfo.SerialNumber );
-                                AddParameter( dbCmd, "@PrinterModel", p.GeneralInfo.PrinterModel );
-                                AddParameter( dbCmd, "@UIBModel", p.GeneralInfo.UIBModel );
-                                AddParameter( dbCmd, "@PrinterID", p.GeneralInfo.PrinterID );
-                                AddParameter( dbCmd, "@FriendlyName", p.GeneralInfo.FriendlyName );
-                                AddParameter( dbCmd, "@MACAddressWired", p.GeneralInfo.MACAddressWired );
-                                AddParameter( dbCmd, "@MACAddressWireless", p.GeneralInfo.MACAddressWireless );
-                                AddParameter( dbCmd, "@BluetoothAddress", p.GeneralInfo.BluetoothAddress );
-                                AddParameter( dbCmd, "@IPAddress", p.GeneralInfo.IPAddress );
-                                AddParameter( dbCmd, "@TimeStamp", p.StatusTimeStamp.ToString() );
-                                AddParameter( dbCmd, "@LoginUserName", p.UserName );
-                                AddParameter( dbCmd, "@LoginPassword", p.Password );
-                                dbCmd.ExecuteNonQuery();
-                            }
+                            dbCmd.CommandText = sqlQuery;
+                            dbCmd.Parameters.Clear();
+                            // An invalid status is stored as "", which the string constructor
+                            // reads back as no response.
+                            AddParameter( dbCmd, "@PrinterStatus", p.PrinterStatus.GetASBStatusHex() );
+                            AddParameter( dbCmd, "@SerialNumber", p.GeneralInfo.SerialNumber );
+                            AddParameter( dbCmd, "@PrinterModel", p.GeneralInfo.PrinterModel );
+                            AddParameter( dbCmd, "@UIBModel", p.GeneralInfo.UIBModel );
+                            AddParameter( dbCmd, "@PrinterID", p.GeneralInfo.PrinterID );
+                            AddParameter( dbCmd, "@FriendlyName", p.GeneralInfo.FriendlyName );
+                            AddParameter( dbCmd, "@MACAddressWired", p.GeneralInfo.MACAddressWired );
+                            AddParameter( dbCmd, "@MACAddressWireless", p.GeneralInfo.MACAddressWireless );
+                            AddParameter( dbCmd, "@BluetoothAddress", p.GeneralInfo.BluetoothAddress );
+                            AddParameter( dbCmd, "@IPAddress", p.GeneralInfo.IPAddress );
+                            AddParameter( dbCmd, "@TimeStamp", p.StatusTimeStamp.ToString() );
+                            AddParameter( dbCmd, "@LoginUserName", p.UserName );
+                            AddParameter( dbCmd, "@LoginPassword", p.Password );
+                            dbCmd.ExecuteNonQuery();
                         }
                     }
 
@@ -318,6 +317,10 @@ namespace BriviBex
                 }
                 finally
                 {
+                    if ( lockTaken )
+                    {
+                        Monitor.Exit( s_DatabaseLock );
+                    }
                     dbConnection.Close();
                 }
             }

@@ -18,9 +18,9 @@ namespace BriviBex
             Configuration configuration = Configuration.Instance;
             String jsonResponse = "";
 
-            postData = "OldPassword=" + Mivolix.Encryption.AESEncryption.Decrypt(this.Password, Mivolix.REST.REST.PasswordKey, "SALT_PLACEHOLDER", "SHA1", 2, "IV_PLACEHOLDER16", 256);
-            postData = postData + "&NewPassword=" + newPassword;
-            postData = postData + "&ReinputPassword=" + newPassword;
+            postData = "OldPassword=" + Uri.EscapeDataString(Mivolix.Encryption.AESEncryption.Decrypt(this.Password, Mivolix.REST.REST.PasswordKey, "SALT_PLACEHOLDER", "SHA1", 2, "IV_PLACEHOLDER16", 256));
+            postData = postData + "&NewPassword=" + Uri.EscapeDataString(newPassword);
+            postData = postData + "&ReinputPassword=" + Uri.EscapeDataString(newPassword);
             jsonResponse = Mivolix.REST.REST.SendToPrinter(Mivolix.REST.REST.HTTPVerbs.POST, this.GeneralInfo.IPAddress + "/webconfig/set_password.cgi", postData, this.UserName, this.Password, "Digest", 60000);
 
             if (jsonResponse.IndexOf("OK") > -1)
@@ -143,8 +143,16 @@ namespace BriviBex
             postData = "Operation=FactoryDefault";
             jsonResponse = Mivolix.REST.REST.SendToPrinter(Mivolix.REST.REST.HTTPVerbs.POST, this.GeneralInfo.IPAddress + "/webconfig/set_reset.cgi", postData, this.UserName, this.Password, "Digest", 120000);
 
-            this.WriteToLogFile("Factory-reset done.", "None");
-            returnCode = 0;
+            if (jsonResponse.IndexOf("OK") > -1)
+            {
+                this.WriteToLogFile("Factory-reset done.", "None");
+                returnCode = 0;
+            }
+            else
+            {
+                this.WriteToLogFile("Error during factory-reset: " + jsonResponse, "None");
+                returnCode = -1;
+            }
 
             this.m_PrinterIsResetting = false;
 
@@ -459,7 +467,7 @@ namespace BriviBex
 
             this.WriteToLogFile("Writing wireless general settings to printer", "None");
             postData = "NetworkMode=" + networkMode;
-            postData = postData + "&SSID=" + ssid;
+            postData = postData + "&SSID=" + Uri.EscapeDataString(ssid);
             if (networkMode == "Adhoc")
                 postData = postData + "&AdhocChannel=" + adhocChannel;
             postData = postData + "&CommunicationStandard=" + Uri.EscapeDataString(communicationStandard);
@@ -509,35 +517,35 @@ namespace BriviBex
                 else if (defaultWEPKey.ToLower().Contains("4"))
                     postData += "&DefaultWEPKey=WEPKey4";
 
-                postData = postData + "&WEPKey1=" + wepKey1;
-                postData = postData + "&WEPKey2=" + wepKey2;
-                postData = postData + "&WEPKey3=" + wepKey3;
-                postData = postData + "&WEPKey4=" + wepKey4;
+                postData = postData + "&WEPKey1=" + Uri.EscapeDataString(wepKey1);
+                postData = postData + "&WEPKey2=" + Uri.EscapeDataString(wepKey2);
+                postData = postData + "&WEPKey3=" + Uri.EscapeDataString(wepKey3);
+                postData = postData + "&WEPKey4=" + Uri.EscapeDataString(wepKey4);
             }
             if ((authenticationMethod == "WPAPSK") || (authenticationMethod == "WPA2PSK"))
             {
-                postData = postData + "&PresharedKey=" + presharedKey;
+                postData = postData + "&PresharedKey=" + Uri.EscapeDataString(presharedKey);
             }
 
             if (String.IsNullOrEmpty(eapMethod))
                 postData += "&EapMethod=EAPTLS";
             else
-                postData = postData + "&EapMethod=" + eapMethod;
+                postData = postData + "&EapMethod=" + Uri.EscapeDataString(eapMethod);
 
-            postData = postData + "&EapIdentity=" + eapIdentity;
-            postData = postData + "&PeapPassword=" + peapPassword;
+            postData = postData + "&EapIdentity=" + Uri.EscapeDataString(eapIdentity);
+            postData = postData + "&PeapPassword=" + Uri.EscapeDataString(peapPassword);
 
             if (String.IsNullOrEmpty(eapCaCert))
                 postData += "&EapCaCerts=noCLcert";
             else
-                postData = postData + "&EapCaCerts=" + eapCaCert;
+                postData = postData + "&EapCaCerts=" + Uri.EscapeDataString(eapCaCert);
 
             if (String.IsNullOrEmpty(eapClCert))
                 postData += "&EapClCerts=noCLcert";
             else
-                postData = postData + "&EapClCerts=" + eapClCert;
+                postData = postData + "&EapClCerts=" + Uri.EscapeDataString(eapClCert);
 
-            postData = postData + "&EapAnonymousIdentity=" + eapAnonymousIdentity;
+            postData = postData + "&EapAnonymousIdentity=" + Uri.EscapeDataString(eapAnonymousIdentity);
 
             jsonResponse = Mivolix.REST.REST.SendToPrinter(Mivolix.REST.REST.HTTPVerbs.POST, this.GeneralInfo.IPAddress + "/webconfig/set_general_wireless.cgi", postData, this.UserName, this.Password, "Digest", 60000);
             if (jsonResponse.IndexOf("Operation is complete") > -1)
@@ -576,7 +584,7 @@ namespace BriviBex
             }
             else
             {
-                if (usingAPIPA.IndexOf("D", StringComparison.CurrentCultureIgnoreCase) == 0)
+                if (usingAPIPA.IndexOf("D", StringComparison.CurrentCultureIgnoreCase) == 0 || usingAPIPA.IndexOf("F", StringComparison.CurrentCultureIgnoreCase) == 0)
                     postData += "&APIPA=Disable";
                 else
                     postData += "&APIPA=Enable";

@@ -32,8 +32,8 @@ namespace BriviBex
             // decrypted with exactly the parameters used by Encrypt below. If these two calls ever
             // differ, the old password sent will be wrong.
             postData = "OldPassword=" +
-                Mivolix.Encryption.AESEncryption.Decrypt(this.Password, Mivolix.REST.REST.PasswordKey, "SALT_PLACEHOLDER", "SHA1", 2, "IV_PLACEHOLDER16", 256) +
-                "&NewPassword=" + newPassword + "&ReinputPassword=" + newPassword;
+                Uri.EscapeDataString(Mivolix.Encryption.AESEncryption.Decrypt(this.Password, Mivolix.REST.REST.PasswordKey, "SALT_PLACEHOLDER", "SHA1", 2, "IV_PLACEHOLDER16", 256)) +
+                "&NewPassword=" + Uri.EscapeDataString(newPassword) + "&ReinputPassword=" + Uri.EscapeDataString(newPassword);
             // SendToPrinter is passed the still-encrypted Password for Digest authentication, as
             // every other request in this class does.
             result = Mivolix.REST.REST.SendToPrinter
@@ -130,13 +130,21 @@ namespace BriviBex
             }
 
             postData = "Operation=FactoryDefault";
-            // The reset uses a longer timeout of 120000 ms. Its response is not inspected, and the
-            // method returns 0 whatever the printer answered.
+            // The reset uses a longer timeout of 120000 ms. As for the password, success is a
+            // response that contains "OK"; anything else returns -1.
             result = Mivolix.REST.REST.SendToPrinter
                 (Mivolix.REST.REST.HTTPVerbs.POST, this.GeneralInfo.IPAddress + "/set_reset.cgi",
                 postData, this.UserName, this.Password, "Digest", 120000);
-            WriteToLogFile("Factory-reset done.", "None");
-            retVal = 0;
+            if (result.IndexOf("OK") > -1)
+            {
+                WriteToLogFile("Factory-reset done.", "None");
+                retVal = 0;
+            }
+            else
+            {
+                WriteToLogFile("Error during factory-reset: " + result, "None");
+                retVal = -1;
+            }
             m_PrinterIsResetting = false;
             return retVal;
 
@@ -631,14 +639,13 @@ namespace BriviBex
             WriteToLogFile("Writing wireless general settings to printer", "None");
 
             postData = "NetworkMode=" + networkMode;
-            postData += "&SSID=" + ssid;
+            postData += "&SSID=" + Uri.EscapeDataString(ssid);
             // The channel is sent only in Adhoc mode. The comparison is exact and case-sensitive.
             if (networkMode == "Adhoc")
             {
                 postData += "&AdhocChannel=" + adhocChannel;
             }
-            // Only CommunicationStandard is URL-escaped here. All other values go into the form
-            // body as given.
+            // The values that can hold any text are URL-escaped; the fixed words go as given.
             postData += "&CommunicationStandard=" + Uri.EscapeDataString(communicationStandard);
 
             // The incoming authenticationMethod is overwritten whenever encryptionMethod matches
@@ -700,17 +707,17 @@ namespace BriviBex
                 {
                     postData += "&DefaultWEPKey=WEPKey4";
                 }
-                postData += "&WEPKey1=" + wepKey1;
-                postData += "&WEPKey2=" + wepKey2;
-                postData += "&WEPKey3=" + wepKey3;
-                postData += "&WEPKey4=" + wepKey4;
+                postData += "&WEPKey1=" + Uri.EscapeDataString(wepKey1);
+                postData += "&WEPKey2=" + Uri.EscapeDataString(wepKey2);
+                postData += "&WEPKey3=" + Uri.EscapeDataString(wepKey3);
+                postData += "&WEPKey4=" + Uri.EscapeDataString(wepKey4);
             }
 
             // This tests the authentication value set by the mapping above, so the pre-shared key
             // goes out only for WPAPSK and WPA2PSK.
             if (authenticationMethod == "WPAPSK" || authenticationMethod == "WPA2PSK")
             {
-                postData += "&PresharedKey=" + presharedKey;
+                postData += "&PresharedKey=" + Uri.EscapeDataString(presharedKey);
             }
 
             // The EAP fields are always sent, even without Enterprise. Empty values fall back to
@@ -721,11 +728,11 @@ namespace BriviBex
             }
             else
             {
-                postData += "&EapMethod=" + eapMethod;
+                postData += "&EapMethod=" + Uri.EscapeDataString(eapMethod);
             }
 
-            postData += "&EapIdentity=" + eapIdentity;
-            postData += "&PeapPassword=" + peapPassword;
+            postData += "&EapIdentity=" + Uri.EscapeDataString(eapIdentity);
+            postData += "&PeapPassword=" + Uri.EscapeDataString(peapPassword);
             
             if (string.IsNullOrEmpty(eapCaCert))
             {
@@ -733,7 +740,7 @@ namespace BriviBex
             }
             else
             {
-                postData += "&EapCaCerts=" + eapCaCert;
+                postData += "&EapCaCerts=" + Uri.EscapeDataString(eapCaCert);
             }
             
             if (string.IsNullOrEmpty(eapClCert))
@@ -742,10 +749,10 @@ namespace BriviBex
             }
             else
             {
-                postData += "&EapClCerts=" + eapClCert;
+                postData += "&EapClCerts=" + Uri.EscapeDataString(eapClCert);
             }
             
-            postData += "&EapAnonymousIdentity=" + eapAnonymousIdentity;
+            postData += "&EapAnonymousIdentity=" + Uri.EscapeDataString(eapAnonymousIdentity);
 
             returnMsg = Mivolix.REST.REST.SendToPrinter
                 (Mivolix.REST.REST.HTTPVerbs.POST, this.GeneralInfo.IPAddress + "/set_general_wireless.cgi",
@@ -797,9 +804,9 @@ namespace BriviBex
             }
             else
             {
-                // Any value whose first letter is D or d sends Disable. Everything else, including
-                // "True", "Enable" or an empty string, sends Enable.
-                if (usingAPIPA.IndexOf("D", StringComparison.CurrentCultureIgnoreCase) == 0)
+                // Any value whose first letter is D, d, F or f ("Disable", "False") sends Disable.
+                // Everything else, including "True", "Enable" or an empty string, sends Enable.
+                if (usingAPIPA.IndexOf("D", StringComparison.CurrentCultureIgnoreCase) == 0 || usingAPIPA.IndexOf("F", StringComparison.CurrentCultureIgnoreCase) == 0)
                 {
                     postData += "&APIPA=Disable";
                 }

@@ -149,8 +149,16 @@ namespace BriviBex
                         "Basic",
                         60000);
 
-                WriteToLogFile("Factory-reset done.", "None");
-                retCode = 0;
+                if (html.IndexOf("OK") > -1)
+                {
+                    WriteToLogFile("Factory-reset done.", "None");
+                    retCode = 0;
+                }
+                else
+                {
+                    WriteToLogFile("Error during factory-reset: " + html, "None");
+                    retCode = -1;
+                }
                 m_PrinterIsResetting = false;
                 return retCode;
             }

@@ -218,7 +218,7 @@ namespace BriviBex
                 return "";
             }
 
-            String result = "{ \"General\": { \"FriendlyName\": \"" + this.GeneralInfo.FriendlyName + "\", \"PrinterModel\": \"" + this.GeneralInfo.PrinterModel + "\", \"UIBModel\": \"" + this.GeneralInfo.UIBModel + "\", \"SerialNumber\": \"" + this.GeneralInfo.SerialNumber + "\", \"FirmwareVersion\": \"" + this.GeneralInfo.FirmwareVersion + "\", \"MACAddressWired\": \"" + this.GeneralInfo.MACAddressWired + "\", \"MACAddressWireless\": \"" + this.GeneralInfo.MACAddressWireless + "\", \"BluetoothAddress\": \"" + this.GeneralInfo.BluetoothAddress + "\", \"LocationName\": \"" + this.GeneralInfo.LocationName + "\", \"AdministratorName\": \"" + this.GeneralInfo.AdministratorName + "\", \"ActiveConnection\": \"" + this.GeneralInfo.ActiveConnection + "\" } }";
+            String result = "{ \"General\": { \"FriendlyName\": \"" + this.GeneralInfo.FriendlyName + "\", \"PrinterModel\": \"" + this.GeneralInfo.PrinterModel + "\", \"UIBModel\": \"" + this.GeneralInfo.UIBModel + "\", \"SerialNumber\": \"" + this.GeneralInfo.SerialNumber + "\", \"FirmwareVersion\": \"" + this.GeneralInfo.FirmwareVersion + "\", \"MACAddressWired\": \"" + this.GeneralInfo.MACAddressWired + "\", \"MACAddressWireless\": \"" + this.GeneralInfo.MACAddressWireless + "\", \"BluetoothAddress\": \"" + this.GeneralInfo.BluetoothAddress + "\", \"LocationName\": " + JsonConvert.ToString(this.GeneralInfo.LocationName) + ", \"AdministratorName\": " + JsonConvert.ToString(this.GeneralInfo.AdministratorName) + ", \"ActiveConnection\": \"" + this.GeneralInfo.ActiveConnection + "\" } }";
 
             return result;
         }
@@ -327,7 +327,7 @@ namespace BriviBex
                     defaultWEPKey = 4;
             }
 
-            if (jsonData != null)
+            if (jsonData != null && jsonData.WirelessLinkLayer != null)
             {
                 result = "{ \"WirelessLan\": { \"NetworkMode\": \"" + jsonData.WirelessLinkLayer.NetworkMode + "\", \"SSID\": \"" + jsonData.WirelessLinkLayer.SSID + "\", \"AdhocChannel\": " + jsonData.WirelessLinkLayer.AdhocChannel + ", \"CommunicationStandard\": \"" + jsonData.WirelessLinkLayer.CommunicationStandard + "\", \"AuthenticationMethod\": \"" + jsonData.WirelessLinkLayer.AuthenticationMethod + "\", \"EncryptionMethod\": \"" + jsonData.WirelessLinkLayer.EncryptionMethod + "\", \"DefaultWEPKey\": " + defaultWEPKey + ", \"WEPKey1\": \"" + jsonData.WirelessLinkLayer.WEPKey1 + "\", \"WEPKey2\": \"" + jsonData.WirelessLinkLayer.WEPKey2 + "\", \"WEPKey3\": \"" + jsonData.WirelessLinkLayer.WEPKey3 + "\", \"WEPKey4\": \"" + jsonData.WirelessLinkLayer.WEPKey4 + "\", \"PresharedKey\": \"" + jsonData.WirelessLinkLayer.PresharedKey + "\", \"EapMethod\": \"" + jsonData.WirelessLinkLayer.EapMethod + "\", \"EapIdentity\": \"" + jsonData.WirelessLinkLayer.EapIdentity + "\", \"PeapPassword\": \"" + jsonData.WirelessLinkLayer.PeapPassword + "\", \"EapCaCert\": \"" + jsonData.WirelessLinkLayer.EapCaCerts + "\", \"EapClCert\": \"" + jsonData.WirelessLinkLayer.EapClCerts + "\", \"EapAnonymousIdentity\": \"" + jsonData.WirelessLinkLayer.EapAnonymousIdentity + "\", \"DongleHardwareVersion\": \"" + this.GeneralInfo.WiFiDongleHardwareVersion + "\", \"DongleSoftwareVersion\": \"" + this.GeneralInfo.WiFiDongleSoftwareVersion + "\", ";
             }

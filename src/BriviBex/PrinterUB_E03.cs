@@ -201,8 +201,8 @@ namespace BriviBex
             this.GeneralInfo.AdministratorName = Mivolix.Tools.Tools.GetSubString(returnedString, "Administrator Name", "white-space\">", "</div>");
             this.GeneralInfo.ActiveConnection = "Wired";
 
-            // The JSON is built by concatenation, and the scraped values are inserted exactly as
-            // received.
+            // The JSON is built by concatenation; the scraped location and administrator name are
+            // inserted as JSON strings (escaped), the other values exactly as received.
             string jsonResult = "{ \"General\": { \"FriendlyName\": \"" + this.GeneralInfo.FriendlyName +
                 "\", \"PrinterModel\": \"" + this.GeneralInfo.PrinterModel +
                 "\", \"UIBModel\": \"" + this.GeneralInfo.UIBModel +
@@ -211,9 +211,9 @@ namespace BriviBex
                 "\", \"MACAddressWired\": \"" + this.GeneralInfo.MACAddressWired +
                 "\", \"MACAddressWireless\": \"" + this.GeneralInfo.MACAddressWireless +
                 "\", \"BluetoothAddress\": \"" + this.GeneralInfo.BluetoothAddress +
-                "\", \"LocationName\": \"" + this.GeneralInfo.LocationName +
-                "\", \"AdministratorName\": \"" + this.GeneralInfo.AdministratorName +
-                "\", \"ActiveConnection\": \"" + this.GeneralInfo.ActiveConnection + "\" } }";
+                "\", \"LocationName\": " + Newtonsoft.Json.JsonConvert.ToString(this.GeneralInfo.LocationName) +
+                ", \"AdministratorName\": " + Newtonsoft.Json.JsonConvert.ToString(this.GeneralInfo.AdministratorName) +
+                ", \"ActiveConnection\": \"" + this.GeneralInfo.ActiveConnection + "\" } }";
             return jsonResult;
 
         }

@@ -221,8 +221,8 @@ namespace BriviBex
                 "\"MACAddressWired\": \"" + GeneralInfo.MACAddressWired + "\", " +
                 "\"MACAddressWireless\": \"" + GeneralInfo.MACAddressWireless + "\", " +
                 "\"BluetoothAddress\": \"" + GeneralInfo.BluetoothAddress + "\", " +
-                "\"LocationName\": \"" + GeneralInfo.LocationName + "\", " +
-                "\"AdministratorName\": \"" + GeneralInfo.AdministratorName + "\", " +
+                "\"LocationName\": " + Newtonsoft.Json.JsonConvert.ToString(GeneralInfo.LocationName) + ", " +
+                "\"AdministratorName\": " + Newtonsoft.Json.JsonConvert.ToString(GeneralInfo.AdministratorName) + ", " +
                 "\"ActiveConnection\": \"" + GeneralInfo.ActiveConnection + "\"" +
                 " } }";
                 return serializedG;

@@ -79,6 +79,14 @@ namespace BriviBex.Tests
 
             Put(p, "{\"WirelessLan\":{\"SSID\":\"j9-net\"}}", "Wireless network settings have been updated.");
             Assert.Equal("j9-net 1", Agent.Read(p, x => x.Values["W_WL21"] + " " + x.Values["W_WL2"]));
+
+            // Form-reserved characters reach the TM-T88V-i and the UB-E03 as given; UsingAPIPA false turns APIPA off.
+            foreach (PrinterStandIn q in new[] { m_Agent.Standard[1], m_Agent.Standard[3] })
+            {
+                Put(q, "{\"WirelessLan\":{\"SSID\":\"shop & co\",\"EncryptionMethod\":\"WPA2-PSK(AES)\",\"PresharedKey\":\"k&y+1%=x\",\"UsingAPIPA\":false}}", "Wireless network settings have been updated.");
+                string tcpip = q == m_Agent.Standard[1] ? "Wireless." : "TCPIP.";
+                Assert.Equal("shop & co|k&y+1%=x|Disable", Agent.Read(q, x => x.Values["Wireless.SSID"] + "|" + x.Values["Wireless.PresharedKey"] + "|" + x.Values[tcpip + "APIPA"]));
+            }
         }
 
         void Put(PrinterStandIn p, string body, string description)
@@ -107,6 +115,15 @@ namespace BriviBex.Tests
             // The stored new password is used for the change back.
             Success(Agent.Send("POST", Url(p), "{\"ChangePrinterPassword\":{\"OldPassword\":\"new1\",\"NewPassword\":\"mivolix\"}}"), true);
             Assert.Equal("mivolix", Agent.Read(p, x => x.Password));
+
+            // Form-reserved characters reach the TM-T88V-i and the UB-E03 as given, old and new.
+            foreach (PrinterStandIn q in new[] { p, m_Agent.Standard[3] })
+            {
+                Success(Agent.Send("POST", Url(q), "{\"ChangePrinterPassword\":{\"OldPassword\":\"mivolix\",\"NewPassword\":\"p&ss+w%rd=1\"}}"), true);
+                Assert.Equal("p&ss+w%rd=1", Agent.Read(q, x => x.Password));
+                Success(Agent.Send("POST", Url(q), "{\"ChangePrinterPassword\":{\"OldPassword\":\"p&ss+w%rd=1\",\"NewPassword\":\"mivolix\"}}"), true);
+                Assert.Equal("mivolix", Agent.Read(q, x => x.Password));
+            }
         }
 
         [Fact]
@@ -128,6 +145,14 @@ namespace BriviBex.Tests
             Success(Agent.Send("POST", Url(factory), "{\"FactoryReset\":{}}"), false);
             m_Agent.WaitEvent(mark, "/completion", "FactoryReset", factory.SerialNumber, 30);
             Assert.Equal("", Agent.Read(factory, x => x.Values["Location"]));
+
+            // A printer that refuses the factory reset (its password was changed at the device) is not reported reset.
+            foreach (PrinterStandIn refusing in new[] { m_Agent.Standard[1], m_Agent.Standard[3], m_Agent.Standard[4] })
+            {
+                Agent.Read(refusing, x => x.Password = "set at the device");
+                Assert.Equal(-1, Database.Instance.GetPrinter(refusing.SerialNumber).FactoryResetPrinter());
+                Agent.Read(refusing, x => x.Password = "mivolix");
+            }
         }
 
         [Fact]

@@ -98,18 +98,17 @@ namespace BriviBex
             {
                 Mivolix.EscPos.EscPos printer = new Mivolix.EscPos.EscPos(this.GeneralInfo.IPAddress);
 
-                printer.openPrinter();
+                returnCode = printer.openPrinter();
                 byte[] initData = { 0x1D, 0x28, 0x45, 0x03, 0x00, 0x01, 0x49, 0x4E };
-                printer.sendData(initData);
+                if (returnCode == 0)
+                    returnCode = printer.sendData(initData);
 
                 System.Threading.Thread.Sleep(100);
 
                 byte[] outData = { 0x1D, 0x28, 0x45, 0x04, 0x00, 0x02, 0x4F, 0x55, 0x54 };
-                printer.sendData(outData);
+                if (returnCode == 0)
+                    returnCode = printer.sendData(outData);
                 printer.closePrinter();
-
-
-                returnCode = 0;
             }
             catch
             {

@@ -71,23 +71,28 @@ namespace BriviBex
             try
             {
                 Mivolix.EscPos.EscPos escPos = new Mivolix.EscPos.EscPos(this.GeneralInfo.IPAddress);
-                escPos.openPrinter();
+                retVal = escPos.openPrinter();
 
                 // These byte sequences are sent as given over the ESC/POS connection, the first
                 // before and the second after a 100 ms pause. Their order and the pause must stay
                 // as they are.
                 byte[] enterSettingMode = new byte[] { 29, 40, 69, 3, 0, 1, 73, 78 };
-                escPos.sendData(enterSettingMode);
+                if (retVal == 0)
+                {
+                    retVal = escPos.sendData(enterSettingMode);
+                }
 
                 Thread.Sleep(100);
 
                 byte[] leaveSettingMode = new byte[] { 29, 40, 69, 4, 0, 2, 79, 85, 84 };
-                escPos.sendData(leaveSettingMode);
+                if (retVal == 0)
+                {
+                    retVal = escPos.sendData(leaveSettingMode);
+                }
 
                 escPos.closePrinter();
-                // 0 means only that no exception was thrown while sending. The printer's reaction
-                // is not checked, and any exception is swallowed and gives -1.
-                retVal = 0;
+                // 0 means only that the connection opened and both sequences were sent. The
+                // printer's reaction is not checked, and any exception is swallowed and gives -1.
             }
             catch
             {

@@ -68,7 +68,7 @@ namespace BriviBex
             try
             {
                 EscPos escPos = new EscPos(GeneralInfo.IPAddress);
-                escPos.openPrinter();
+                retCode = escPos.openPrinter();
 
                 byte[] byteFirmwareUpdate = new byte[] {
                     (byte)(0x1D),
@@ -81,7 +81,10 @@ namespace BriviBex
                     (byte)(0x4E)
                 };
 
-                escPos.sendData(byteFirmwareUpdate);
+                if (retCode == 0)
+                {
+                    retCode = escPos.sendData(byteFirmwareUpdate);
+                }
                 Thread.Sleep(100);
 
                 byte[] byteReset = new byte[] {
@@ -96,9 +99,11 @@ namespace BriviBex
                     (byte)(0x54)
                 };
 
-                escPos.sendData(byteReset);
+                if (retCode == 0)
+                {
+                    retCode = escPos.sendData(byteReset);
+                }
                 escPos.closePrinter();
-                retCode = 0;
             }
             catch
             {

@@ -153,6 +153,14 @@ namespace BriviBex.Tests
                 Assert.Equal(-1, Database.Instance.GetPrinter(refusing.SerialNumber).FactoryResetPrinter());
                 Agent.Read(refusing, x => x.Password = "mivolix");
             }
+
+            // A printer whose ESC/POS port cannot be reached is not reported reset.
+            foreach (string uib in new[] { "UB-IU-01c", "UB-E03", "UB-E04" })
+            {
+                Printer unreachable = Printer.CreateNewPrinter("XJ11OFF", "00000000", "TM-T88V", uib, "Till 97", "Till 97", "00:26:AB:00:00:97", "", "", "127.0.0.97", "0",
+                    AESEncryption.Encrypt("mivolix", REST.UserNameKey), AESEncryption.Encrypt("mivolix", REST.PasswordKey));
+                Assert.Equal(-1, unreachable.ResetPrinter());
+            }
         }
 
         [Fact]

@@ -650,7 +650,8 @@ namespace BriviBex
             {
                 postData += "&AdhocChannel=" + adhocChannel;
             }
-            // The values that can hold any text are URL-escaped; the fixed words go as given.
+            // CommunicationStandard and the values that can hold any text are URL-escaped; the
+            // fixed words go as given.
             postData += "&CommunicationStandard=" + Uri.EscapeDataString(communicationStandard);
 
             // The incoming authenticationMethod is overwritten whenever encryptionMethod matches

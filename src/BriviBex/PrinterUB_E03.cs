@@ -32,8 +32,8 @@ namespace BriviBex
             // decrypted with exactly the parameters used by Encrypt below. If these two calls ever
             // differ, the old password sent will be wrong.
             postData = "OldPassword=" +
-                Mivolix.Encryption.AESEncryption.Decrypt(this.Password, Mivolix.REST.REST.PasswordKey, "SALT_PLACEHOLDER", "SHA1", 2, "IV_PLACEHOLDER16", 256) +
-                "&NewPassword=" + newPassword + "&ReinputPassword=" + newPassword;
+                Uri.EscapeDataString(Mivolix.Encryption.AESEncryption.Decrypt(this.Password, Mivolix.REST.REST.PasswordKey, "SALT_PLACEHOLDER", "SHA1", 2, "IV_PLACEHOLDER16", 256)) +
+                "&NewPassword=" + Uri.EscapeDataString(newPassword) + "&ReinputPassword=" + Uri.EscapeDataString(newPassword);
             // SendToPrinter is passed the still-encrypted Password for Digest authentication, as
             // every other request in this class does.
             result = Mivolix.REST.REST.SendToPrinter
@@ -71,23 +71,28 @@ namespace BriviBex
             try
             {
                 Mivolix.EscPos.EscPos escPos = new Mivolix.EscPos.EscPos(this.GeneralInfo.IPAddress);
-                escPos.openPrinter();
+                retVal = escPos.openPrinter();
 
                 // These byte sequences are sent as given over the ESC/POS connection, the first
                 // before and the second after a 100 ms pause. Their order and the pause must stay
                 // as they are.
                 byte[] enterSettingMode = new byte[] { 29, 40, 69, 3, 0, 1, 73, 78 };
-                escPos.sendData(enterSettingMode);
+                if (retVal == 0)
+                {
+                    retVal = escPos.sendData(enterSettingMode);
+                }
 
                 Thread.Sleep(100);
 
                 byte[] leaveSettingMode = new byte[] { 29, 40, 69, 4, 0, 2, 79, 85, 84 };
-                escPos.sendData(leaveSettingMode);
+                if (retVal == 0)
+                {
+                    retVal = escPos.sendData(leaveSettingMode);
+                }
 
                 escPos.closePrinter();
-                // 0 means only that no exception was thrown while sending. The printer's reaction
-                // is not checked, and any exception is swallowed and gives -1.
-                retVal = 0;
+                // 0 means only that the connection opened and both sequences were sent. The
+                // printer's reaction is not checked, and any exception is swallowed and gives -1.
             }
             catch
             {
@@ -130,13 +135,21 @@ namespace BriviBex
             }
 
             postData = "Operation=FactoryDefault";
-            // The reset uses a longer timeout of 120000 ms. Its response is not inspected, and the
-            // method returns 0 whatever the printer answered.
+            // The reset uses a longer timeout of 120000 ms. As for the password, success is a
+            // response that contains "OK"; anything else returns -1.
             result = Mivolix.REST.REST.SendToPrinter
                 (Mivolix.REST.REST.HTTPVerbs.POST, this.GeneralInfo.IPAddress + "/set_reset.cgi",
                 postData, this.UserName, this.Password, "Digest", 120000);
-            WriteToLogFile("Factory-reset done.", "None");
-            retVal = 0;
+            if (result.IndexOf("OK") > -1)
+            {
+                WriteToLogFile("Factory-reset done.", "None");
+                retVal = 0;
+            }
+            else
+            {
+                WriteToLogFile("Error during factory-reset: " + result, "None");
+                retVal = -1;
+            }
             m_PrinterIsResetting = false;
             return retVal;
 
@@ -193,8 +206,8 @@ namespace BriviBex
             this.GeneralInfo.AdministratorName = Mivolix.Tools.Tools.GetSubString(returnedString, "Administrator Name", "white-space\">", "</div>");
             this.GeneralInfo.ActiveConnection = "Wired";
 
-            // The JSON is built by concatenation, and the scraped values are inserted exactly as
-            // received.
+            // The JSON is built by concatenation; the scraped location and administrator name are
+            // inserted as JSON strings (escaped), the other values exactly as received.
             string jsonResult = "{ \"General\": { \"FriendlyName\": \"" + this.GeneralInfo.FriendlyName +
                 "\", \"PrinterModel\": \"" + this.GeneralInfo.PrinterModel +
                 "\", \"UIBModel\": \"" + this.GeneralInfo.UIBModel +
@@ -203,9 +216,9 @@ namespace BriviBex
                 "\", \"MACAddressWired\": \"" + this.GeneralInfo.MACAddressWired +
                 "\", \"MACAddressWireless\": \"" + this.GeneralInfo.MACAddressWireless +
                 "\", \"BluetoothAddress\": \"" + this.GeneralInfo.BluetoothAddress +
-                "\", \"LocationName\": \"" + this.GeneralInfo.LocationName +
-                "\", \"AdministratorName\": \"" + this.GeneralInfo.AdministratorName +
-                "\", \"ActiveConnection\": \"" + this.GeneralInfo.ActiveConnection + "\" } }";
+                "\", \"LocationName\": " + Newtonsoft.Json.JsonConvert.ToString(this.GeneralInfo.LocationName) +
+                ", \"AdministratorName\": " + Newtonsoft.Json.JsonConvert.ToString(this.GeneralInfo.AdministratorName) +
+                ", \"ActiveConnection\": \"" + this.GeneralInfo.ActiveConnection + "\" } }";
             return jsonResult;
 
         }
@@ -631,14 +644,14 @@ namespace BriviBex
             WriteToLogFile("Writing wireless general settings to printer", "None");
 
             postData = "NetworkMode=" + networkMode;
-            postData += "&SSID=" + ssid;
+            postData += "&SSID=" + Uri.EscapeDataString(ssid);
             // The channel is sent only in Adhoc mode. The comparison is exact and case-sensitive.
             if (networkMode == "Adhoc")
             {
                 postData += "&AdhocChannel=" + adhocChannel;
             }
-            // Only CommunicationStandard is URL-escaped here. All other values go into the form
-            // body as given.
+            // CommunicationStandard and the values that can hold any text are URL-escaped; the
+            // fixed words go as given.
             postData += "&CommunicationStandard=" + Uri.EscapeDataString(communicationStandard);
 
             // The incoming authenticationMethod is overwritten whenever encryptionMethod matches
@@ -700,17 +713,17 @@ namespace BriviBex
                 {
                     postData += "&DefaultWEPKey=WEPKey4";
                 }
-                postData += "&WEPKey1=" + wepKey1;
-                postData += "&WEPKey2=" + wepKey2;
-                postData += "&WEPKey3=" + wepKey3;
-                postData += "&WEPKey4=" + wepKey4;
+                postData += "&WEPKey1=" + Uri.EscapeDataString(wepKey1);
+                postData += "&WEPKey2=" + Uri.EscapeDataString(wepKey2);
+                postData += "&WEPKey3=" + Uri.EscapeDataString(wepKey3);
+                postData += "&WEPKey4=" + Uri.EscapeDataString(wepKey4);
             }
 
             // This tests the authentication value set by the mapping above, so the pre-shared key
             // goes out only for WPAPSK and WPA2PSK.
             if (authenticationMethod == "WPAPSK" || authenticationMethod == "WPA2PSK")
             {
-                postData += "&PresharedKey=" + presharedKey;
+                postData += "&PresharedKey=" + Uri.EscapeDataString(presharedKey);
             }
 
             // The EAP fields are always sent, even without Enterprise. Empty values fall back to
@@ -721,11 +734,11 @@ namespace BriviBex
             }
             else
             {
-                postData += "&EapMethod=" + eapMethod;
+                postData += "&EapMethod=" + Uri.EscapeDataString(eapMethod);
             }
 
-            postData += "&EapIdentity=" + eapIdentity;
-            postData += "&PeapPassword=" + peapPassword;
+            postData += "&EapIdentity=" + Uri.EscapeDataString(eapIdentity);
+            postData += "&PeapPassword=" + Uri.EscapeDataString(peapPassword);
             
             if (string.IsNullOrEmpty(eapCaCert))
             {
@@ -733,7 +746,7 @@ namespace BriviBex
             }
             else
             {
-                postData += "&EapCaCerts=" + eapCaCert;
+                postData += "&EapCaCerts=" + Uri.EscapeDataString(eapCaCert);
             }
             
             if (string.IsNullOrEmpty(eapClCert))
@@ -742,10 +755,10 @@ namespace BriviBex
             }
             else
             {
-                postData += "&EapClCerts=" + eapClCert;
+                postData += "&EapClCerts=" + Uri.EscapeDataString(eapClCert);
             }
             
-            postData += "&EapAnonymousIdentity=" + eapAnonymousIdentity;
+            postData += "&EapAnonymousIdentity=" + Uri.EscapeDataString(eapAnonymousIdentity);
 
             returnMsg = Mivolix.REST.REST.SendToPrinter
                 (Mivolix.REST.REST.HTTPVerbs.POST, this.GeneralInfo.IPAddress + "/set_general_wireless.cgi",
@@ -797,9 +810,9 @@ namespace BriviBex
             }
             else
             {
-                // Any value whose first letter is D or d sends Disable. Everything else, including
-                // "True", "Enable" or an empty string, sends Enable.
-                if (usingAPIPA.IndexOf("D", StringComparison.CurrentCultureIgnoreCase) == 0)
+                // Any value whose first letter is D, d, F or f ("Disable", "False") sends Disable.
+                // Everything else, including "True", "Enable" or an empty string, sends Enable.
+                if (usingAPIPA.IndexOf("D", StringComparison.CurrentCultureIgnoreCase) == 0 || usingAPIPA.IndexOf("F", StringComparison.CurrentCultureIgnoreCase) == 0)
                 {
                     postData += "&APIPA=Disable";
                 }

@@ -68,7 +68,7 @@ namespace BriviBex
             try
             {
                 EscPos escPos = new EscPos(GeneralInfo.IPAddress);
-                escPos.openPrinter();
+                retCode = escPos.openPrinter();
 
                 byte[] byteFirmwareUpdate = new byte[] {
                     (byte)(0x1D),
@@ -81,7 +81,10 @@ namespace BriviBex
                     (byte)(0x4E)
                 };
 
-                escPos.sendData(byteFirmwareUpdate);
+                if (retCode == 0)
+                {
+                    retCode = escPos.sendData(byteFirmwareUpdate);
+                }
                 Thread.Sleep(100);
 
                 byte[] byteReset = new byte[] {
@@ -96,9 +99,11 @@ namespace BriviBex
                     (byte)(0x54)
                 };
 
-                escPos.sendData(byteReset);
+                if (retCode == 0)
+                {
+                    retCode = escPos.sendData(byteReset);
+                }
                 escPos.closePrinter();
-                retCode = 0;
             }
             catch
             {
@@ -149,8 +154,16 @@ namespace BriviBex
                         "Basic",
                         60000);
 
-                WriteToLogFile("Factory-reset done.", "None");
-                retCode = 0;
+                if (html.IndexOf("OK") > -1)
+                {
+                    WriteToLogFile("Factory-reset done.", "None");
+                    retCode = 0;
+                }
+                else
+                {
+                    WriteToLogFile("Error during factory-reset: " + html, "None");
+                    retCode = -1;
+                }
                 m_PrinterIsResetting = false;
                 return retCode;
             }
@@ -213,8 +226,8 @@ namespace BriviBex
                 "\"MACAddressWired\": \"" + GeneralInfo.MACAddressWired + "\", " +
                 "\"MACAddressWireless\": \"" + GeneralInfo.MACAddressWireless + "\", " +
                 "\"BluetoothAddress\": \"" + GeneralInfo.BluetoothAddress + "\", " +
-                "\"LocationName\": \"" + GeneralInfo.LocationName + "\", " +
-                "\"AdministratorName\": \"" + GeneralInfo.AdministratorName + "\", " +
+                "\"LocationName\": " + Newtonsoft.Json.JsonConvert.ToString(GeneralInfo.LocationName) + ", " +
+                "\"AdministratorName\": " + Newtonsoft.Json.JsonConvert.ToString(GeneralInfo.AdministratorName) + ", " +
                 "\"ActiveConnection\": \"" + GeneralInfo.ActiveConnection + "\"" +
                 " } }";
                 return serializedG;

@@ -60,11 +60,12 @@ namespace BriviBex.Tests
         }
 
         // WebServer's certificate "failed" branch.
-        [Fact]
-        public void ExtractTextFromHTML2DropsTitleLinksAndTags()
+        [Theory]
+        [InlineData("<HTML>\n<TITLE>Result</TITLE>\n<BODY>Import failed.\n<A HREF=\"/x\">Back</A></BODY></HTML>", "  Import failed. ")]
+        [InlineData("<BODY><A HREF=\"/x\">Back</A> Import failed. <A HREF=\"/y\">Retry</A></BODY>", " Import failed. ")]   // text between two links kept
+        public void ExtractTextFromHTML2DropsTitleLinksAndTags(string html, string expected)
         {
-            string html = "<HTML>\n<TITLE>Result</TITLE>\n<BODY>Import failed.\n<A HREF=\"/x\">Back</A></BODY></HTML>";
-            Assert.Equal("  Import failed. ", T.ExtractTextFromHTML2(html));
+            Assert.Equal(expected, T.ExtractTextFromHTML2(html));
         }
 
         [Theory]

@@ -148,9 +148,9 @@ namespace Mivolix.Tools
             // once tags are removed.
             Regex objRegExp = new Regex("\n", RegexOptions.IgnoreCase | RegexOptions.Singleline);
             string simple = objRegExp.Replace(html, " ");
-            // The greedy ".*" with Singleline removes everything from the first matching opening
-            // tag to the last matching closing tag, including any text between separate pairs.
-            objRegExp = new Regex("(<A .*\\/A>)|(<TITLE.*\\/TITLE>)|(<script.*\\/script>)|(<[^>]+>)", RegexOptions.IgnoreCase | RegexOptions.Singleline);
+            // The lazy ".*?" with Singleline removes each link, title and script with its text, from
+            // its opening tag to the nearest closing tag, keeping the text between separate pairs.
+            objRegExp = new Regex("(<A .*?\\/A>)|(<TITLE.*?\\/TITLE>)|(<script.*?\\/script>)|(<[^>]+>)", RegexOptions.IgnoreCase | RegexOptions.Singleline);
             string strOutput = objRegExp.Replace(simple, "");
 
             return strOutput;

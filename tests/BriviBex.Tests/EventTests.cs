@@ -1,6 +1,7 @@
 using System.Linq;
 using BriviBex.Stubs;
 using Mivolix.Encryption;
+using Mivolix.Logging;
 using Mivolix.REST;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -130,6 +131,21 @@ namespace BriviBex.Tests
             JToken entry = ((JArray)Agent.Send("GET", "/api/v1/agent/AllStoredPrinters").Json["AllStoredPrinters"]).Single(e => (string)e["SerialNumber"] == "XJ13MOVED");
             Assert.Equal("127.0.0.18", (string)entry["IPAddress"]);
             Assert.Equal("Till 17", (string)entry["PrinterID"]);
+        }
+
+        [Fact]
+        public void J13_APrinterThatWasUnreachableAtAPollIsHeardWhenItAnswers()
+        {
+            m_Agent.UseStandardPrinters();
+            // Stored and monitored before it answers: its first status poll gets "port unreachable".
+            PrinterStandIn late = new PrinterStandIn("127.0.0.41", "UB-E03");
+            Database.Instance.AddPrinter(Printer.CreateNewPrinter(late.SerialNumber, "00000000", "TM-T88V", "UB-E03", "Till 41", "Till 41", late.MACAddress, "", "", late.IP, "0",
+                AESEncryption.Encrypt("mivolix", REST.UserNameKey), AESEncryption.Encrypt("mivolix", REST.PasswordKey)));
+            NonIntelligentPrinterProcessing.Instance.ReadPrintersFromDB();
+            int logMark = LogFile.ReadLogFile().Length;
+            Agent.WaitUntil(() => LogFile.ReadLogFile().Substring(logMark).Contains("ENPCMonitor exception: Connection refused"), 60, "the unanswered poll");
+            m_Agent.StartPrinter(late);
+            Agent.WaitForPoll(late);
         }
     }
 }

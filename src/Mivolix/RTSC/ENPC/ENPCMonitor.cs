@@ -13,7 +13,7 @@ namespace Mivolix.RTSC.ENPC
         ConcurrentDictionary<IPAddress, ENPCPrinter> m_Devices = new ConcurrentDictionary<IPAddress, ENPCPrinter>();
         Thread m_Thread;
 		const int PORT_NUMBER = 3289;
-		int m_PollingInterval = 30;
+		int m_PollingInterval = 30000;
 		static readonly byte[] STATUS_REQUEST_BYTES = { 0x45, 0x50, 0x53, 0x4F, 0x4E, 0x51, 0x03, 0x00, 0x00, 0x10, 0x00, 0x00, 0x00, 0x00 };
 
 		public delegate void ENPCUpdate(ENPCMonitor m, EnpcStatusEventArgs e);
@@ -108,11 +108,17 @@ namespace Mivolix.RTSC.ENPC
         {
             try
             {
+                ICollection<ENPCPrinter> printers = m_Devices.Values;
                 m_Devices.Clear ();
 
                 if (m_Thread != null) 
                 {
                     m_Thread.Join ();
+                }
+
+                foreach (ENPCPrinter p in printers)
+                {
+                    p.UDPClient.Close();
                 }
             }
             catch (Exception)
@@ -245,8 +251,15 @@ namespace Mivolix.RTSC.ENPC
 
                 if (u == null || !ar.IsCompleted) return;
 
-                byte[] data = u.EndReceive(ar, ref endpoint);
-                u.BeginReceive (Receive, u);
+                byte[] data;
+                try
+                {
+                    data = u.EndReceive(ar, ref endpoint);
+                }
+                finally
+                {
+                    u.BeginReceive (Receive, u);
+                }
 
                 LogFile.WriteToLogFile("ENPCMonitor message from: " + endpoint.Address.ToString() + " size = " + data.Length, "Info");
 

@@ -52,6 +52,8 @@ namespace Mivolix.RTSC.ENPC
                     {
                     }
                 }
+
+                _udpNetworkCardClients.Clear();
             }
 		}
 

@@ -48,6 +48,7 @@ namespace Mivolix.EscPos
         public void closePrinter()
         {
             m_clientSocket.Close();
+            m_clientSocket = new TcpClient();
         }
 
         public int sendData(byte[] data)

@@ -65,7 +65,11 @@ namespace Mivolix.Encryption
 				{
 					using (CryptoStream cryptoStream = new CryptoStream(memoryStream, decryptor, CryptoStreamMode.Read))
 					{
-						byteCount = cryptoStream.Read(plainTextBytes, 0, plainTextBytes.Length);
+						int bytesRead;
+						while ((bytesRead = cryptoStream.Read(plainTextBytes, byteCount, plainTextBytes.Length - byteCount)) > 0)
+						{
+							byteCount += bytesRead;
+						}
 
 						memoryStream.Close();
 						cryptoStream.Close();

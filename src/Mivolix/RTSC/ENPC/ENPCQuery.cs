@@ -133,6 +133,7 @@ namespace Mivolix.RTSC.ENPC
 			}
 			catch (Exception)
 			{
+				s_value = "";
 			}
 
 			return s_value;
@@ -161,6 +162,7 @@ namespace Mivolix.RTSC.ENPC
 			}
 			catch (Exception)
 			{
+				s_value = "";
 			}
 
 			return s_value;
@@ -189,6 +191,7 @@ namespace Mivolix.RTSC.ENPC
 			}
 			catch (Exception)
 			{
+				s_value = "";
 			}
 
 			return s_value;

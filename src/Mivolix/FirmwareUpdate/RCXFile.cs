@@ -109,7 +109,7 @@ namespace Mivolix.FirmwareUpdate
             KeyValuePair fileKeyValue = new KeyValuePair();
             Int32 i = 0;
 
-            if (fileData == null)
+            if (fileData == null || fileData.Length < 100)
             {
                 return -1;
             }

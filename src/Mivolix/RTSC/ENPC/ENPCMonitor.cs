@@ -186,16 +186,16 @@ namespace Mivolix.RTSC.ENPC
 
                             if (elapsedTimeStamp > m_PollingInterval / 1000 * 2)
                             {
-                                LogFile.WriteToLogFile ("ENPCMonitor: no response from printer " + kvp.Value.UDPClient.Client.RemoteEndPoint.ToString(), "Info");
+                                LogFile.WriteToLogFile ("ENPCMonitor: no response from printer " + new IPEndPoint(kvp.Key, PORT_NUMBER).ToString(), "Info");
 
                                 if (kvp.Value.Status != null)
                                 {
                                     kvp.Value.Status.SetNoResponse (true);
-                                    receiver (this, new EnpcStatusEventArgs ((IPEndPoint)kvp.Value.UDPClient.Client.RemoteEndPoint, kvp.Value.Status));
+                                    receiver (this, new EnpcStatusEventArgs (new IPEndPoint(kvp.Key, PORT_NUMBER), kvp.Value.Status));
                                 }
                             }
 
-                            LogFile.WriteToLogFile("ENPCMonitor: -----> sending GetStatus message to " + kvp.Value.UDPClient.Client.RemoteEndPoint.ToString(), "Info");
+                            LogFile.WriteToLogFile("ENPCMonitor: -----> sending GetStatus message to " + new IPEndPoint(kvp.Key, PORT_NUMBER).ToString(), "Info");
 
                             try
                             {

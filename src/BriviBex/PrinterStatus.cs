@@ -9,7 +9,7 @@ namespace BriviBex
 {
     /// <summary>
     /// Holds one four-byte status snapshot. Element 0 is the first status byte, and every Is...()
-    /// test indexes the array directly, so those tests throw when the array is null.
+    /// test reads a status with no bytes (the array is null) as all bits clear.
     /// </summary>
     public class PrinterStatus : IDisposable
     {
@@ -24,12 +24,12 @@ namespace BriviBex
         public PrinterStatus( string asbString )
         {
             // An empty string leaves the status invalid with no bytes. A null string would throw
-            // at this comparison or at Substring below.
+            // at StartsWith below.
             if ( asbString != "" )
             {
-                // A string shorter than two characters throws here, so "F" never reaches the
-                // length check.
-                if ( asbString.Substring( 0, 2 ) == "0x" )
+                // A string shorter than two characters has no prefix, so "F" reaches the length
+                // check and gives an invalid status.
+                if ( asbString.StartsWith( "0x" ) )
                 {
                     asbString = asbString.Substring( 2 );
                 }
@@ -107,8 +107,8 @@ namespace BriviBex
         // Dispose()
         public void Dispose()
         {
-            // After Dispose the array is null, so any Is...() call, ToString or GetJSONText throws
-            // NullReferenceException.
+            // After Dispose the array is null, so the Is...() calls, ToString and GetJSONText read
+            // all bits clear.
             StatusValid = false;
             m_asbByte = null;
         }
@@ -116,12 +116,17 @@ namespace BriviBex
         //  GetASBStatus()
         public int GetASBStatus()
         {
-            // ToInt32 reads the array in machine order, but the constructor stored it big-endian.
-            // On little-endian hardware, 0x08000000 passed in comes back as 0x00000008, not the
-            // original value. An invalid status returns -1.
+            // ToInt32 reads the array in machine order, and the bytes are held big-endian, so on
+            // little-endian hardware a reversed copy is read: 0x08000000 passed in comes back as
+            // 0x08000000. An invalid status returns -1.
             if ( StatusValid )
             {
-                int asbInt = BitConverter.ToInt32( ASBBytes, 0 );
+                byte[] byteArray = (byte[])ASBBytes.Clone();
+                if ( BitConverter.IsLittleEndian )
+                {
+                    Array.Reverse( byteArray );
+                }
+                int asbInt = BitConverter.ToInt32( byteArray, 0 );
                 return asbInt;
             }
             else
@@ -151,7 +156,7 @@ namespace BriviBex
         public void SetNoResponse( bool noResponse )
         {
             // Passing false marks the status valid even when no bytes are held, which lets later
-            // Is...() calls reach a null array.
+            // GetASBStatus, GetASBStatusHex or IsStatusDifferent calls reach a null array.
             if ( noResponse )
             {
                 StatusValid = false;
@@ -196,7 +201,7 @@ namespace BriviBex
         public bool IsOnline()
         {
             // Bit 0x08 of byte 0 set means offline, so a clear bit reads as online.
-            if ( ( ASBBytes[0] & 0x08 ) == 0x08 )  // offline
+            if ( m_asbByte != null && ( ASBBytes[0] & 0x08 ) == 0x08 )  // offline
             {
                 return false;
             }
@@ -209,7 +214,7 @@ namespace BriviBex
         // IsCoverOpen()
         public bool IsCoverOpen()
         {
-            if ( ( ASBBytes[0] & 0x20 ) == 0x20 )  // cover open
+            if ( m_asbByte != null && ( ASBBytes[0] & 0x20 ) == 0x20 )  // cover open
             {
                 return true;
             }
@@ -224,7 +229,7 @@ namespace BriviBex
         {
             // Both bits 0x01 and 0x02 of byte 2 must be set. For example 0x01 alone reads as not
             // near end.
-            if ( ( ASBBytes[2] & 0x03 ) == 0x03 )  // paper near end
+            if ( m_asbByte != null && ( ASBBytes[2] & 0x03 ) == 0x03 )  // paper near end
             {
                 return true;
             }
@@ -239,7 +244,7 @@ namespace BriviBex
         {
             // Both bits 0x04 and 0x08 of byte 2 must be set. For example 0x0C is out and 0x04 is
             // not.
-            if ( ( ASBBytes[2] & 0x0C ) == 0x0C ) // paper out
+            if ( m_asbByte != null && ( ASBBytes[2] & 0x0C ) == 0x0C ) // paper out
             {
                 return true;
             }
@@ -252,7 +257,7 @@ namespace BriviBex
         // IsErrAutoCutter()
         public bool IsErrAutoCutter()
         {
-            if ( ( ASBBytes[1] & 0x08 ) == 0x08 )
+            if ( m_asbByte != null && ( ASBBytes[1] & 0x08 ) == 0x08 )
             {
                 return true;
             }
@@ -265,7 +270,7 @@ namespace BriviBex
         // IsErrUnrecoverable()
         public bool IsErrUnrecoverable()
         {
-            if ( ( ASBBytes[1] & 0x20 ) == 0x20 )
+            if ( m_asbByte != null && ( ASBBytes[1] & 0x20 ) == 0x20 )
             {
                 return true;
             }
@@ -278,7 +283,7 @@ namespace BriviBex
         // IsErrAutoRecoverable()
         public bool IsErrAutoRecoverable()
         {
-            if ( ( ASBBytes[1] & 0x40 ) == 0x40 )
+            if ( m_asbByte != null && ( ASBBytes[1] & 0x40 ) == 0x40 )
             {
                 return true;
             }
@@ -291,7 +296,7 @@ namespace BriviBex
         // IsDrawerKickHigh()
         public bool IsDrawerKickHigh()
         {
-            if ( ( ASBBytes[0] & 0x04 ) == 0x04 )
+            if ( m_asbByte != null && ( ASBBytes[0] & 0x04 ) == 0x04 )
             {
                 return true;
             }
@@ -390,7 +395,7 @@ namespace BriviBex
             // This JSON is built by hand, and only the two string values are quoted.
             // BatteryOffline, PaperFeed, PanelSwitchPressed, MechanicalError, BatteryAmount and
             // ACAdapterConnected are fixed and never derived from the bytes. The bytes are read
-            // even when NoResponse is true, so a status with no bytes throws here.
+            // even when NoResponse is true, and a status with no bytes reads as all bits clear.
             jsonText = "{ \"PrinterStatus\": { " +
                 "\"NoResponse\": " + ( StatusValid != true ).ToString().ToLower() +
                 ", \"DrawerKickPin\": \"" + GetDrawerKickPin() + "\"" +
@@ -414,8 +419,8 @@ namespace BriviBex
         // ToString()
         public override string ToString()
         {
-            // Values are written as 1/0 through To10String. Like the JSON, this throws when no
-            // bytes are held.
+            // Values are written as 1/0 through To10String. Like the JSON, a status with no bytes
+            // reads as all bits clear.
             string statusText = string.Format(
                 "StatusValid={0}," +
                 "Online={1}," +

@@ -1,3 +1,4 @@
+using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace BriviBex.Tests
@@ -87,6 +88,30 @@ namespace BriviBex.Tests
             Assert.Equal(noResponse, status.IsNoResponse());
             Assert.Equal(hex, status.GetASBStatusHex());
             Assert.Equal(hex, new PrinterStatus(hex).GetASBStatusHex());
+        }
+
+        // GetASBStatus gives the four bytes as one int, the first status byte most significant, as
+        // the int constructor takes them.
+        [Theory]
+        [InlineData("08000000", 0x08000000)]
+        [InlineData("0x2C6C0F00", 0x2C6C0F00)]
+        [InlineData("FFFFFFFF", -1)]
+        public void AsbStatusAsInt(string asb, int value)
+        {
+            Assert.Equal(value, new PrinterStatus(asb).GetASBStatus());
+            Assert.Equal(value, new PrinterStatus(value).GetASBStatus());
+        }
+
+        // A status with no bytes (the database keeps "" for a printer with no response) still
+        // reports itself.
+        [Theory]
+        [InlineData("")]
+        [InlineData("800")]
+        public void StatusWithNoBytesReportsNoResponse(string asb)
+        {
+            PrinterStatus status = new PrinterStatus(asb);
+            Assert.True((bool)JObject.Parse(status.GetJSONText())["PrinterStatus"]["NoResponse"]);
+            Assert.StartsWith("StatusValid=0,", status.ToString());
         }
 
         [Fact]

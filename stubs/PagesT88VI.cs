@@ -91,6 +91,12 @@ namespace BriviBex.Stubs
             {
                 return Page(WirelessPage(printer));
             }
+            if (path == CgiFolder + "/dns_set.cgi" && !(IsIPv4(request.Query["W_DS2"]) && IsIPv4(request.Query["W_DS3"]) && IsIPv4(request.Query["W_DS4"])))
+            {
+                // A DNS server address that is not IPv4 is refused with the error page, answered
+                // 200, so REST's text holds "Response Status: OK" as well
+                return Page("<p>Operation has failed.</p><p>The DNS server address is not valid.</p>");
+            }
             if (path == CgiFolder + "/tcp_setv4.cgi" || path == CgiFolder + "/dns_set.cgi" || path == CgiFolder + "/wireless_set.cgi")
             {
                 // Every W_ field is stored as sent; fields not sent keep their values
@@ -182,6 +188,13 @@ namespace BriviBex.Stubs
                    Row("Client Certificate", Select(printer, "W_WL13", ClientSlots)) +
                    Row("Anonymous Name", Div(Value(printer, "W_WL18"))) +
                    "</table>";
+        }
+
+        // An empty or absent value (automatic DNS), or four numbers 0..255
+        static bool IsIPv4(string value)
+        {
+            byte part;
+            return string.IsNullOrEmpty(value) || (value.Split('.').Length == 4 && Array.TrueForAll(value.Split('.'), x => byte.TryParse(x, NumberStyles.None, CultureInfo.InvariantCulture, out part)));
         }
 
         protected static string Value(PrinterStandIn printer, string key)

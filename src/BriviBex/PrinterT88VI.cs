@@ -774,9 +774,9 @@ namespace BriviBex
             }
 
             response = Mivolix.REST.REST.SendToPrinter(Mivolix.REST.REST.HTTPVerbs.GET, GeneralInfo.IPAddress + "/webconfig/dns_set.cgi?" + parameters, "", UserName, Password, "Basic", 60000);
-            // Here "OK" is checked first, so a page containing both "OK" and "Operation has
-            // failed" counts as success.
-            if (response.IndexOf("OK") > -1)
+            // "OK" counts only without "Operation has failed", because an error page can also
+            // contain "OK" and would otherwise count as success.
+            if (response.IndexOf("OK") > -1 && response.IndexOf("Operation has failed") == -1)
             {
                 WriteToLogFile("Writing DNS settings succeeded.", "None");
                 result = 0;

@@ -981,9 +981,9 @@ namespace BriviBex
             }
          
 
-            // W_DS11 follows the host-name acquisition setting as well: it sends 0 when that
+            // W_DS11 follows the register-interface setting read above: it sends 0 when that
             // setting starts with "D", otherwise 1.
-            if( acquireHostName.StartsWith( "D" ) )
+            if( registerInterface.StartsWith( "D" ) )
             {
                 postData = postData + "&W_DS11=0";
             }
@@ -996,9 +996,9 @@ namespace BriviBex
                                                       "", UserName, Password, "Basic", 60000 );
 
 
-            // Unlike the TCP/IP write, "OK" is checked first here, so a page containing both "OK"
-            // and a failure text counts as success.
-            if( response.IndexOf( "OK" ) > -1 )
+            // "OK" counts only without "Operation has failed", so a page containing both is
+            // treated as a failure, as in the TCP/IP write.
+            if( response.IndexOf( "OK" ) > -1 && response.IndexOf( "Operation has failed" ) == -1 )
             {
                 WriteToLogFile( "Writing DNS settings succeeded.", "None" );
                 rc = 0;

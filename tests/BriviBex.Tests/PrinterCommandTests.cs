@@ -79,6 +79,19 @@ namespace BriviBex.Tests
 
             Put(p, "{\"WirelessLan\":{\"SSID\":\"j9-net\"}}", "Wireless network settings have been updated.");
             Assert.Equal("j9-net 1", Agent.Read(p, x => x.Values["W_WL21"] + " " + x.Values["W_WL2"]));
+
+            // A DNS address that the printer refuses: the write fails and the printer is not restarted
+            restarts = Agent.Read(p, x => x.Restarts);
+            int mark = m_Agent.Mark();
+            Success(Agent.Send("PUT", Url(p), "{\"WiredLan\":{\"DNSServerSettingMethod\":\"Manual\",\"DNSServerIPAddress1\":\"127.0.0.530\"}}"), false);
+            Assert.Equal("Error", (string)m_Agent.WaitEvent(mark, "/completion", "PUTValuesComplete", p.SerialNumber, 30)["Severity"]);
+            Assert.Equal(restarts, Agent.Read(p, x => x.Restarts));
+
+            // The TM-T88VI-iHub resends the printer's host-name and register settings unchanged
+            PrinterStandIn hub = m_Agent.Standard[2];
+            Agent.WaitForPoll(hub);
+            Put(hub, "{\"WiredLan\":{\"DNSServerSettingMethod\":\"Manual\",\"DNSServerIPAddress1\":\"127.0.0.53\"}}", "Wired network settings have been updated.");
+            Assert.Equal("1 127.0.0.53 0 0", Agent.Read(hub, x => string.Join(" ", x.Values["W_DS1"], x.Values["W_DS2"], x.Values["W_DS5"], x.Values["W_DS11"])));
         }
 
         void Put(PrinterStandIn p, string body, string description)

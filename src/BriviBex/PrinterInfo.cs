@@ -24,16 +24,16 @@ namespace BriviBex
             return json;
         }
         /// <summary>
-        /// Only properties are listed, via GetProperties. PrinterGeneralInfo keeps its data in
-        /// public fields, so this returns an empty string for it.
+        /// The public fields are listed, via GetFields, since PrinterGeneralInfo keeps its data in
+        /// public fields.
         /// </summary>
         public override string ToString()
         {
             string asciiStr = "";
-            foreach (PropertyInfo prop in this.GetType().GetProperties())
+            foreach (FieldInfo prop in this.GetType().GetFields())
             {
                 // Each entry ends in a newline, and null values print as nothing after the "=".
-                asciiStr += string.Format("{0}={1}\n", prop.Name, prop.GetValue(this, null));
+                asciiStr += string.Format("{0}={1}\n", prop.Name, prop.GetValue(this));
             }
             return asciiStr;
         }

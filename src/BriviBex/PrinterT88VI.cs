@@ -259,9 +259,9 @@ namespace BriviBex
             GeneralInfo.AdministratorName = Mivolix.Tools.Tools.GetSubString(response, "Administrator Name", "white-space\">", "</div>");
             GeneralInfo.ActiveConnection = "Wired";
 
-            // The JSON is built by string concatenation without escaping, so a value containing a
-            // quote or backslash produces text that is not valid JSON.
-            string json = "{ \"General\": { \"FriendlyName\": \"" + GeneralInfo.FriendlyName + "\", \"PrinterModel\": \"" + GeneralInfo.PrinterModel + "\", \"UIBModel\": \"" + GeneralInfo.UIBModel + "\", \"SerialNumber\": \"" + GeneralInfo.SerialNumber + "\", \"FirmwareVersion\": \"" + GeneralInfo.FirmwareVersion + "\", \"MACAddressWired\": \"" + GeneralInfo.MACAddressWired + "\", \"MACAddressWireless\": \"" + GeneralInfo.MACAddressWireless + "\", \"BluetoothAddress\": \"" + GeneralInfo.BluetoothAddress + "\", \"LocationName\": \"" + GeneralInfo.LocationName + "\", \"AdministratorName\": \"" + GeneralInfo.AdministratorName + "\", \"ActiveConnection\": \"" + GeneralInfo.ActiveConnection + "\" } }";
+            // The JSON is built by string concatenation. The location and administrator name are
+            // written through JsonConvert.ToString, so a quote or backslash in them is escaped.
+            string json = "{ \"General\": { \"FriendlyName\": \"" + GeneralInfo.FriendlyName + "\", \"PrinterModel\": \"" + GeneralInfo.PrinterModel + "\", \"UIBModel\": \"" + GeneralInfo.UIBModel + "\", \"SerialNumber\": \"" + GeneralInfo.SerialNumber + "\", \"FirmwareVersion\": \"" + GeneralInfo.FirmwareVersion + "\", \"MACAddressWired\": \"" + GeneralInfo.MACAddressWired + "\", \"MACAddressWireless\": \"" + GeneralInfo.MACAddressWireless + "\", \"BluetoothAddress\": \"" + GeneralInfo.BluetoothAddress + "\", \"LocationName\": " + JsonConvert.ToString(GeneralInfo.LocationName) + ", \"AdministratorName\": " + JsonConvert.ToString(GeneralInfo.AdministratorName) + ", \"ActiveConnection\": \"" + GeneralInfo.ActiveConnection + "\" } }";
             return json;
         }
 
@@ -330,10 +330,10 @@ namespace BriviBex
                 dnsMethod = "Manual";
             }
             json = json + "\"DNSServerSettingMethod\": \"" + dnsMethod + "\", \"DNSServerIPAddress1\": \"" + dnsServer1 + "\", \"DNSServerIPAddress2\": \"" + dnsServer2 + "\", \"DNSServerIPAddress3\": \"" + dnsServer3 + "\" } }";
-            // The replacement runs over the whole JSON string, so every "Enable" or "Disable" in
-            // any value is rewritten, not only the two boolean fields.
-            json = json.Replace("Enable", "true");
-            json = json.Replace("Disable", "false");
+            // The replacement takes only an unquoted value, so the two boolean fields are
+            // rewritten and quoted values keep their words.
+            json = json.Replace(": Enable,", ": true,");
+            json = json.Replace(": Disable,", ": false,");
             return json;
         }
 
@@ -459,10 +459,10 @@ namespace BriviBex
                 dnsMethod = "Manual";
             }
             json = json + "\"DNSServerSettingMethod\": \"" + dnsMethod + "\", \"DNSServerIPAddress1\": \"" + dnsServer1 + "\", \"DNSServerIPAddress2\": \"" + dnsServer2 + "\", \"DNSServerIPAddress3\": \"" + dnsServer3 + "\" } }";
-            // As in the wired read, these replacements turn the Enable/Disable flags into JSON
-            // booleans and also affect any other value that contains those words.
-            json = json.Replace("Enable", "true");
-            json = json.Replace("Disable", "false");
+            // As in the wired read, these replacements turn the unquoted Enable/Disable flags into
+            // JSON booleans and leave quoted values, such as the SSID or a key, as they are.
+            json = json.Replace(": Enable,", ": true,");
+            json = json.Replace(": Disable,", ": false,");
             return json;
         }
 

@@ -330,8 +330,8 @@ namespace BriviBex
                    "\"MACAddressWired\": \"" + GeneralInfo.MACAddressWired + "\", " +
                    "\"MACAddressWireless\": \"" + GeneralInfo.MACAddressWireless + "\", " +
                    "\"BluetoothAddress\": \"" + GeneralInfo.BluetoothAddress + "\", " +
-                   "\"LocationName\": \"" + GeneralInfo.LocationName + "\", " +
-                   "\"AdministratorName\": \"" + GeneralInfo.AdministratorName + "\", " +
+                   "\"LocationName\": " + JsonConvert.ToString( GeneralInfo.LocationName ) + ", " +
+                   "\"AdministratorName\": " + JsonConvert.ToString( GeneralInfo.AdministratorName ) + ", " +
                    "\"ActiveConnection\": \"" + GeneralInfo.ActiveConnection + "\" } }";
             return json;
         }
@@ -429,12 +429,11 @@ namespace BriviBex
                           "\"DNSServerIPAddress2\": \"" + dnsServerIPAddress2 + "\", " +
                           "\"DNSServerIPAddress3\": \"" + dnsServerIPAddress3 + "\" } }";
 
-            // This replacement runs over the whole JSON text, not only the flag fields. It turns
-            // the unquoted Enable/Disable values of UsingAPIPA and UsingARPPing into JSON
-            // true/false. Before it runs, those two values are bare words, so the JSON is not
-            // valid.
-            json = json.Replace( "Enable", "true" );
-            json = json.Replace( "Disable", "false" );
+            // This replacement takes only unquoted values, the flag fields. It turns the unquoted
+            // Enable/Disable values of UsingAPIPA and UsingARPPing into JSON true/false. Before it
+            // runs, those two values are bare words, so the JSON is not valid.
+            json = json.Replace( ": Enable,", ": true," );
+            json = json.Replace( ": Disable,", ": false," );
             return json;
         }
 
@@ -620,10 +619,10 @@ namespace BriviBex
                           "\"DNSServerIPAddress2\": \"" + dnsServerIPAddress2 + "\", " +
                           "\"DNSServerIPAddress3\": \"" + dnsServerIPAddress3 + "\" } }";
 
-            // Same whole-string Enable/Disable to true/false conversion as in the wired read. It
-            // is needed for the unquoted APIPA and ARP+Ping values.
-            json = json.Replace( "Enable", "true" );
-            json = json.Replace( "Disable", "false" );
+            // Same unquoted Enable/Disable to true/false conversion as in the wired read. It is
+            // needed for the unquoted APIPA and ARP+Ping values, and leaves the SSID and keys alone.
+            json = json.Replace( ": Enable,", ": true," );
+            json = json.Replace( ": Disable,", ": false," );
             return json;
         }
 

@@ -259,9 +259,10 @@ namespace BriviBex
             GeneralInfo.AdministratorName = Mivolix.Tools.Tools.GetSubString(response, "Administrator Name", "white-space\">", "</div>");
             GeneralInfo.ActiveConnection = "Wired";
 
-            // The JSON is built by string concatenation. The location and administrator name are
-            // written through JsonConvert.ToString, so a quote or backslash in them is escaped.
-            string json = "{ \"General\": { \"FriendlyName\": \"" + GeneralInfo.FriendlyName + "\", \"PrinterModel\": \"" + GeneralInfo.PrinterModel + "\", \"UIBModel\": \"" + GeneralInfo.UIBModel + "\", \"SerialNumber\": \"" + GeneralInfo.SerialNumber + "\", \"FirmwareVersion\": \"" + GeneralInfo.FirmwareVersion + "\", \"MACAddressWired\": \"" + GeneralInfo.MACAddressWired + "\", \"MACAddressWireless\": \"" + GeneralInfo.MACAddressWireless + "\", \"BluetoothAddress\": \"" + GeneralInfo.BluetoothAddress + "\", \"LocationName\": " + JsonConvert.ToString(GeneralInfo.LocationName) + ", \"AdministratorName\": " + JsonConvert.ToString(GeneralInfo.AdministratorName) + ", \"ActiveConnection\": \"" + GeneralInfo.ActiveConnection + "\" } }";
+            // The JSON is built by string concatenation. The friendly name, location and
+            // administrator name are written through JsonConvert.ToString, so a quote or backslash
+            // in them is escaped.
+            string json = "{ \"General\": { \"FriendlyName\": " + JsonConvert.ToString(GeneralInfo.FriendlyName) + ", \"PrinterModel\": \"" + GeneralInfo.PrinterModel + "\", \"UIBModel\": \"" + GeneralInfo.UIBModel + "\", \"SerialNumber\": \"" + GeneralInfo.SerialNumber + "\", \"FirmwareVersion\": \"" + GeneralInfo.FirmwareVersion + "\", \"MACAddressWired\": \"" + GeneralInfo.MACAddressWired + "\", \"MACAddressWireless\": \"" + GeneralInfo.MACAddressWireless + "\", \"BluetoothAddress\": \"" + GeneralInfo.BluetoothAddress + "\", \"LocationName\": " + JsonConvert.ToString(GeneralInfo.LocationName) + ", \"AdministratorName\": " + JsonConvert.ToString(GeneralInfo.AdministratorName) + ", \"ActiveConnection\": \"" + GeneralInfo.ActiveConnection + "\" } }";
             return json;
         }
 

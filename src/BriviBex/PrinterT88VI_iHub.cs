@@ -322,7 +322,7 @@ namespace BriviBex
             GeneralInfo.ActiveConnection = "Wired";
 
             json = "{ \"General\": " +
-                   "{ \"FriendlyName\": \"" + GeneralInfo.FriendlyName + "\", " +
+                   "{ \"FriendlyName\": " + JsonConvert.ToString( GeneralInfo.FriendlyName ) + ", " +
                    "\"PrinterModel\": \"" + GeneralInfo.PrinterModel + "\", " +
                    "\"UIBModel\": \"" + GeneralInfo.UIBModel + "\", " +
                    "\"SerialNumber\": \"" + GeneralInfo.SerialNumber + "\", " +

@@ -322,7 +322,7 @@ namespace BriviBex
             GeneralInfo.ActiveConnection = "Wired";
 
             json = "{ \"General\": " +
-                   "{ \"FriendlyName\": \"" + GeneralInfo.FriendlyName + "\", " +
+                   "{ \"FriendlyName\": " + JsonConvert.ToString( GeneralInfo.FriendlyName ) + ", " +
                    "\"PrinterModel\": \"" + GeneralInfo.PrinterModel + "\", " +
                    "\"UIBModel\": \"" + GeneralInfo.UIBModel + "\", " +
                    "\"SerialNumber\": \"" + GeneralInfo.SerialNumber + "\", " +
@@ -330,8 +330,8 @@ namespace BriviBex
                    "\"MACAddressWired\": \"" + GeneralInfo.MACAddressWired + "\", " +
                    "\"MACAddressWireless\": \"" + GeneralInfo.MACAddressWireless + "\", " +
                    "\"BluetoothAddress\": \"" + GeneralInfo.BluetoothAddress + "\", " +
-                   "\"LocationName\": \"" + GeneralInfo.LocationName + "\", " +
-                   "\"AdministratorName\": \"" + GeneralInfo.AdministratorName + "\", " +
+                   "\"LocationName\": " + JsonConvert.ToString( GeneralInfo.LocationName ) + ", " +
+                   "\"AdministratorName\": " + JsonConvert.ToString( GeneralInfo.AdministratorName ) + ", " +
                    "\"ActiveConnection\": \"" + GeneralInfo.ActiveConnection + "\" } }";
             return json;
         }
@@ -429,12 +429,11 @@ namespace BriviBex
                           "\"DNSServerIPAddress2\": \"" + dnsServerIPAddress2 + "\", " +
                           "\"DNSServerIPAddress3\": \"" + dnsServerIPAddress3 + "\" } }";
 
-            // This replacement runs over the whole JSON text, not only the flag fields. It turns
-            // the unquoted Enable/Disable values of UsingAPIPA and UsingARPPing into JSON
-            // true/false. Before it runs, those two values are bare words, so the JSON is not
-            // valid.
-            json = json.Replace( "Enable", "true" );
-            json = json.Replace( "Disable", "false" );
+            // This replacement takes only unquoted values, the flag fields. It turns the unquoted
+            // Enable/Disable values of UsingAPIPA and UsingARPPing into JSON true/false. Before it
+            // runs, those two values are bare words, so the JSON is not valid.
+            json = json.Replace( ": Enable,", ": true," );
+            json = json.Replace( ": Disable,", ": false," );
             return json;
         }
 
@@ -620,10 +619,10 @@ namespace BriviBex
                           "\"DNSServerIPAddress2\": \"" + dnsServerIPAddress2 + "\", " +
                           "\"DNSServerIPAddress3\": \"" + dnsServerIPAddress3 + "\" } }";
 
-            // Same whole-string Enable/Disable to true/false conversion as in the wired read. It
-            // is needed for the unquoted APIPA and ARP+Ping values.
-            json = json.Replace( "Enable", "true" );
-            json = json.Replace( "Disable", "false" );
+            // Same unquoted Enable/Disable to true/false conversion as in the wired read. It is
+            // needed for the unquoted APIPA and ARP+Ping values, and leaves the SSID and keys alone.
+            json = json.Replace( ": Enable,", ": true," );
+            json = json.Replace( ": Disable,", ": false," );
             return json;
         }
 
@@ -981,9 +980,9 @@ namespace BriviBex
             }
          
 
-            // W_DS11 follows the host-name acquisition setting as well: it sends 0 when that
+            // W_DS11 follows the register-interface setting read above: it sends 0 when that
             // setting starts with "D", otherwise 1.
-            if( acquireHostName.StartsWith( "D" ) )
+            if( registerInterface.StartsWith( "D" ) )
             {
                 postData = postData + "&W_DS11=0";
             }
@@ -996,9 +995,9 @@ namespace BriviBex
                                                       "", UserName, Password, "Basic", 60000 );
 
 
-            // Unlike the TCP/IP write, "OK" is checked first here, so a page containing both "OK"
-            // and a failure text counts as success.
-            if( response.IndexOf( "OK" ) > -1 )
+            // "OK" counts only without "Operation has failed", so a page containing both is
+            // treated as a failure, as in the TCP/IP write.
+            if( response.IndexOf( "OK" ) > -1 && response.IndexOf( "Operation has failed" ) == -1 )
             {
                 WriteToLogFile( "Writing DNS settings succeeded.", "None" );
                 rc = 0;

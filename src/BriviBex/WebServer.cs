@@ -149,8 +149,17 @@ namespace BriviBex
 
             HttpListener listener = (HttpListener)result.AsyncState;
 
-            // Call EndGetContext to complete the asynchronous operation.
-            HttpListenerContext context = listener.EndGetContext(result);
+            // Call EndGetContext to complete the asynchronous operation. Stop() completes the
+            // pending call on the stopped listener: then there is no request to answer.
+            HttpListenerContext context;
+            try
+            {
+                context = listener.EndGetContext(result);
+            }
+            catch (Exception e) when (e is HttpListenerException || e is ObjectDisposedException)
+            {
+                return;
+            }
             HttpListenerRequest request = context.Request;
             HttpListenerResponse response = context.Response;
 
@@ -212,7 +221,10 @@ namespace BriviBex
                 }
                 else if (request.HttpMethod == "POST")
                 {
-                    // POST requests on the printer port are ignored
+                    // POST requests on the printer port are not processed: 400 as other methods
+                    response.StatusCode = (int)HttpStatusCode.BadRequest;
+                    response.Close();
+                    response = null;
                 }
                 else
                 {
@@ -378,6 +390,12 @@ namespace BriviBex
                                 response.Close();
                                 response = null;
                             }
+                            else
+                            {
+                                WriteToLogFile("Responding 404 (Not Found) to unrecognized agent request");
+                                response.StatusCode = (int)HttpStatusCode.NotFound;
+                                response.Close();
+                            }
                         }
                         else if (request.Url.AbsolutePath.StartsWith(config.BASE_URL_PRINTER))
                         {
@@ -508,10 +526,8 @@ namespace BriviBex
                 } // END GET
                 else if (request.HttpMethod == "PUT")
                 {
-                    byte[] buf = new byte[8192];
-                    int bytes = request.InputStream.Read(buf, 0, buf.Length);
-                    // Only the bytes returned by a single Read are used, at most 8192 here.
-                    var inBody = Encoding.UTF8.GetString(buf).Substring(0, bytes);
+                    // The whole body, however many network reads it takes.
+                    var inBody = new System.IO.StreamReader(request.InputStream, Encoding.UTF8).ReadToEnd();
                     WriteToLogFile("Body:");
                     WriteToLogFile(inBody);
 
@@ -520,7 +536,15 @@ namespace BriviBex
 
                     if (request.Url.AbsolutePath.StartsWith(config.BASE_URL_AGENT))
                     {
-                        MivolixJSONPrinterList printerList = JsonConvert.DeserializeObject<MivolixJSONPrinterList>(inBody);
+                        MivolixJSONPrinterList printerList = null;
+                        try
+                        {
+                            printerList = JsonConvert.DeserializeObject<MivolixJSONPrinterList>(inBody);
+                        }
+                        catch (JsonException)
+                        {
+                            // not valid JSON: answered below as a body that was not recognized
+                        }
                         if (printerList != null)
                         {
                             // The client gets the "pending" reply and the connection is closed
@@ -777,7 +801,7 @@ namespace BriviBex
                         if (text.StartsWith("/"))
                             text = text.Substring(1);
 
-                        // An empty serial number produces no reply in this branch.
+                        // An empty serial number is answered with 400 (else below).
                         if (text != "")
                         {
                             // search printer in database
@@ -910,6 +934,13 @@ namespace BriviBex
                             }
 
                         }
+                        else
+                        {
+                            // no serial number: 400
+                            response.StatusCode = (int)HttpStatusCode.BadRequest;
+                            response.Close();
+                            response = null;
+                        }
                     }
                     else
                     {
@@ -928,11 +959,8 @@ namespace BriviBex
                 {
                     // POST Request
 
-                    byte[] buf = new byte[0x20000];
-                    // Only the bytes returned by a single Read are used, at most 0x20000 (131072)
-                    // here.
-                    int bytes = request.InputStream.Read(buf, 0, buf.Length);
-                    var inBody = Encoding.UTF8.GetString(buf).Substring(0, bytes);
+                    // The whole body, however many network reads it takes.
+                    var inBody = new System.IO.StreamReader(request.InputStream, Encoding.UTF8).ReadToEnd();
                     WriteToLogFile("Body:");
                     // subscription bodies carry access tokens - keep them out of the log
                     WriteToLogFile(inBody.Contains("AccessToken") ? "(body withheld: contains credentials)" : inBody);
@@ -944,7 +972,15 @@ namespace BriviBex
                     {
 
                         ///////////// AGENT COMMANDS ////////////
-                        MivolixJSONPICSCommand agentCommand = JsonConvert.DeserializeObject<MivolixJSONPICSCommand>(inBody);
+                        MivolixJSONPICSCommand agentCommand = null;
+                        try
+                        {
+                            agentCommand = JsonConvert.DeserializeObject<MivolixJSONPICSCommand>(inBody);
+                        }
+                        catch (JsonException)
+                        {
+                            // not valid JSON: answered below with a 400
+                        }
                         if (agentCommand != null)
                         {
                             if (agentCommand.RegisterAllPrinters != null)
@@ -1419,8 +1455,10 @@ namespace BriviBex
                                             }
 
                                         }
-                                        catch (Exception)
+                                        catch (Exception ex)
                                         {
+                                            // Logged, as a reset or firmware command has already been acknowledged.
+                                            WriteToLogFile("POST command threw exception: " + ex.Message);
                                             responseString = JSONTools.CreateErrorMessage("OtherError", "Mal-formed JSON or other error.");
                                         }
                                         finally
@@ -1470,6 +1508,13 @@ namespace BriviBex
                                 response.Close();
                                 response = null;
                             }
+                        }
+                        else
+                        {
+                            // no serial number: 400
+                            response.StatusCode = (int)HttpStatusCode.BadRequest;
+                            response.Close();
+                            response = null;
                         }
                     }
                     else

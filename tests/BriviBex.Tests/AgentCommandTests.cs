@@ -1,4 +1,9 @@
+using System;
+using System.IO;
 using System.Linq;
+using System.Net;
+using System.Text;
+using System.Threading;
 using BriviBex.Stubs;
 using Mivolix.Logging;
 using Newtonsoft.Json.Linq;
@@ -29,12 +34,14 @@ namespace BriviBex.Tests
             PrinterStandIn second = m_Agent.Standard[3];
 
             int mark = m_Agent.Mark();
-            Reply pending = Agent.Send("PUT", "/api/v1/agent", "{\"SetPrinters\":[" + Agent.PrinterEntry(first.IP, "Front desk") + "]}");
+            int logMark = LogFile.ReadLogFile().Length;
+            Reply pending = Agent.Send("PUT", "/api/v1/agent", "{\"SetPrinters\":[" + Agent.PrinterEntry(first.IP, "Front desk Küche") + "]}");
             Assert.False((bool)pending.Json["Success"]["Completed"]);
             m_Agent.WaitEvent(mark, "/completion", "SetPrintersComplete", "", 90);
             JToken only = StoredPrinters().Single();
             Assert.Equal(first.SerialNumber, (string)only["SerialNumber"]);
-            Assert.Equal("Front desk", (string)only["FriendlyName"]);
+            Assert.Equal("Front desk Küche", (string)only["FriendlyName"]);
+            Assert.DoesNotContain("\0", LogFile.ReadLogFile().Substring(logMark));
             Assert.Equal("TM-T88VI_" + first.SerialNumber, (string)only["PrinterID"]);
 
             mark = m_Agent.Mark();
@@ -48,6 +55,9 @@ namespace BriviBex.Tests
             Reply empty = Agent.Send("PUT", "/api/v1/agent", "");
             Assert.Equal(400, empty.Status);
             Assert.Equal("OtherError", (string)empty.Json["Error"]["ErrorType"]);
+            Reply invalid = Agent.Send("PUT", "/api/v1/agent", "{\"SetPrinters\":[{");
+            Assert.Equal(400, invalid.Status);
+            Assert.Equal("OtherError", (string)invalid.Json["Error"]["ErrorType"]);
         }
 
         [Fact]
@@ -72,6 +82,12 @@ namespace BriviBex.Tests
             Assert.Equal("ParameterValueInvalid", BadRequest("{\"Subscribe\":{\"EventType\":\"Alert\",\"CallbackURL\":\"\",\"AccessToken\":\"t\"}}"));
             Assert.Equal("ParameterValueInvalid", BadRequest("{\"UnSubscribe\":{\"EventType\":\"Alert\",\"SubscriberUUID\":\"\"}}"));
             Assert.Equal("ParameterInvalid", BadRequest("{}"));
+            Assert.Equal("ParameterInvalid", BadRequest("{\"Subscribe\":"));
+
+            // A body that arrives in two parts is read whole.
+            string uuid2 = null;
+            Agent.WaitUntil(() => (uuid2 = SendInTwoParts("{\"Subscribe\":{\"EventType\":\"Completion\",\"CallbackURL\":\"https://localhost:8143/j10-parts\",\"AccessToken\":\"t\"}}", 30)) != "", 10, "a subscription");
+            Assert.Equal(m_Agent.Subscribe("Completion", "/j10-parts"), (string)JObject.Parse(uuid2)["Success"]["Description"]);
         }
 
         static string BadRequest(string body)
@@ -79,6 +95,32 @@ namespace BriviBex.Tests
             Reply reply = Agent.Send("POST", "/api/v1/agent", body);
             Assert.Equal(400, reply.Status);
             return (string)reply.Json["Error"]["ErrorType"];
+        }
+
+        // POSTs the body to /api/v1/agent in two writes, the second half a moment later; returns the answer.
+        static string SendInTwoParts(string body, int split)
+        {
+            HttpWebRequest request = (HttpWebRequest)WebRequest.Create("https://localhost:8043/api/v1/agent");
+            request.Method = "POST";
+            request.Timeout = 90000;
+            request.KeepAlive = false;
+            request.ServerCertificateValidationCallback = (sender, certificate, chain, errors) => true;
+            request.Headers[HttpRequestHeader.Authorization] = "Basic " + Convert.ToBase64String(Encoding.UTF8.GetBytes("mivolix:mivolix"));
+            request.AllowWriteStreamBuffering = false;
+            byte[] bytes = Encoding.UTF8.GetBytes(body);
+            request.ContentLength = bytes.Length;
+            using (Stream stream = request.GetRequestStream())
+            {
+                stream.Write(bytes, 0, split);
+                stream.Flush();
+                Thread.Sleep(500);
+                stream.Write(bytes, split, bytes.Length - split);
+            }
+            using (WebResponse response = request.GetResponse())
+            using (StreamReader reader = new StreamReader(response.GetResponseStream(), Encoding.UTF8))
+            {
+                return reader.ReadToEnd();
+            }
         }
 
         [Fact]

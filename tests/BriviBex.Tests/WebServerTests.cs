@@ -78,6 +78,7 @@ namespace BriviBex.Tests
             Assert.Contains(marker + "149.", reply.Body);
             Assert.DoesNotContain(marker + "0.", reply.Body);
             Assert.Contains(reply.Body, LogFile.ReadLogFile());
+            Assert.Equal(404, Agent.Send("GET", "/api/v1/agent/nosuch").Status);
         }
 
         [Fact]

@@ -133,15 +133,15 @@ namespace BriviBex
             Configuration config = Configuration.Instance;
             int retval = -1;
 
-            // Values are inserted unescaped; a quote in FriendlyName or another field breaks the
-            // JSON.
-            string json = "{\"PrinterRegistration\":{\"PICAgentID\":\"" + config.PICAgentID + "\"" +
-                                                   ",\"PrinterID\":\"" + printer.GeneralInfo.PrinterID + "\"" +
-                                                   ",\"SerialNumber\":\"" + printer.GeneralInfo.SerialNumber + "\"" +
-                                                   ",\"FriendlyName\":\"" + printer.GeneralInfo.FriendlyName + "\"" +
-                                                   ",\"PrinterModel\":\"" + printer.GeneralInfo.PrinterModel + "\"" +
-                                                   ",\"MACAddress\":\"" + printer.GeneralInfo.MACAddressWired + "\"" +
-                                                   ",\"IPAddress\":\"" + printer.GeneralInfo.IPAddress + "\"" +
+            // Values are inserted as JSON strings, so a quote in FriendlyName or another field is
+            // escaped.
+            string json = "{\"PrinterRegistration\":{\"PICAgentID\":" + JsonConvert.ToString(config.PICAgentID) +
+                                                   ",\"PrinterID\":" + JsonConvert.ToString(printer.GeneralInfo.PrinterID) +
+                                                   ",\"SerialNumber\":" + JsonConvert.ToString(printer.GeneralInfo.SerialNumber) +
+                                                   ",\"FriendlyName\":" + JsonConvert.ToString(printer.GeneralInfo.FriendlyName) +
+                                                   ",\"PrinterModel\":" + JsonConvert.ToString(printer.GeneralInfo.PrinterModel) +
+                                                   ",\"MACAddress\":" + JsonConvert.ToString(printer.GeneralInfo.MACAddressWired) +
+                                                   ",\"IPAddress\":" + JsonConvert.ToString(printer.GeneralInfo.IPAddress) +
                                                    "}}";
 
             string response = REST.SendToPICS_Basic(REST.HTTPVerbs.POST, m_PICSServerAddress, json, 60000);
@@ -267,8 +267,10 @@ namespace BriviBex
                         statusMsg += "]}}";
 
                         // *************** Now send the heartbeat message to all subscribers & process responses ***************
+                        bool sent = false;
                         if (Monitor.TryEnter(Configuration.s_HeartbeatEventSubscribersLock)) // skip this round if the lock is taken
                         {
+                            sent = true;
                             // enumerate list of PIC subscribers
                             foreach (EventSubscriber subscriber in m_config.HeartbeatEventSubscribers)
                             {
@@ -306,11 +308,12 @@ namespace BriviBex
                                                     foreach (string sn in serialNumbers)
                                                     {
                                                         WriteToLogFile($"Printer with serial number {sn} unknown in PIC. Registering this printer...");
-                                                        // A serial number not found in the database makes
-                                                        // RegisterPrinter throw, which the catch below logs;
-                                                        // the remaining serial numbers are not handled.
-                                                        Printer printer = db.GetPrinter(sn);
-                                                        RegisterPrinter(printer);
+                                                        // A serial number not found in the database is skipped.
+                                                        Printer printer = db.GetPrinter(sn.Trim());
+                                                        if (printer != null)
+                                                        {
+                                                            RegisterPrinter(printer);
+                                                        }
                                                     }
                                                 }
                                             }
@@ -437,17 +440,17 @@ namespace BriviBex
 
                         // After sending all updated printer status mark all printers as updated = false
                         // *************** Now we mark all printers as not updated ***************
-                        if (Monitor.TryEnter(Database.s_DatabaseLock, 10 * 1000))
+                        // A skipped round keeps the flags for the next one.
+                        if (sent && Monitor.TryEnter(Database.s_DatabaseLock, 10 * 1000))
                         {
                             try
                             {
                                 foreach (Printer p in db.Printers)
                                 {
-                                    if (p.IsUpdated)// if this printer was updated
+                                    // Only a printer whose entry went out as it is now: a status
+                                    // change made during the send stays for the next heartbeat.
+                                    if (p.IsUpdated && statusMsg.Contains("{\"SerialNumber\":\"" + p.GeneralInfo.SerialNumber + "\",\"TimeStamp\":\"" + p.StatusTimeStamp + "\",\"PrinterStatus\":\"" + p.PrinterStatus.GetSimpleStatus() + "\"}"))
                                     {
-                                        // Clearing the flags here, after the send, means a status
-                                        // change made during the send is dropped from the next
-                                        // heartbeat.
                                         p.IsUpdated = false;
                                     }
                                 }

@@ -1,4 +1,10 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
 using System.Linq;
+using System.Net;
+using System.Text;
+using System.Threading;
 using BriviBex.Stubs;
 using Mivolix.Encryption;
 using Mivolix.REST;
@@ -61,12 +67,80 @@ namespace BriviBex.Tests
             // Error and agent command replies make the agent register again.
             PrinterStandIn unknown = m_Agent.Standard[2];
             Reply("{\"Error\":{\"ErrorType\":\"ERR_UNKNOWN_PRINTER\",\"Description\":\"" + unknown.SerialNumber + "\"}}", Agent.Registration(unknown.SerialNumber, unknown.IP));
+            // A list with a serial number the agent does not have, and a space after the comma.
+            Reply("{\"Error\":{\"ErrorType\":\"ERR_UNKNOWN_PRINTER\",\"Description\":\"XNOSUCH, " + p.SerialNumber + "\"}}", Agent.Registration(p.SerialNumber, p.IP));
             Reply("{\"Error\":{\"ErrorType\":\"ERR_UNKNOWN_AGENT\",\"Description\":\"\"}}",
                 r => r.Path == "/" && (string)Agent.TryJson(r.Body)?["PICAgentRegistration"]?["PICAgentID"] == Configuration.Instance.PICAgentID);
             int before = Reply("{\"AgentCommand\":{\"Command\":\"ReregisterPrinters\"}}", Agent.Registration(m_Agent.Standard[5].SerialNumber));
             foreach (PrinterStandIn s in m_Agent.Standard)
             {
                 m_Agent.WaitReceived(before, Agent.Registration(s.SerialNumber, s.IP), 15);
+            }
+        }
+
+        [Fact]
+        public void J12_AStatusChangeWhileAHeartbeatIsSentGoesInTheNextHeartbeat()
+        {
+            m_Agent.UseStandardPrinters();
+            PrinterStandIn changed = m_Agent.Standard[2];
+            Printer stored = Agent.WaitForPoll(changed);
+            // A subscriber that holds its first heartbeat until the change has been polled.
+            List<string> beats = new List<string>();
+            ManualResetEventSlim held = new ManualResetEventSlim();
+            ManualResetEventSlim release = new ManualResetEventSlim();
+            HttpListener slow = new HttpListener();
+            slow.Prefixes.Add("http://127.0.0.1:18143/");
+            slow.Start();
+            new Thread(() =>
+            {
+                try
+                {
+                    while (true)
+                    {
+                        HttpListenerContext context = slow.GetContext();
+                        string body = new StreamReader(context.Request.InputStream).ReadToEnd();
+                        if (!held.IsSet)
+                        {
+                            held.Set();
+                            release.Wait();
+                        }
+                        lock (beats)
+                        {
+                            beats.Add(body);
+                        }
+                        context.Response.Close(Encoding.UTF8.GetBytes("OK"), false);
+                    }
+                }
+                catch (Exception)
+                {
+                    // closed
+                }
+            }) { IsBackground = true }.Start();
+            string subscribe = "{\"Subscribe\":{\"EventType\":\"Heartbeat\",\"CallbackURL\":\"http://127.0.0.1:18143/slow\",\"AccessToken\":\"t\"}}";
+            Reply reply = null;
+            Agent.WaitUntil(() => (reply = Agent.Send("POST", "/api/v1/agent", subscribe)).Body != "", 10, "a subscription");
+            string uuid = (string)reply.Json["Success"]["Description"];
+            try
+            {
+                Assert.True(held.Wait(15000));
+                changed.Asb = 0x08000000;
+                Agent.WaitUntil(() => stored.PrinterStatus.GetSimpleStatus() == "Offline", 15, "the offline status");
+                release.Set();
+                Agent.WaitUntil(() =>
+                {
+                    lock (beats)
+                    {
+                        return beats.Skip(1).Any(b => Heartbeat(new PicServerStandIn.Received { Body = b })["Printers"].Any(e => (string)e["SerialNumber"] == changed.SerialNumber && (string)e["PrinterStatus"] == "Offline"));
+                    }
+                }, 15, "the change in a later heartbeat");
+            }
+            finally
+            {
+                release.Set();
+                changed.Asb = 0;
+                string unsubscribe = "{\"UnSubscribe\":{\"EventType\":\"Heartbeat\",\"SubscriberUUID\":\"" + uuid + "\"}}";
+                Agent.WaitUntil(() => Agent.Send("POST", "/api/v1/agent", unsubscribe).Body != "", 10, "an unsubscription");
+                slow.Close();
             }
         }
 

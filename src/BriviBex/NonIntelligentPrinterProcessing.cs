@@ -188,8 +188,8 @@ namespace BriviBex
                     {
                         String nextEventID = m_config.GetNextEventID();
                         // TryEnter does not wait. If another thread holds the subscriber lock, no
-                        // message is sent for this operation, yet PendingOperation is still
-                        // cleared below, so that notification is dropped rather than retried.
+                        // message is sent for this operation and PendingOperation is kept, so the
+                        // notification goes out at a later status.
                         if (Monitor.TryEnter(Configuration.s_CompletionEventSubscribersLock))
                         {
                             foreach (EventSubscriber evsub in m_config.CompletionEventSubscribers)
@@ -212,10 +212,10 @@ namespace BriviBex
                             // building or sending a message leaves the subscriber lock held. Every
                             // later TryEnter on this lock would then fail.
                             Monitor.Exit(Configuration.s_CompletionEventSubscribersLock);
+                            // Clearing the operation here only changes this in-memory Printer object.
+                            // The database status was already written above.
+                            printer.PendingOperation = "";
                         }
-                        // Clearing the operation here only changes this in-memory Printer object.
-                        // The database status was already written above.
-                        printer.PendingOperation = "";
                     }
                     else if (printer.PendingOperation == "WritePrinterSettingsFailed")
                     {
@@ -239,8 +239,8 @@ namespace BriviBex
 
                             }
                             Monitor.Exit(Configuration.s_CompletionEventSubscribersLock);
+                            printer.PendingOperation = "";
                         }
-                        printer.PendingOperation = "";
                     }
                     else if (printer.PendingOperation == "WriteWiredLanSettings")
                     {
@@ -264,8 +264,8 @@ namespace BriviBex
 
                             }
                             Monitor.Exit(Configuration.s_CompletionEventSubscribersLock);
+                            printer.PendingOperation = "";
                         }
-                        printer.PendingOperation = "";
                     }
                     else if (printer.PendingOperation == "WriteWiredLanSettingsFailed")
                     {
@@ -289,8 +289,8 @@ namespace BriviBex
 
                             }
                             Monitor.Exit(Configuration.s_CompletionEventSubscribersLock);
+                            printer.PendingOperation = "";
                         }
-                        printer.PendingOperation = "";
                     }
                     else if (printer.PendingOperation == "WriteWirelessLanSettings")
                     {
@@ -314,8 +314,8 @@ namespace BriviBex
 
                             }
                             Monitor.Exit(Configuration.s_CompletionEventSubscribersLock);
+                            printer.PendingOperation = "";
                         }
-                        printer.PendingOperation = "";
                     }
                     else if (printer.PendingOperation == "WriteWirelessLanSettingsFailed")
                     {
@@ -339,8 +339,8 @@ namespace BriviBex
 
                             }
                             Monitor.Exit(Configuration.s_CompletionEventSubscribersLock);
+                            printer.PendingOperation = "";
                         }
-                        printer.PendingOperation = "";
                     }
                     else if (printer.PendingOperation == "Reset")
                     {
@@ -364,8 +364,8 @@ namespace BriviBex
 
                             }
                             Monitor.Exit(Configuration.s_CompletionEventSubscribersLock);
+                            printer.PendingOperation = "";
                         }
-                        printer.PendingOperation = "";
                     }
                     else if (printer.PendingOperation == "FactoryReset")
                     {
@@ -389,8 +389,8 @@ namespace BriviBex
 
                             }
                             Monitor.Exit(Configuration.s_CompletionEventSubscribersLock);
+                            printer.PendingOperation = "";
                         }
-                        printer.PendingOperation = "";
                     }
                     else if (printer.PendingOperation == "FirmwareUpdate")
                     {
@@ -414,8 +414,8 @@ namespace BriviBex
 
                             }
                             Monitor.Exit(Configuration.s_CompletionEventSubscribersLock);
+                            printer.PendingOperation = "";
                         }
-                        printer.PendingOperation = "";
                     }
                     else if (printer.PendingOperation == "FirmwareUpdateFailed")
                     {
@@ -439,8 +439,8 @@ namespace BriviBex
 
                             }
                             Monitor.Exit(Configuration.s_CompletionEventSubscribersLock);
+                            printer.PendingOperation = "";
                         }
-                        printer.PendingOperation = "";
                     }
                     else if (printer.PendingOperation == "FirmwareDownloadFailed")
                     {
@@ -464,8 +464,8 @@ namespace BriviBex
 
                             }
                             Monitor.Exit(Configuration.s_CompletionEventSubscribersLock);
+                            printer.PendingOperation = "";
                         }
-                        printer.PendingOperation = "";
                     }
 
                     // Alerts fire only on transitions. A condition that is already active when
@@ -1142,8 +1142,6 @@ namespace BriviBex
                 if (p.PrinterStatus.IsErrUnrecoverable())
                 {
                     String nextEventID = m_config.GetNextEventID();
-                    // This "UnrecoverableError" snapshot alert is sent as "Error", while the
-                    // transition alert in update uses "Critical".
                     String jsonEventMessage = Mivolix.JSON.JSONTools.CreateAlertMessageSOTI(
                                                     nextEventID,
                                                     evsub.SubscriberUUID,
@@ -1151,7 +1149,7 @@ namespace BriviBex
                                                     p.GeneralInfo.SerialNumber,
                                                     p.GeneralInfo.PrinterModel + "_" + p.GeneralInfo.UIBModel,
                                                     "UnrecoverableError",
-                                                    "Error",
+                                                    "Critical",
                                                     "Unrecoverable error");
 
                     Mivolix.REST.REST.SendToPICServer(Mivolix.REST.REST.HTTPVerbs.POST, evsub.SubscriptionURL, jsonEventMessage, evsub.AccessToken, 60000);
@@ -1192,8 +1190,6 @@ namespace BriviBex
                 if (p.PrinterStatus.IsPaperOut())
                 {
                     String nextEventID = m_config.GetNextEventID();
-                    // This "PaperOut" snapshot alert is sent as "Critical", while the transition
-                    // alert in update uses "Error".
                     String jsonEventMessage = Mivolix.JSON.JSONTools.CreateAlertMessageSOTI(
                                                     nextEventID,
                                                     evsub.SubscriberUUID,
@@ -1201,7 +1197,7 @@ namespace BriviBex
                                                     p.GeneralInfo.SerialNumber,
                                                     p.GeneralInfo.PrinterModel + "_" + p.GeneralInfo.UIBModel,
                                                     "PaperOut",
-                                                    "Critical",
+                                                    "Error",
                                                     "Receipt paper is out");
 
                     Mivolix.REST.REST.SendToPICServer(Mivolix.REST.REST.HTTPVerbs.POST, evsub.SubscriptionURL, jsonEventMessage, evsub.AccessToken, 60000);

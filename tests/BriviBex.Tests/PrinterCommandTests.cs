@@ -79,6 +79,22 @@ namespace BriviBex.Tests
 
             Put(p, "{\"WirelessLan\":{\"SSID\":\"j9-net\"}}", "Wireless network settings have been updated.");
             Assert.Equal("j9-net 1", Agent.Read(p, x => x.Values["W_WL21"] + " " + x.Values["W_WL2"]));
+
+            // A completion that finds the subscriber list busy goes out at a later status.
+            int mark = m_Agent.Mark();
+            System.Threading.Monitor.Enter(Configuration.s_CompletionEventSubscribersLock);
+            try
+            {
+                Success(Agent.Send("PUT", Url(p), "{\"WirelessLan\":{\"SSID\":\"j9-busy\"}}"), false);
+                Agent.WaitUntil(() => Agent.Read(p, x => x.Values["W_WL21"]) == "j9-busy", 30, "the new SSID");
+                Agent.WaitForPoll(p);
+                Agent.WaitForPoll(p);
+            }
+            finally
+            {
+                System.Threading.Monitor.Exit(Configuration.s_CompletionEventSubscribersLock);
+            }
+            Assert.Equal("Wireless network settings have been updated.", (string)m_Agent.WaitEvent(mark, "/completion", "PUTValuesComplete", p.SerialNumber, 30)["Description"]);
         }
 
         void Put(PrinterStandIn p, string body, string description)

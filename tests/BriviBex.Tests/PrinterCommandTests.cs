@@ -101,6 +101,22 @@ namespace BriviBex.Tests
             Agent.WaitForPoll(hub);
             Put(hub, "{\"WiredLan\":{\"DNSServerSettingMethod\":\"Manual\",\"DNSServerIPAddress1\":\"127.0.0.53\"}}", "Wired network settings have been updated.");
             Assert.Equal("1 127.0.0.53 0 0", Agent.Read(hub, x => string.Join(" ", x.Values["W_DS1"], x.Values["W_DS2"], x.Values["W_DS5"], x.Values["W_DS11"])));
+
+            // A completion that finds the subscriber list busy goes out at a later status.
+            mark = m_Agent.Mark();
+            System.Threading.Monitor.Enter(Configuration.s_CompletionEventSubscribersLock);
+            try
+            {
+                Success(Agent.Send("PUT", Url(p), "{\"WirelessLan\":{\"SSID\":\"j9-busy\"}}"), false);
+                Agent.WaitUntil(() => Agent.Read(p, x => x.Values["W_WL21"]) == "j9-busy", 30, "the new SSID");
+                Agent.WaitForPoll(p);
+                Agent.WaitForPoll(p);
+            }
+            finally
+            {
+                System.Threading.Monitor.Exit(Configuration.s_CompletionEventSubscribersLock);
+            }
+            Assert.Equal("Wireless network settings have been updated.", (string)m_Agent.WaitEvent(mark, "/completion", "PUTValuesComplete", p.SerialNumber, 30)["Description"]);
         }
 
         void Put(PrinterStandIn p, string body, string description)

@@ -64,6 +64,10 @@ namespace BriviBex.Tests
         [Fact]
         public void J14_RowsAreLoadedAndDeletingAllPrintersEmptiesTheTable()
         {
+            // No polls while the table is replaced: a polled printer that is no longer stored is
+            // identified and added again as a new one, also while SetPrinters deletes them all.
+            NonIntelligentPrinterProcessing.Instance.Stop();
+            Thread.Sleep(3000);
             Agent.Sql("DELETE FROM printers");
             Agent.Sql("INSERT INTO printers VALUES ('XJ14', '08000000', 'TM-T88VI', 'Built-in', 'Till 9', 'Till nine', '00:26:AB:00:00:99', 'n/a', 'n/a', '127.0.0.99', '1700000000', @p0, @p1)",
                 AESEncryption.Encrypt("mivolix", REST.UserNameKey), AESEncryption.Encrypt("secret", REST.PasswordKey));

@@ -1432,7 +1432,7 @@ namespace BriviBex
                                                         }
                                                         else if (responseString.Contains("failed"))
                                                         {
-                                                            string html = Tools.ExtractTextFromHTML2(responseString);
+                                                            string html = Tools.ExtractTextWithoutLinksFromHTML(responseString);
                                                             responseString = JSONTools.CreateErrorMessage("OtherError", "Certificate upload failed: " + html);
                                                         }
                                                         else

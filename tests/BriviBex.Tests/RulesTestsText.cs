@@ -63,9 +63,9 @@ namespace BriviBex.Tests
         [Theory]
         [InlineData("<HTML>\n<TITLE>Result</TITLE>\n<BODY>Import failed.\n<A HREF=\"/x\">Back</A></BODY></HTML>", "  Import failed. ")]
         [InlineData("<BODY><A HREF=\"/x\">Back</A> Import failed. <A HREF=\"/y\">Retry</A></BODY>", " Import failed. ")]   // text between two links kept
-        public void ExtractTextFromHTML2DropsTitleLinksAndTags(string html, string expected)
+        public void ExtractTextWithoutLinksFromHTMLDropsTitleLinksAndTags(string html, string expected)
         {
-            Assert.Equal(expected, T.ExtractTextFromHTML2(html));
+            Assert.Equal(expected, T.ExtractTextWithoutLinksFromHTML(html));
         }
 
         [Theory]

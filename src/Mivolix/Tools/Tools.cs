@@ -142,7 +142,7 @@ namespace Mivolix.Tools
             return strOutput;
         }
         
-        public static string ExtractTextFromHTML2(string html)
+        public static string ExtractTextWithoutLinksFromHTML(string html)
         {
             // Newlines become spaces first, so words on either side of a line break stay apart
             // once tags are removed.

@@ -138,8 +138,7 @@ namespace Mivolix.Tools
         public static string ExtractTextFromHTML(string html)
         {
             Regex objRegExp = new Regex("<[^>]+>", RegexOptions.IgnoreCase);
-            string strOutput = objRegExp.Replace(html, "");
-            return strOutput;
+            return objRegExp.Replace(html, "");
         }
         
         public static string ExtractTextWithoutLinksFromHTML(string html)
@@ -151,9 +150,7 @@ namespace Mivolix.Tools
             // The lazy ".*?" with Singleline removes each link, title and script with its text, from
             // its opening tag to the nearest closing tag, keeping the text between separate pairs.
             objRegExp = new Regex("(<A .*?\\/A>)|(<TITLE.*?\\/TITLE>)|(<script.*?\\/script>)|(<[^>]+>)", RegexOptions.IgnoreCase | RegexOptions.Singleline);
-            string strOutput = objRegExp.Replace(simple, "");
-
-            return strOutput;
+            return objRegExp.Replace(simple, "");
         }
 
         public static string StripInvalidFileNameCharacters(string text)
@@ -163,8 +160,7 @@ namespace Mivolix.Tools
             // Keeps only ASCII letters, digits and underscores. Dots, spaces and non-ASCII letters
             // are also removed.
             objRegExp = new Regex("[^a-zA-Z0-9_]");
-            string strOutput2 = objRegExp.Replace(strOutput, "");
-            return strOutput2;
+            return objRegExp.Replace(strOutput, "");
         }
 
         public static string GetLastNLines(string text, int n)
@@ -209,8 +205,7 @@ namespace Mivolix.Tools
                     start = i + 1;
                 }
             }
-            string[] ret = retList.ToArray();
-            return ret;
+            return retList.ToArray();
         }
 
         public static string StripString(string s)

@@ -58,9 +58,8 @@ namespace Mivolix.EscPos
             try
             {
                 NetworkStream serverStream = m_clientSocket.GetStream();
-                byte[] outStream = data;
                 serverStream.WriteTimeout = 5000;
-                serverStream.Write(outStream, 0, outStream.Length);
+                serverStream.Write(data, 0, data.Length);
                 serverStream.Flush();
             }
             catch (Exception e)

@@ -15,7 +15,7 @@ namespace Mivolix.RTSC.ENPC
 
 		// STATIC VARIABLES.
 		private static NamedMonitor s_SendLock = new NamedMonitor();
-		private static readonly byte[] bytes = new byte[]{0x45, 0x50, 0x53, 0x4F, 0x4E, 0x50, 0x00, 0xFF, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00};
+		private static readonly byte[] DISCOVERY_REQUEST_BYTES = new byte[]{0x45, 0x50, 0x53, 0x4F, 0x4E, 0x50, 0x00, 0xFF, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00};
 		
 		// PRIVATE DATA.
 
@@ -97,7 +97,7 @@ namespace Mivolix.RTSC.ENPC
 							try
 							{
 								LogFile.WriteToLogFile ("@ENPCDetect sending UDP broadcast to " + bc_endpoint.Address.ToString (), "Info");
-								c.Send(bytes, bytes.Length, bc_endpoint);
+								c.Send(DISCOVERY_REQUEST_BYTES, DISCOVERY_REQUEST_BYTES.Length, bc_endpoint);
 							}
 							catch (Exception e)
 							{

@@ -129,11 +129,11 @@ namespace Mivolix.RTSC.ENPC
 				{
 					if (adapter.NetworkInterfaceType == NetworkInterfaceType.Wireless80211 || adapter.NetworkInterfaceType == NetworkInterfaceType.Ethernet)
 					{
-						foreach (UnicastIPAddressInformation ip2 in adapter.GetIPProperties().UnicastAddresses)
+						foreach (UnicastIPAddressInformation unicastAddress in adapter.GetIPProperties().UnicastAddresses)
 						{
-							if (ip2.Address.AddressFamily == AddressFamily.InterNetwork)
+							if (unicastAddress.Address.AddressFamily == AddressFamily.InterNetwork)
 							{
-								IPAddress a = ip2.Address;
+								IPAddress a = unicastAddress.Address;
 								_localAddressList.Add (a);
 							}
 						}

@@ -133,8 +133,7 @@ namespace Mivolix.RTSC.ENPC
 						{
 							if (unicastAddress.Address.AddressFamily == AddressFamily.InterNetwork)
 							{
-								IPAddress a = unicastAddress.Address;
-								_localAddressList.Add (a);
+								_localAddressList.Add (unicastAddress.Address);
 							}
 						}
 					}

@@ -332,7 +332,7 @@ namespace Mivolix.FirmwareUpdate
             String hash = Mivolix.REST.REST.GetMD5Hash(m_RCXFile.GetRCXFileSection(DataSectionIndex - 1).Data);
             String afterVersion = m_RCXFile.E_VersionNumber;
 
-            String header1 =
+            String header =
                         "--" + actualRequestBoundary + "\r\n" +
                         "Content-Disposition: form-data; name=\"request\"\r\n" +
                         "Content-Type: text/xml\r\n" +
@@ -340,7 +340,7 @@ namespace Mivolix.FirmwareUpdate
                         "<?xml version=\"1.0\" encoding=\"utf-8\"?>\r\n";
             if (m_Printer.GeneralInfo.ActiveConnection == "Wired")
             {
-                header1 = header1 +
+                header = header +
                         "<epos-utility xmlns=\"http://www.mivolix-pos.com/schemas/2012/02/epos-utility\">" +
                             "<mac-address>" + m_Printer.GeneralInfo.MACAddressWired + "</mac-address>" +        // MAC-Adresse adjust
                             "<update>" +
@@ -353,7 +353,7 @@ namespace Mivolix.FirmwareUpdate
             }
             else
             {
-                header1 = header1 +
+                header = header +
                          "<epos-utility xmlns=\"http://www.mivolix-pos.com/schemas/2012/02/epos-utility\">" +
                              "<mac-address>" + m_Printer.GeneralInfo.MACAddressWireless + "</mac-address>" +        // MAC-Adresse adjust
                              "<update>" +
@@ -364,13 +364,13 @@ namespace Mivolix.FirmwareUpdate
                              "</update>" +
                          "</epos-utility>";
             }
-            header1 = header1 +
+            header = header +
                         "\r\n" +
                         "--" + actualRequestBoundary + "\r\n" +
                         "Content-Disposition: form-data; name=\"file\"; filename=\"image.tar\"\r\n" +
                         "Content-Type: application/octet-stream\r\n" +
                         "\r\n";
-            String header2 =
+            String footer =
                         "\r\n" +
                         "--" + actualRequestBoundary + "--\r\n";
 
@@ -382,8 +382,8 @@ namespace Mivolix.FirmwareUpdate
             {
                 try
                 {
-                    byteData1 = Encoding.UTF8.GetBytes(header1);
-                    byteData2 = Encoding.UTF8.GetBytes(header2);
+                    byteData1 = Encoding.UTF8.GetBytes(header);
+                    byteData2 = Encoding.UTF8.GetBytes(footer);
                     success = true;
                 }
                 catch (OutOfMemoryException)

@@ -374,16 +374,16 @@ namespace Mivolix.FirmwareUpdate
                         "\r\n" +
                         "--" + actualRequestBoundary + "--\r\n";
 
-            Byte[] byteData1 = null;
-            Byte[] byteData2 = null;
+            Byte[] headerBytes = null;
+            Byte[] footerBytes = null;
 
             bool success = false;
             while (!success)
             {
                 try
                 {
-                    byteData1 = Encoding.UTF8.GetBytes(header);
-                    byteData2 = Encoding.UTF8.GetBytes(footer);
+                    headerBytes = Encoding.UTF8.GetBytes(header);
+                    footerBytes = Encoding.UTF8.GetBytes(footer);
                     success = true;
                 }
                 catch (OutOfMemoryException)
@@ -399,7 +399,7 @@ namespace Mivolix.FirmwareUpdate
             success = false;
             while (!success)
             {
-                response = SendToPrinterFWUpdate(HTTPVerbs.POST, byteData1, byteData2, m_RCXFile.GetRCXFileSection(DataSectionIndex - 1).Data, actualRequestBoundary, 600000);
+                response = SendToPrinterFWUpdate(HTTPVerbs.POST, headerBytes, footerBytes, m_RCXFile.GetRCXFileSection(DataSectionIndex - 1).Data, actualRequestBoundary, 600000);
                 if (response.Contains("Out of memory"))
                 {
                     //Wait a little

@@ -113,7 +113,7 @@ namespace Mivolix.FirmwareUpdate
             {
                 return -1;
             }
-            if (fileData[0] != 0x52 || fileData[1] != 0x43 || fileData[2] != 0x58) // ('R', 'C', 'X')
+            if (fileData[0] != RCXFileID[0] || fileData[1] != RCXFileID[1] || fileData[2] != RCXFileID[2]) // ('R', 'C', 'X')
             {
                 return -1;
             }

@@ -257,8 +257,7 @@ namespace Mivolix.FirmwareUpdate
                     String str = Encoding.UTF8.GetString(dataDelimiter);
                     if(str != RCXDataDelimiter)
                     {
-                        Exception ex = new Exception("Error in RCX data format (data delimiter)");
-                        throw ex;
+                        throw new Exception("Error in RCX data format (data delimiter)");
                     }
                 }
 

@@ -275,16 +275,16 @@ namespace Mivolix.RTSC.ENPC
 					s.Append (data [i].ToString ("X2"));
 				}
 
-                BriviBex.PrinterStatus status1 = new BriviBex.PrinterStatus(s.ToString());
-                BriviBex.PrinterStatus status2 = new BriviBex.PrinterStatus(s.ToString());
+                BriviBex.PrinterStatus storedStatus = new BriviBex.PrinterStatus(s.ToString());
+                BriviBex.PrinterStatus reportedStatus = new BriviBex.PrinterStatus(s.ToString());
 
                 ENPCPrinter p = m_Devices[endpoint.Address];
                 if (p != null)
                 {
-                    p.Status = status1;
+                    p.Status = storedStatus;
                 }
 
-				receiver(this, new EnpcStatusEventArgs (endpoint, status2));
+				receiver(this, new EnpcStatusEventArgs (endpoint, reportedStatus));
 			}
 			catch (Exception e)
 			{

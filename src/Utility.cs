@@ -19,21 +19,21 @@ public class KeyValuePair
     public bool Parse(string s)
     {
         bool bRet = true;
-        string s2 = s.Replace("\"", "");
-        int idx = s2.IndexOf("=");
-        if (idx == 0 && s2.Length > 1)
+        string unquoted = s.Replace("\"", "");
+        int idx = unquoted.IndexOf("=");
+        if (idx == 0 && unquoted.Length > 1)
         {
             Key = "";
-            Value = s2.Substring(1, s2.Length - 1);
+            Value = unquoted.Substring(1, unquoted.Length - 1);
         }
-        else if (idx > 0 && idx < (s2.Length - 1))
+        else if (idx > 0 && idx < (unquoted.Length - 1))
         {
-            Key = s2.Substring(0, idx);
-            Value = s2.Substring(idx + 1, s2.Length - (idx + 1));
+            Key = unquoted.Substring(0, idx);
+            Value = unquoted.Substring(idx + 1, unquoted.Length - (idx + 1));
         }
-        else if (idx > 0 && idx == (s2.Length - 1))
+        else if (idx > 0 && idx == (unquoted.Length - 1))
         {
-            Key = s2.Substring(0, idx);
+            Key = unquoted.Substring(0, idx);
             Value = "";
         }
         else

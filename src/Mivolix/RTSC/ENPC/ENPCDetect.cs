@@ -198,9 +198,9 @@ namespace Mivolix.RTSC.ENPC
 		public readonly IPAddress ip;
 		public readonly byte[] bytes;
 
-		public EnpcEventArgs(IPAddress ep, byte[] data)
+		public EnpcEventArgs(IPAddress address, byte[] data)
 		{
-			ip = ep;
+			ip = address;
 			bytes = data;
 		}
 	}

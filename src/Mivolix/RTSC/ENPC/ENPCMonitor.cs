@@ -182,9 +182,9 @@ namespace Mivolix.RTSC.ENPC
                     {
                         if (kvp.Value.UDPClient.Client != null)
                         {
-                            double elapsedTimeStamp = DateTime.Now.Subtract(kvp.Value.TimeStamp).TotalSeconds;
+                            double elapsedSeconds = DateTime.Now.Subtract(kvp.Value.TimeStamp).TotalSeconds;
 
-                            if (elapsedTimeStamp > m_PollingInterval / 1000 * 2)
+                            if (elapsedSeconds > m_PollingInterval / 1000 * 2)
                             {
                                 LogFile.WriteToLogFile ("ENPCMonitor: no response from printer " + new IPEndPoint(kvp.Key, PORT_NUMBER).ToString(), "Info");
 

@@ -254,8 +254,8 @@ namespace Mivolix.FirmwareUpdate
                     Int64 delimiterPos = dataSectionPos + m_RCXFileSections[sectionIndex].Size;
                     Array.Copy(fileData, delimiterPos, dataDelimiter, 0, RCXDataDelimiter.Length);
 
-                    String str = Encoding.UTF8.GetString(dataDelimiter);
-                    if(str != RCXDataDelimiter)
+                    String delimiterText = Encoding.UTF8.GetString(dataDelimiter);
+                    if(delimiterText != RCXDataDelimiter)
                     {
                         throw new Exception("Error in RCX data format (data delimiter)");
                     }

@@ -113,7 +113,7 @@ namespace Mivolix.FirmwareUpdate
             {
                 return -1;
             }
-            if (fileData[0] != 0x52 || fileData[1] != 0x43 || fileData[2] != 0x58) // ('R', 'C', 'X')
+            if (fileData[0] != RCXFileID[0] || fileData[1] != RCXFileID[1] || fileData[2] != RCXFileID[2]) // ('R', 'C', 'X')
             {
                 return -1;
             }
@@ -254,11 +254,10 @@ namespace Mivolix.FirmwareUpdate
                     Int64 delimiterPos = dataSectionPos + m_RCXFileSections[sectionIndex].Size;
                     Array.Copy(fileData, delimiterPos, dataDelimiter, 0, RCXDataDelimiter.Length);
 
-                    String str = Encoding.UTF8.GetString(dataDelimiter);
-                    if(str != RCXDataDelimiter)
+                    String delimiterText = Encoding.UTF8.GetString(dataDelimiter);
+                    if(delimiterText != RCXDataDelimiter)
                     {
-                        Exception ex = new Exception("Error in RCX data format (data delimiter)");
-                        throw ex;
+                        throw new Exception("Error in RCX data format (data delimiter)");
                     }
                 }
 

@@ -15,7 +15,7 @@ namespace Mivolix.RTSC.ENPC
 
 		// STATIC VARIABLES.
 		private static NamedMonitor s_SendLock = new NamedMonitor();
-		private static readonly byte[] bytes = new byte[]{0x45, 0x50, 0x53, 0x4F, 0x4E, 0x50, 0x00, 0xFF, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00};
+		private static readonly byte[] DISCOVERY_REQUEST_BYTES = new byte[]{0x45, 0x50, 0x53, 0x4F, 0x4E, 0x50, 0x00, 0xFF, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00};
 		
 		// PRIVATE DATA.
 
@@ -97,7 +97,7 @@ namespace Mivolix.RTSC.ENPC
 							try
 							{
 								LogFile.WriteToLogFile ("@ENPCDetect sending UDP broadcast to " + bc_endpoint.Address.ToString (), "Info");
-								c.Send(bytes, bytes.Length, bc_endpoint);
+								c.Send(DISCOVERY_REQUEST_BYTES, DISCOVERY_REQUEST_BYTES.Length, bc_endpoint);
 							}
 							catch (Exception e)
 							{
@@ -129,12 +129,11 @@ namespace Mivolix.RTSC.ENPC
 				{
 					if (adapter.NetworkInterfaceType == NetworkInterfaceType.Wireless80211 || adapter.NetworkInterfaceType == NetworkInterfaceType.Ethernet)
 					{
-						foreach (UnicastIPAddressInformation ip2 in adapter.GetIPProperties().UnicastAddresses)
+						foreach (UnicastIPAddressInformation unicastAddress in adapter.GetIPProperties().UnicastAddresses)
 						{
-							if (ip2.Address.AddressFamily == AddressFamily.InterNetwork)
+							if (unicastAddress.Address.AddressFamily == AddressFamily.InterNetwork)
 							{
-								IPAddress a = ip2.Address;
-								_localAddressList.Add (a);
+								_localAddressList.Add (unicastAddress.Address);
 							}
 						}
 					}
@@ -199,9 +198,9 @@ namespace Mivolix.RTSC.ENPC
 		public readonly IPAddress ip;
 		public readonly byte[] bytes;
 
-		public EnpcEventArgs(IPAddress ep, byte[] data)
+		public EnpcEventArgs(IPAddress address, byte[] data)
 		{
-			ip = ep;
+			ip = address;
 			bytes = data;
 		}
 	}

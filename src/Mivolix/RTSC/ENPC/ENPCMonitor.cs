@@ -182,9 +182,9 @@ namespace Mivolix.RTSC.ENPC
                     {
                         if (kvp.Value.UDPClient.Client != null)
                         {
-                            double elapsedTimeStamp = DateTime.Now.Subtract(kvp.Value.TimeStamp).TotalSeconds;
+                            double elapsedSeconds = DateTime.Now.Subtract(kvp.Value.TimeStamp).TotalSeconds;
 
-                            if (elapsedTimeStamp > m_PollingInterval / 1000 * 2)
+                            if (elapsedSeconds > m_PollingInterval / 1000 * 2)
                             {
                                 LogFile.WriteToLogFile ("ENPCMonitor: no response from printer " + new IPEndPoint(kvp.Key, PORT_NUMBER).ToString(), "Info");
 
@@ -275,16 +275,16 @@ namespace Mivolix.RTSC.ENPC
 					s.Append (data [i].ToString ("X2"));
 				}
 
-                BriviBex.PrinterStatus status1 = new BriviBex.PrinterStatus(s.ToString());
-                BriviBex.PrinterStatus status2 = new BriviBex.PrinterStatus(s.ToString());
+                BriviBex.PrinterStatus storedStatus = new BriviBex.PrinterStatus(s.ToString());
+                BriviBex.PrinterStatus reportedStatus = new BriviBex.PrinterStatus(s.ToString());
 
                 ENPCPrinter p = m_Devices[endpoint.Address];
                 if (p != null)
                 {
-                    p.Status = status1;
+                    p.Status = storedStatus;
                 }
 
-				receiver(this, new EnpcStatusEventArgs (endpoint, status2));
+				receiver(this, new EnpcStatusEventArgs (endpoint, reportedStatus));
 			}
 			catch (Exception e)
 			{

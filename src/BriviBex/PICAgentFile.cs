@@ -88,8 +88,8 @@ namespace BriviBex
 
             WriteToLogFile("Receiving file from download server...");
             // Timeout is 60000, presumably milliseconds, so one minute.
-            byte[] Data = REST.DownloadFromPICS(downloadURL, username, password, 60000);
-            if (Data != null)
+            byte[] data = REST.DownloadFromPICS(downloadURL, username, password, 60000);
+            if (data != null)
             {
                 try
                 {
@@ -100,12 +100,12 @@ namespace BriviBex
                         BinaryWriter writer = new BinaryWriter(fs);
                         if (writer != null)
                         {
-                            writer.Write(Data);
+                            writer.Write(data);
                             writer.Close();
                             fs.Close();
                             ret = 0;
-                            WriteToLogFile("Downloading the file successfully completed. Bytes downloaded: " + Data.GetLength(0));
-                            Data = null;
+                            WriteToLogFile("Downloading the file successfully completed. Bytes downloaded: " + data.GetLength(0));
+                            data = null;
                         }
                         else
                         {

@@ -165,8 +165,7 @@ namespace BriviBex
         public string GetNextEventID()
         {
             // Create a unique ID
-            string uuid = System.Guid.NewGuid().ToString();
-            return uuid;
+            return System.Guid.NewGuid().ToString();
         }
         #endregion
     }

@@ -40,7 +40,7 @@ namespace BriviBex
                     }
                     else if (args[i] == "-d")
                     {
-                        LogFile.LogVerbose = true; ;
+                        LogFile.LogVerbose = true;
                     }
                     else if (args[i] == "-v")
                     {

@@ -134,7 +134,7 @@ namespace BriviBex
                 LogFile.WriteToLogFile("SendStatusPeriod=" + m_configuration.SendStatusPeriod, "Info");
                 LogFile.WriteToLogFile("AuthenticationUserName=" + m_configuration.AuthenticationUserName, "Info");
                 // The password is always masked, whatever its length.
-                LogFile.WriteToLogFile("AuthenticationPassword=*" + "***", "Info");
+                LogFile.WriteToLogFile("AuthenticationPassword=****", "Info");
                 LogFile.WriteToLogFile("AllowUnsecurePrinters=" + m_configuration.AllowUnsecurePrinters.ToString(), "Info");
                 LogFile.WriteToLogFile("DiscoverPrintersAtStart=" + m_configuration.DiscoverPrintersAtStart.ToString(), "Info");
                 LogFile.WriteToLogFile("GetStatusFromPrintersPeriod=" + m_configuration.GetStatusFromPrintersPeriod, "Info");

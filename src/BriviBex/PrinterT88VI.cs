@@ -797,7 +797,7 @@ namespace BriviBex
         {
             // All three writes always run. The printer restarts only if all three succeed.
             int generalResult = WriteWirelessGeneralSettings(networkMode, ssid, adhocChannel, communicationStandard, authenticationMethod, encryptionMethod, defaultWEPKey, wepKey1, wepKey2, wepKey3, wepKey4, presharedKey, eapMethod, eapIdentity, peapPassword, eapCaCert, eapClCert, eapAnonymousIdentity);
-            int tcpipResult = WriteWirlessTCPIPSettings(ipAddressSettingMethod, usingAPIPA, ipAddress, subnetMask, gateway, usingARPPing);
+            int tcpipResult = WriteWirelessTCPIPSettings(ipAddressSettingMethod, usingAPIPA, ipAddress, subnetMask, gateway, usingARPPing);
             int dnsResult = WriteDNSSettings(dnsServerSettingMethod, dnsServerIPAddress1, dnsServerIPAddress2, dnsServerIPAddress3);
             if (generalResult == 0 && tcpipResult == 0 && dnsResult == 0)
             {
@@ -1055,7 +1055,7 @@ namespace BriviBex
         /// The wireless interface's TCP/IP settings are written through the same request as the
         /// wired ones.
         /// </summary>
-        private int WriteWirlessTCPIPSettings(string ipAddressSettingMethod, string usingAPIPA, string ipAddress, string subnetMask, string gateway, string usingARPPing)
+        private int WriteWirelessTCPIPSettings(string ipAddressSettingMethod, string usingAPIPA, string ipAddress, string subnetMask, string gateway, string usingARPPing)
         {
             return WriteWiredTCPIPSettings(ipAddressSettingMethod, usingAPIPA, ipAddress, subnetMask, gateway, usingARPPing);
         }

@@ -1054,7 +1054,7 @@ namespace BriviBex
                                                   encryptionMethod, defaultWEPKey, wepKey1, wepKey2, wepKey3, wepKey4,
                                                   presharedKey, eapMethod, eapIdentity, peapPassword, eapCaCert, eapClCert, eapAnonymousIdentity );
 
-            int rc2 = WriteWirlessTCPIPSettings( ipAddressSettingMethod, usingAPIPA, ipAddress, subnetMask, gateway, usingARPPing );
+            int rc2 = WriteWirelessTCPIPSettings( ipAddressSettingMethod, usingAPIPA, ipAddress, subnetMask, gateway, usingARPPing );
 
             int rc3 = WriteDNSSettings( dnsServerSettingMethod, dnsServerIPAddress1, dnsServerIPAddress2, dnsServerIPAddress3 );
 
@@ -1404,7 +1404,7 @@ namespace BriviBex
         /*
         * This method writes the wireless TCP/IP settings to the printer
         */
-        private int WriteWirlessTCPIPSettings( string ipAddressSettingMethod,
+        private int WriteWirelessTCPIPSettings( string ipAddressSettingMethod,
                                                string usingAPIPA,
                                                string ipAddress,
                                                string subnetMask,

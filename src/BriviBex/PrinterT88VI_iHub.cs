@@ -843,7 +843,7 @@ namespace BriviBex
                                              string usingARPPing )
         {
             // This is always "True", so W_PRIP1=1 is always sent.
-            string reboot = "True";
+            string prioritizeIPv4 = "True";
             int rc = -1;
             string postData = "";
             Configuration conf = Configuration.Instance;
@@ -885,7 +885,7 @@ namespace BriviBex
             }
             postData = postData + "&%7BRP_IP12E2%7D=Enable";
 
-            if( reboot.StartsWith( "T" ) )
+            if( prioritizeIPv4.StartsWith( "T" ) )
             {
                 postData = postData + "&W_PRIP1=1";
             }

@@ -1050,15 +1050,15 @@ namespace BriviBex
         {
             // All three writes are attempted even if an earlier one fails. The reset runs only
             // when all three return 0.
-            int rc = WriteWirelessGeneralSettings( networkMode, ssid, adhocChannel, communicationStandard, authenticationMethod,
+            int generalResult = WriteWirelessGeneralSettings( networkMode, ssid, adhocChannel, communicationStandard, authenticationMethod,
                                                   encryptionMethod, defaultWEPKey, wepKey1, wepKey2, wepKey3, wepKey4,
                                                   presharedKey, eapMethod, eapIdentity, peapPassword, eapCaCert, eapClCert, eapAnonymousIdentity );
 
-            int rc2 = WriteWirelessTCPIPSettings( ipAddressSettingMethod, usingAPIPA, ipAddress, subnetMask, gateway, usingARPPing );
+            int tcpipResult = WriteWirelessTCPIPSettings( ipAddressSettingMethod, usingAPIPA, ipAddress, subnetMask, gateway, usingARPPing );
 
-            int rc3 = WriteDNSSettings( dnsServerSettingMethod, dnsServerIPAddress1, dnsServerIPAddress2, dnsServerIPAddress3 );
+            int dnsResult = WriteDNSSettings( dnsServerSettingMethod, dnsServerIPAddress1, dnsServerIPAddress2, dnsServerIPAddress3 );
 
-            if( rc == 0 && rc2 == 0 && rc3 == 0 )
+            if( generalResult == 0 && tcpipResult == 0 && dnsResult == 0 )
             {
                 ResetPrinter();
                 return 0;

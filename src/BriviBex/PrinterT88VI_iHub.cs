@@ -209,12 +209,12 @@ namespace BriviBex
 
                 // Two commands are sent in this fixed order with a 100 ms pause between them. Any
                 // exception from opening, sending or closing is reported as -1.
-                Byte[] cmdData = new Byte[8] { 0x1D, 0x28, 0x45, 0x03, 0x00, 0x01, 0x49, 0x4E };
-                printer.sendData( cmdData );
+                Byte[] enterCommand = new Byte[8] { 0x1D, 0x28, 0x45, 0x03, 0x00, 0x01, 0x49, 0x4E };
+                printer.sendData( enterCommand );
                 Thread.Sleep( 100 );
 
-                Byte[] cmdData2 = new Byte[9] { 0x1D, 0x28, 0x45, 0x04, 0x00, 0x02, 0x4F, 0x55, 0x54 };
-                printer.sendData( cmdData2 );
+                Byte[] exitCommand = new Byte[9] { 0x1D, 0x28, 0x45, 0x04, 0x00, 0x02, 0x4F, 0x55, 0x54 };
+                printer.sendData( exitCommand );
 
                 printer.closePrinter();
 

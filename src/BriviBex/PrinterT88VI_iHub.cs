@@ -742,8 +742,6 @@ namespace BriviBex
                 }
             }
 
-            string s5 = "";
-
             JArray clientCert, caCert;
 
             clientCert = new JArray(
@@ -782,7 +780,7 @@ namespace BriviBex
                                         );
 
          
-            JObject o5 = new JObject(
+            JObject certificateList = new JObject(
                                 new JProperty("CertificateList",
                                     new JObject(
                                         new JProperty("PrinterID", GeneralInfo.PrinterID),
@@ -793,9 +791,7 @@ namespace BriviBex
                                     )
                                 );
 
-            s5 = o5.ToString(Formatting.None);
-
-            return s5;
+            return certificateList.ToString(Formatting.None);
         }
 
         public override int WriteWiredLanSettingsToPrinter( string ipAddressSettingMethod,

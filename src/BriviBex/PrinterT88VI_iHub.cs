@@ -32,7 +32,6 @@ namespace BriviBex
         {
             int rc = -1;
             string postData = "";
-            Configuration conf = Configuration.Instance;
             string response = "";
 
             // The printer expects the current password followed by the new password twice. The
@@ -78,7 +77,6 @@ namespace BriviBex
             else
             {
                 WriteToLogFile( "Sending certificate to printer", "None" );
-                Configuration conf = Configuration.Instance;
 
                 // Base64Data must be valid Base64, otherwise Convert.FromBase64String throws a
                 // FormatException.
@@ -233,8 +231,6 @@ namespace BriviBex
         public override int FactoryResetPrinter()
         {
             int rc = -1;
-            Configuration conf = Configuration.Instance;
-            string response = "";
 
             // Guards against a second factory reset starting while one is running. The repeated
             // call still reports 0.
@@ -258,7 +254,7 @@ namespace BriviBex
                 Database.Instance.UpdatePrinter( this );
             }
 
-            response =  REST.SendToPrinter( REST.HTTPVerbs.GET, GeneralInfo.IPAddress + "/webconfig/factory_reset.cgi",
+            REST.SendToPrinter( REST.HTTPVerbs.GET, GeneralInfo.IPAddress + "/webconfig/factory_reset.cgi",
                                          "", UserName, Password, "Basic", 60000 );
 
 
@@ -273,7 +269,6 @@ namespace BriviBex
 
         public override string ReadGeneralInfo()
         {
-            Configuration conf = Configuration.Instance;
             string response = "";
             string json = "";
             WriteToLogFile( "Reading general info from printer", "None" );
@@ -338,7 +333,6 @@ namespace BriviBex
 
         public override string ReadWiredLanSettings()
         {
-            Configuration conf = Configuration.Instance;
             string response = "";
             WriteToLogFile( "Reading TCP/IP settings from printer", "None" );
 
@@ -439,7 +433,6 @@ namespace BriviBex
 
         public override string ReadWirelessLanSettings()
         {
-            Configuration conf = Configuration.Instance;
             string response = "";
             WriteToLogFile( "Reading wireless general settings from printer", "None" );
 
@@ -631,8 +624,6 @@ namespace BriviBex
             Configuration conf = Configuration.Instance;
             string response = "";
             WriteToLogFile( "Reading certificate list from printer", "None" );
-
-            string json = "";
 
             response = REST.SendToPrinter( REST.HTTPVerbs.GET, GeneralInfo.IPAddress + "/CcertList_detail.htm", "", UserName, Password, "Basic", 60000 );
 
@@ -842,7 +833,6 @@ namespace BriviBex
             string prioritizeIPv4 = "True";
             int rc = -1;
             string postData = "";
-            Configuration conf = Configuration.Instance;
             WriteToLogFile( "Writing wired TCP/IP settings to printer", "None" );
 
             // Only the exact text "Manual" selects a manual address (W_IP8=1). Any other value

@@ -82,14 +82,14 @@ namespace BriviBex
                 // FormatException.
                 Byte[] byteData = Convert.FromBase64String( uploadData.Base64Data );
 
-                string format = "------WebKitFormBoundarya7PmyBwRrFzD1Vid";
+                string boundaryLine = "------WebKitFormBoundarya7PmyBwRrFzD1Vid";
                 string boundary = "----WebKitFormBoundarya7PmyBwRrFzD1Vid";
                 string header = "";
                 string n = "\r\n";
-                header = format + n;
+                header = boundaryLine + n;
                 header = header + "Content-Disposition: form-data; name=\"W_CI1\"" + n + n;
                 header = header + "1" + n;
-                header = header + format + n;
+                header = header + boundaryLine + n;
                 // Info2 becomes the uploaded file name and Info3 is sent as field W_CI3. The
                 // certificate is always declared as application/x-pkcs12, whether the extension is
                 // pfx or p12.
@@ -97,10 +97,10 @@ namespace BriviBex
                 header = header + "Content-Type: application/x-pkcs12" + n + n;
                 byte[] headerBytes = System.Text.Encoding.UTF8.GetBytes( header );
 
-                header = n + format + n;
+                header = n + boundaryLine + n;
                 header = header + "Content-Disposition: form-data; name=\"W_CI3\"" + n + n;
                 header = header + uploadData.Info3 + n;
-                header = header + format + "--" + n;
+                header = header + boundaryLine + "--" + n;
                 byte[] footerBytes = System.Text.Encoding.UTF8.GetBytes( header );
 
                 // The body is the multipart header, then the raw certificate bytes, then the

@@ -107,12 +107,12 @@ namespace BriviBex
                 // footer. The delimiter lines carry two more leading dashes than the boundary
                 // passed to the request, because a multipart delimiter is "--" followed by the
                 // boundary. The closing delimiter ends with an extra "--".
-                byte[] final = new byte[headerBytes.Length + byteData.Length + footerBytes.Length];
-                Array.Copy( headerBytes, 0, final, 0, headerBytes.Length );
-                Array.Copy( byteData, 0, final, headerBytes.Length, byteData.Length );
-                Array.Copy( footerBytes, 0, final, headerBytes.Length + byteData.Length, footerBytes.Length );
+                byte[] body = new byte[headerBytes.Length + byteData.Length + footerBytes.Length];
+                Array.Copy( headerBytes, 0, body, 0, headerBytes.Length );
+                Array.Copy( byteData, 0, body, headerBytes.Length, byteData.Length );
+                Array.Copy( footerBytes, 0, body, headerBytes.Length + byteData.Length, footerBytes.Length );
 
-                rc = REST.SendToPrinterBinary( GeneralInfo.IPAddress + "/webconfig/cert_import.cgi", final, boundary, UserName, Password, "Basic", 10000 );
+                rc = REST.SendToPrinterBinary( GeneralInfo.IPAddress + "/webconfig/cert_import.cgi", body, boundary, UserName, Password, "Basic", 10000 );
 
             }
 

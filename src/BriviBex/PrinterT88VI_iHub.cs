@@ -270,7 +270,6 @@ namespace BriviBex
         public override string ReadGeneralInfo()
         {
             string response = "";
-            string json = "";
             WriteToLogFile( "Reading general info from printer", "None" );
 
             response = REST.SendToPrinter( REST.HTTPVerbs.GET, GeneralInfo.IPAddress + "/istatus.htm", "", UserName, Password, "Basic", 60000 );
@@ -316,7 +315,7 @@ namespace BriviBex
             GeneralInfo.AdministratorName = Tools.Tools.GetSubString( response, "Administrator Name", "white-space\">", "</div>" );
             GeneralInfo.ActiveConnection = "Wired";
 
-            json = "{ \"General\": " +
+            return "{ \"General\": " +
                    "{ \"FriendlyName\": " + JsonConvert.ToString( GeneralInfo.FriendlyName ) + ", " +
                    "\"PrinterModel\": \"" + GeneralInfo.PrinterModel + "\", " +
                    "\"UIBModel\": \"" + GeneralInfo.UIBModel + "\", " +
@@ -328,7 +327,6 @@ namespace BriviBex
                    "\"LocationName\": " + JsonConvert.ToString( GeneralInfo.LocationName ) + ", " +
                    "\"AdministratorName\": " + JsonConvert.ToString( GeneralInfo.AdministratorName ) + ", " +
                    "\"ActiveConnection\": \"" + GeneralInfo.ActiveConnection + "\" } }";
-            return json;
         }
 
         public override string ReadWiredLanSettings()
@@ -1399,8 +1397,7 @@ namespace BriviBex
         {
             // Wireless TCP/IP settings are written through the same page and fields as the wired
             // ones.
-            int rc = WriteWiredTCPIPSettings( ipAddressSettingMethod, usingAPIPA, ipAddress, subnetMask, gateway, usingARPPing );
-            return rc;
+            return WriteWiredTCPIPSettings( ipAddressSettingMethod, usingAPIPA, ipAddress, subnetMask, gateway, usingARPPing );
         }
 
         /*

@@ -100,8 +100,7 @@ namespace BriviBex
 
             // This upload uses a 10-second timeout, where the other printer requests here use 60
             // seconds.
-            string response = Mivolix.REST.REST.SendToPrinterBinary(GeneralInfo.IPAddress + "/webconfig/cert_import.cgi", body, boundary, UserName, Password, "Basic", 10000);
-            return response;
+            return Mivolix.REST.REST.SendToPrinterBinary(GeneralInfo.IPAddress + "/webconfig/cert_import.cgi", body, boundary, UserName, Password, "Basic", 10000);
         }
 
         protected override bool CanDoFirmwareUpdate()
@@ -262,8 +261,7 @@ namespace BriviBex
             // The JSON is built by string concatenation. The friendly name, location and
             // administrator name are written through JsonConvert.ToString, so a quote or backslash
             // in them is escaped.
-            string json = "{ \"General\": { \"FriendlyName\": " + JsonConvert.ToString(GeneralInfo.FriendlyName) + ", \"PrinterModel\": \"" + GeneralInfo.PrinterModel + "\", \"UIBModel\": \"" + GeneralInfo.UIBModel + "\", \"SerialNumber\": \"" + GeneralInfo.SerialNumber + "\", \"FirmwareVersion\": \"" + GeneralInfo.FirmwareVersion + "\", \"MACAddressWired\": \"" + GeneralInfo.MACAddressWired + "\", \"MACAddressWireless\": \"" + GeneralInfo.MACAddressWireless + "\", \"BluetoothAddress\": \"" + GeneralInfo.BluetoothAddress + "\", \"LocationName\": " + JsonConvert.ToString(GeneralInfo.LocationName) + ", \"AdministratorName\": " + JsonConvert.ToString(GeneralInfo.AdministratorName) + ", \"ActiveConnection\": \"" + GeneralInfo.ActiveConnection + "\" } }";
-            return json;
+            return "{ \"General\": { \"FriendlyName\": " + JsonConvert.ToString(GeneralInfo.FriendlyName) + ", \"PrinterModel\": \"" + GeneralInfo.PrinterModel + "\", \"UIBModel\": \"" + GeneralInfo.UIBModel + "\", \"SerialNumber\": \"" + GeneralInfo.SerialNumber + "\", \"FirmwareVersion\": \"" + GeneralInfo.FirmwareVersion + "\", \"MACAddressWired\": \"" + GeneralInfo.MACAddressWired + "\", \"MACAddressWireless\": \"" + GeneralInfo.MACAddressWireless + "\", \"BluetoothAddress\": \"" + GeneralInfo.BluetoothAddress + "\", \"LocationName\": " + JsonConvert.ToString(GeneralInfo.LocationName) + ", \"AdministratorName\": " + JsonConvert.ToString(GeneralInfo.AdministratorName) + ", \"ActiveConnection\": \"" + GeneralInfo.ActiveConnection + "\" } }";
         }
 
         public override string ReadWiredLanSettings()

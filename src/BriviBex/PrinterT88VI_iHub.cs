@@ -660,11 +660,11 @@ namespace BriviBex
                 certInfo = certInfo.Replace( "&amp;nbsp;", "" );
                 certInfo = certInfo.Replace( "&amp;", "" );
                 certInfo = certInfo.Replace( "&nbsp;", "" );
-                string[] s = certInfo.Split( ',' );
+                string[] fields = certInfo.Split( ',' );
 
                 MivolixJSONPICSCertificateInfo cert = new MivolixJSONPICSCertificateInfo();
                 cert.Index = i + 1;
-                switch( s[0] )
+                switch( fields[0] )
                 {
                     case "0": cert.Status = "Unused"; break;
                     case "1": cert.Status = "Used"; break;
@@ -673,16 +673,16 @@ namespace BriviBex
 
                 // Status "2" means the slot is empty, and such slots are left out of the list.
                 // Field positions 3 and 9 are not used.
-                if( s[0] != "2" )
+                if( fields[0] != "2" )
                 {
-                    cert.Subject = s[1];
-                    cert.Issuer = s[2];
-                    cert.SerialNumber = s[4];
-                    cert.SignatureAlgorithm = s[5];
-                    cert.ValidFrom = s[6];
-                    cert.ValidTo = s[7];
-                    cert.SubjectPublicKeyInfo = s[8];
-                    cert.FingerPrint = s[10];
+                    cert.Subject = fields[1];
+                    cert.Issuer = fields[2];
+                    cert.SerialNumber = fields[4];
+                    cert.SignatureAlgorithm = fields[5];
+                    cert.ValidFrom = fields[6];
+                    cert.ValidTo = fields[7];
+                    cert.SubjectPublicKeyInfo = fields[8];
+                    cert.FingerPrint = fields[10];
                     clientCertList.Add( cert );
                 }
             }
@@ -698,17 +698,17 @@ namespace BriviBex
                 certInfo = certInfo.Replace("&amp;nbsp;", "");
                 certInfo = certInfo.Replace("&amp;", "");
                 certInfo = certInfo.Replace("&nbsp;", "");
-                string[] s = certInfo.Split( ',' );
+                string[] fields = certInfo.Split( ',' );
 
                 MivolixJSONPICSCertificateInfo cert = new MivolixJSONPICSCertificateInfo();
                 cert.Index = i + 1;
-                switch( s[0] )
+                switch( fields[0] )
                 {
                     case "0": cert.Status = "Unused"; break;
                     case "1": cert.Status = "Used"; break;
                     case "2": cert.Status = "No Certificate"; break;
                 }
-                switch( s[1] )
+                switch( fields[1] )
                 {
                     case "0": cert.Type = "root"; break;
                     case "1": cert.Type = "middle"; break;
@@ -717,16 +717,16 @@ namespace BriviBex
 
                 // Empty CA slots are skipped, as with client certificates. Field positions 4 and
                 // 10 are not used.
-                if( s[0] != "2" )
+                if( fields[0] != "2" )
                 {
-                    cert.Subject = s[2];
-                    cert.Issuer = s[3];
-                    cert.SerialNumber = s[5];
-                    cert.SignatureAlgorithm = s[6];
-                    cert.ValidFrom = s[7];
-                    cert.ValidTo = s[8];
-                    cert.SubjectPublicKeyInfo = s[9];
-                    cert.FingerPrint = s[11];
+                    cert.Subject = fields[2];
+                    cert.Issuer = fields[3];
+                    cert.SerialNumber = fields[5];
+                    cert.SignatureAlgorithm = fields[6];
+                    cert.ValidFrom = fields[7];
+                    cert.ValidTo = fields[8];
+                    cert.SubjectPublicKeyInfo = fields[9];
+                    cert.FingerPrint = fields[11];
                     caCertList.Add( cert );
                 }
             }

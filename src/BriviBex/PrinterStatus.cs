@@ -43,8 +43,7 @@ namespace BriviBex
                     for ( int i = 0; i < 4; i++ )
                     {
                         string hexOctet = asbString.Substring( i * 2, 2 );
-                        Byte val = Convert.ToByte( hexOctet, 16 );
-                        ASBBytes[i] = val;
+                        ASBBytes[i] = Convert.ToByte( hexOctet, 16 );
                     }
                     StatusValid = true;
                 }
@@ -126,8 +125,7 @@ namespace BriviBex
                 {
                     Array.Reverse( byteArray );
                 }
-                int asbInt = BitConverter.ToInt32( byteArray, 0 );
-                return asbInt;
+                return BitConverter.ToInt32( byteArray, 0 );
             }
             else
             {
@@ -142,9 +140,7 @@ namespace BriviBex
             {
                 // This gives uppercase hex with the dashes removed, e.g. "08000000", which the
                 // string constructor can parse back. An invalid status gives "".
-                string asbString = BitConverter.ToString( ASBBytes ).Replace( "-", "" );
-
-                return asbString;
+                return BitConverter.ToString( ASBBytes ).Replace( "-", "" );
             }
             else
             {
@@ -390,13 +386,11 @@ namespace BriviBex
         // GetJSONText()
         public string GetJSONText()
         {
-            string jsonText = "";
-
             // This JSON is built by hand, and only the two string values are quoted.
             // BatteryOffline, PaperFeed, PanelSwitchPressed, MechanicalError, BatteryAmount and
             // ACAdapterConnected are fixed and never derived from the bytes. The bytes are read
             // even when NoResponse is true, and a status with no bytes reads as all bits clear.
-            jsonText = "{ \"PrinterStatus\": { " +
+            return "{ \"PrinterStatus\": { " +
                 "\"NoResponse\": " + ( StatusValid != true ).ToString().ToLower() +
                 ", \"DrawerKickPin\": \"" + GetDrawerKickPin() + "\"" +
                 ", \"BatteryOffline\": false" +
@@ -412,8 +406,6 @@ namespace BriviBex
                 ", \"BatteryAmount\": 0" +
                 ", \"ACAdapterConnected\": false" +
                 " } }";
-
-            return jsonText;
         }
 
         // ToString()
@@ -421,7 +413,7 @@ namespace BriviBex
         {
             // Values are written as 1/0 through To10String. Like the JSON, a status with no bytes
             // reads as all bits clear.
-            string statusText = string.Format(
+            return string.Format(
                 "StatusValid={0}," +
                 "Online={1}," +
                 "CoverOpen={2}," +
@@ -440,7 +432,6 @@ namespace BriviBex
                 IsErrAutoCutter().To10String(),
                 IsErrAutoRecoverable().To10String(),
                 IsErrUnrecoverable().To10String() );
-            return statusText;
         }
     }
 }

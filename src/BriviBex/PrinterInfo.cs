@@ -20,8 +20,7 @@ namespace BriviBex
         /// </summary>
         public string ToJSON()
         {
-            string json = JsonConvert.SerializeObject(this);
-            return json;
+            return JsonConvert.SerializeObject(this);
         }
         /// <summary>
         /// The public fields are listed, via GetFields, since PrinterGeneralInfo keeps its data in

@@ -29,10 +29,10 @@ namespace BriviBex
         public override string ToString()
         {
             string asciiStr = "";
-            foreach (FieldInfo prop in this.GetType().GetFields())
+            foreach (FieldInfo field in this.GetType().GetFields())
             {
                 // Each entry ends in a newline, and null values print as nothing after the "=".
-                asciiStr += string.Format("{0}={1}\n", prop.Name, prop.GetValue(this));
+                asciiStr += string.Format("{0}={1}\n", field.Name, field.GetValue(this));
             }
             return asciiStr;
         }

@@ -32,7 +32,6 @@ namespace BriviBex
         {
             int rc = -1;
             string postData = "";
-            Configuration conf = Configuration.Instance;
             string response = "";
 
             // The printer expects the current password followed by the new password twice. The
@@ -78,20 +77,19 @@ namespace BriviBex
             else
             {
                 WriteToLogFile( "Sending certificate to printer", "None" );
-                Configuration conf = Configuration.Instance;
 
                 // Base64Data must be valid Base64, otherwise Convert.FromBase64String throws a
                 // FormatException.
                 Byte[] byteData = Convert.FromBase64String( uploadData.Base64Data );
 
-                string format = "------WebKitFormBoundarya7PmyBwRrFzD1Vid";
+                string boundaryLine = "------WebKitFormBoundarya7PmyBwRrFzD1Vid";
                 string boundary = "----WebKitFormBoundarya7PmyBwRrFzD1Vid";
                 string header = "";
                 string n = "\r\n";
-                header = format + n;
+                header = boundaryLine + n;
                 header = header + "Content-Disposition: form-data; name=\"W_CI1\"" + n + n;
                 header = header + "1" + n;
-                header = header + format + n;
+                header = header + boundaryLine + n;
                 // Info2 becomes the uploaded file name and Info3 is sent as field W_CI3. The
                 // certificate is always declared as application/x-pkcs12, whether the extension is
                 // pfx or p12.
@@ -99,22 +97,22 @@ namespace BriviBex
                 header = header + "Content-Type: application/x-pkcs12" + n + n;
                 byte[] headerBytes = System.Text.Encoding.UTF8.GetBytes( header );
 
-                header = n + format + n;
+                header = n + boundaryLine + n;
                 header = header + "Content-Disposition: form-data; name=\"W_CI3\"" + n + n;
                 header = header + uploadData.Info3 + n;
-                header = header + format + "--" + n;
+                header = header + boundaryLine + "--" + n;
                 byte[] footerBytes = System.Text.Encoding.UTF8.GetBytes( header );
 
                 // The body is the multipart header, then the raw certificate bytes, then the
                 // footer. The delimiter lines carry two more leading dashes than the boundary
                 // passed to the request, because a multipart delimiter is "--" followed by the
                 // boundary. The closing delimiter ends with an extra "--".
-                byte[] final = new byte[headerBytes.Length + byteData.Length + footerBytes.Length];
-                Array.Copy( headerBytes, 0, final, 0, headerBytes.Length );
-                Array.Copy( byteData, 0, final, headerBytes.Length, byteData.Length );
-                Array.Copy( footerBytes, 0, final, headerBytes.Length + byteData.Length, footerBytes.Length );
+                byte[] body = new byte[headerBytes.Length + byteData.Length + footerBytes.Length];
+                Array.Copy( headerBytes, 0, body, 0, headerBytes.Length );
+                Array.Copy( byteData, 0, body, headerBytes.Length, byteData.Length );
+                Array.Copy( footerBytes, 0, body, headerBytes.Length + byteData.Length, footerBytes.Length );
 
-                rc = REST.SendToPrinterBinary( GeneralInfo.IPAddress + "/webconfig/cert_import.cgi", final, boundary, UserName, Password, "Basic", 10000 );
+                rc = REST.SendToPrinterBinary( GeneralInfo.IPAddress + "/webconfig/cert_import.cgi", body, boundary, UserName, Password, "Basic", 10000 );
 
             }
 
@@ -209,12 +207,12 @@ namespace BriviBex
 
                 // Two commands are sent in this fixed order with a 100 ms pause between them. Any
                 // exception from opening, sending or closing is reported as -1.
-                Byte[] cmdData = new Byte[8] { 0x1D, 0x28, 0x45, 0x03, 0x00, 0x01, 0x49, 0x4E };
-                printer.sendData( cmdData );
+                Byte[] enterCommand = new Byte[8] { 0x1D, 0x28, 0x45, 0x03, 0x00, 0x01, 0x49, 0x4E };
+                printer.sendData( enterCommand );
                 Thread.Sleep( 100 );
 
-                Byte[] cmdData2 = new Byte[9] { 0x1D, 0x28, 0x45, 0x04, 0x00, 0x02, 0x4F, 0x55, 0x54 };
-                printer.sendData( cmdData2 );
+                Byte[] exitCommand = new Byte[9] { 0x1D, 0x28, 0x45, 0x04, 0x00, 0x02, 0x4F, 0x55, 0x54 };
+                printer.sendData( exitCommand );
 
                 printer.closePrinter();
 
@@ -233,8 +231,6 @@ namespace BriviBex
         public override int FactoryResetPrinter()
         {
             int rc = -1;
-            Configuration conf = Configuration.Instance;
-            string response = "";
 
             // Guards against a second factory reset starting while one is running. The repeated
             // call still reports 0.
@@ -258,7 +254,7 @@ namespace BriviBex
                 Database.Instance.UpdatePrinter( this );
             }
 
-            response =  REST.SendToPrinter( REST.HTTPVerbs.GET, GeneralInfo.IPAddress + "/webconfig/factory_reset.cgi",
+            REST.SendToPrinter( REST.HTTPVerbs.GET, GeneralInfo.IPAddress + "/webconfig/factory_reset.cgi",
                                          "", UserName, Password, "Basic", 60000 );
 
 
@@ -273,9 +269,7 @@ namespace BriviBex
 
         public override string ReadGeneralInfo()
         {
-            Configuration conf = Configuration.Instance;
             string response = "";
-            string json = "";
             WriteToLogFile( "Reading general info from printer", "None" );
 
             response = REST.SendToPrinter( REST.HTTPVerbs.GET, GeneralInfo.IPAddress + "/istatus.htm", "", UserName, Password, "Basic", 60000 );
@@ -321,7 +315,7 @@ namespace BriviBex
             GeneralInfo.AdministratorName = Tools.Tools.GetSubString( response, "Administrator Name", "white-space\">", "</div>" );
             GeneralInfo.ActiveConnection = "Wired";
 
-            json = "{ \"General\": " +
+            return "{ \"General\": " +
                    "{ \"FriendlyName\": " + JsonConvert.ToString( GeneralInfo.FriendlyName ) + ", " +
                    "\"PrinterModel\": \"" + GeneralInfo.PrinterModel + "\", " +
                    "\"UIBModel\": \"" + GeneralInfo.UIBModel + "\", " +
@@ -333,12 +327,10 @@ namespace BriviBex
                    "\"LocationName\": " + JsonConvert.ToString( GeneralInfo.LocationName ) + ", " +
                    "\"AdministratorName\": " + JsonConvert.ToString( GeneralInfo.AdministratorName ) + ", " +
                    "\"ActiveConnection\": \"" + GeneralInfo.ActiveConnection + "\" } }";
-            return json;
         }
 
         public override string ReadWiredLanSettings()
         {
-            Configuration conf = Configuration.Instance;
             string response = "";
             WriteToLogFile( "Reading TCP/IP settings from printer", "None" );
 
@@ -439,7 +431,6 @@ namespace BriviBex
 
         public override string ReadWirelessLanSettings()
         {
-            Configuration conf = Configuration.Instance;
             string response = "";
             WriteToLogFile( "Reading wireless general settings from printer", "None" );
 
@@ -632,8 +623,6 @@ namespace BriviBex
             string response = "";
             WriteToLogFile( "Reading certificate list from printer", "None" );
 
-            string json = "";
-
             response = REST.SendToPrinter( REST.HTTPVerbs.GET, GeneralInfo.IPAddress + "/CcertList_detail.htm", "", UserName, Password, "Basic", 60000 );
 
             if( string.IsNullOrEmpty( response ) )
@@ -671,11 +660,11 @@ namespace BriviBex
                 certInfo = certInfo.Replace( "&amp;nbsp;", "" );
                 certInfo = certInfo.Replace( "&amp;", "" );
                 certInfo = certInfo.Replace( "&nbsp;", "" );
-                string[] s = certInfo.Split( ',' );
+                string[] fields = certInfo.Split( ',' );
 
                 MivolixJSONPICSCertificateInfo cert = new MivolixJSONPICSCertificateInfo();
                 cert.Index = i + 1;
-                switch( s[0] )
+                switch( fields[0] )
                 {
                     case "0": cert.Status = "Unused"; break;
                     case "1": cert.Status = "Used"; break;
@@ -684,16 +673,16 @@ namespace BriviBex
 
                 // Status "2" means the slot is empty, and such slots are left out of the list.
                 // Field positions 3 and 9 are not used.
-                if( s[0] != "2" )
+                if( fields[0] != "2" )
                 {
-                    cert.Subject = s[1];
-                    cert.Issuer = s[2];
-                    cert.SerialNumber = s[4];
-                    cert.SignatureAlgorithm = s[5];
-                    cert.ValidFrom = s[6];
-                    cert.ValidTo = s[7];
-                    cert.SubjectPublicKeyInfo = s[8];
-                    cert.FingerPrint = s[10];
+                    cert.Subject = fields[1];
+                    cert.Issuer = fields[2];
+                    cert.SerialNumber = fields[4];
+                    cert.SignatureAlgorithm = fields[5];
+                    cert.ValidFrom = fields[6];
+                    cert.ValidTo = fields[7];
+                    cert.SubjectPublicKeyInfo = fields[8];
+                    cert.FingerPrint = fields[10];
                     clientCertList.Add( cert );
                 }
             }
@@ -709,17 +698,17 @@ namespace BriviBex
                 certInfo = certInfo.Replace("&amp;nbsp;", "");
                 certInfo = certInfo.Replace("&amp;", "");
                 certInfo = certInfo.Replace("&nbsp;", "");
-                string[] s = certInfo.Split( ',' );
+                string[] fields = certInfo.Split( ',' );
 
                 MivolixJSONPICSCertificateInfo cert = new MivolixJSONPICSCertificateInfo();
                 cert.Index = i + 1;
-                switch( s[0] )
+                switch( fields[0] )
                 {
                     case "0": cert.Status = "Unused"; break;
                     case "1": cert.Status = "Used"; break;
                     case "2": cert.Status = "No Certificate"; break;
                 }
-                switch( s[1] )
+                switch( fields[1] )
                 {
                     case "0": cert.Type = "root"; break;
                     case "1": cert.Type = "middle"; break;
@@ -728,21 +717,19 @@ namespace BriviBex
 
                 // Empty CA slots are skipped, as with client certificates. Field positions 4 and
                 // 10 are not used.
-                if( s[0] != "2" )
+                if( fields[0] != "2" )
                 {
-                    cert.Subject = s[2];
-                    cert.Issuer = s[3];
-                    cert.SerialNumber = s[5];
-                    cert.SignatureAlgorithm = s[6];
-                    cert.ValidFrom = s[7];
-                    cert.ValidTo = s[8];
-                    cert.SubjectPublicKeyInfo = s[9];
-                    cert.FingerPrint = s[11];
+                    cert.Subject = fields[2];
+                    cert.Issuer = fields[3];
+                    cert.SerialNumber = fields[5];
+                    cert.SignatureAlgorithm = fields[6];
+                    cert.ValidFrom = fields[7];
+                    cert.ValidTo = fields[8];
+                    cert.SubjectPublicKeyInfo = fields[9];
+                    cert.FingerPrint = fields[11];
                     caCertList.Add( cert );
                 }
             }
-
-            string s5 = "";
 
             JArray clientCert, caCert;
 
@@ -782,7 +769,7 @@ namespace BriviBex
                                         );
 
          
-            JObject o5 = new JObject(
+            JObject certificateList = new JObject(
                                 new JProperty("CertificateList",
                                     new JObject(
                                         new JProperty("PrinterID", GeneralInfo.PrinterID),
@@ -793,9 +780,7 @@ namespace BriviBex
                                     )
                                 );
 
-            s5 = o5.ToString(Formatting.None);
-
-            return s5;
+            return certificateList.ToString(Formatting.None);
         }
 
         public override int WriteWiredLanSettingsToPrinter( string ipAddressSettingMethod,
@@ -843,10 +828,9 @@ namespace BriviBex
                                              string usingARPPing )
         {
             // This is always "True", so W_PRIP1=1 is always sent.
-            string reboot = "True";
+            string prioritizeIPv4 = "True";
             int rc = -1;
             string postData = "";
-            Configuration conf = Configuration.Instance;
             WriteToLogFile( "Writing wired TCP/IP settings to printer", "None" );
 
             // Only the exact text "Manual" selects a manual address (W_IP8=1). Any other value
@@ -885,7 +869,7 @@ namespace BriviBex
             }
             postData = postData + "&%7BRP_IP12E2%7D=Enable";
 
-            if( reboot.StartsWith( "T" ) )
+            if( prioritizeIPv4.StartsWith( "T" ) )
             {
                 postData = postData + "&W_PRIP1=1";
             }
@@ -1050,15 +1034,15 @@ namespace BriviBex
         {
             // All three writes are attempted even if an earlier one fails. The reset runs only
             // when all three return 0.
-            int rc = WriteWirelessGeneralSettings( networkMode, ssid, adhocChannel, communicationStandard, authenticationMethod,
+            int generalResult = WriteWirelessGeneralSettings( networkMode, ssid, adhocChannel, communicationStandard, authenticationMethod,
                                                   encryptionMethod, defaultWEPKey, wepKey1, wepKey2, wepKey3, wepKey4,
                                                   presharedKey, eapMethod, eapIdentity, peapPassword, eapCaCert, eapClCert, eapAnonymousIdentity );
 
-            int rc2 = WriteWirlessTCPIPSettings( ipAddressSettingMethod, usingAPIPA, ipAddress, subnetMask, gateway, usingARPPing );
+            int tcpipResult = WriteWirelessTCPIPSettings( ipAddressSettingMethod, usingAPIPA, ipAddress, subnetMask, gateway, usingARPPing );
 
-            int rc3 = WriteDNSSettings( dnsServerSettingMethod, dnsServerIPAddress1, dnsServerIPAddress2, dnsServerIPAddress3 );
+            int dnsResult = WriteDNSSettings( dnsServerSettingMethod, dnsServerIPAddress1, dnsServerIPAddress2, dnsServerIPAddress3 );
 
-            if( rc == 0 && rc2 == 0 && rc3 == 0 )
+            if( generalResult == 0 && tcpipResult == 0 && dnsResult == 0 )
             {
                 ResetPrinter();
                 return 0;
@@ -1404,7 +1388,7 @@ namespace BriviBex
         /*
         * This method writes the wireless TCP/IP settings to the printer
         */
-        private int WriteWirlessTCPIPSettings( string ipAddressSettingMethod,
+        private int WriteWirelessTCPIPSettings( string ipAddressSettingMethod,
                                                string usingAPIPA,
                                                string ipAddress,
                                                string subnetMask,
@@ -1413,8 +1397,7 @@ namespace BriviBex
         {
             // Wireless TCP/IP settings are written through the same page and fields as the wired
             // ones.
-            int rc = WriteWiredTCPIPSettings( ipAddressSettingMethod, usingAPIPA, ipAddress, subnetMask, gateway, usingARPPing );
-            return rc;
+            return WriteWiredTCPIPSettings( ipAddressSettingMethod, usingAPIPA, ipAddress, subnetMask, gateway, usingARPPing );
         }
 
         /*

@@ -71,14 +71,14 @@ namespace BriviBex
                 retCode = escPos.openPrinter();
 
                 byte[] byteFirmwareUpdate = new byte[] {
-                    (byte)(0x1D),
-                    (byte)(0x28),
-                    (byte)(0x45),
-                    (byte)(0x03),
-                    (byte)(0x00),
-                    (byte)(0x01),
-                    (byte)(0x49),
-                    (byte)(0x4E)
+                    0x1D,
+                    0x28,
+                    0x45,
+                    0x03,
+                    0x00,
+                    0x01,
+                    0x49,
+                    0x4E
                 };
 
                 if (retCode == 0)
@@ -88,15 +88,15 @@ namespace BriviBex
                 Thread.Sleep(100);
 
                 byte[] byteReset = new byte[] {
-                    (byte)(0x1D),
-                    (byte)(0x28),
-                    (byte)(0x45),
-                    (byte)(0x04),
-                    (byte)(0x00),
-                    (byte)(0x02),
-                    (byte)(0x4F),
-                    (byte)(0x55),
-                    (byte)(0x54)
+                    0x1D,
+                    0x28,
+                    0x45,
+                    0x04,
+                    0x00,
+                    0x02,
+                    0x4F,
+                    0x55,
+                    0x54
                 };
 
                 if (retCode == 0)

@@ -70,7 +70,7 @@ namespace BriviBex
                 EscPos escPos = new EscPos(GeneralInfo.IPAddress);
                 retCode = escPos.openPrinter();
 
-                byte[] byteFirmwareUpdate = new byte[] {
+                byte[] enterSettingMode = new byte[] {
                     0x1D,
                     0x28,
                     0x45,
@@ -83,11 +83,11 @@ namespace BriviBex
 
                 if (retCode == 0)
                 {
-                    retCode = escPos.sendData(byteFirmwareUpdate);
+                    retCode = escPos.sendData(enterSettingMode);
                 }
                 Thread.Sleep(100);
 
-                byte[] byteReset = new byte[] {
+                byte[] leaveSettingMode = new byte[] {
                     0x1D,
                     0x28,
                     0x45,
@@ -101,7 +101,7 @@ namespace BriviBex
 
                 if (retCode == 0)
                 {
-                    retCode = escPos.sendData(byteReset);
+                    retCode = escPos.sendData(leaveSettingMode);
                 }
                 escPos.closePrinter();
             }

@@ -532,20 +532,20 @@ namespace BriviBex
             string dnsServerIPAddress2,
             string dnsServerIPAddress3)
         {
-            int interimRetCode = WriteWiredTCPIPSettings(
+            int tcpipResult = WriteWiredTCPIPSettings(
                                     ipAddressSettingMethod,
                                     usingAPIPA,
                                     ipAddress,
                                     subnetMask,
                                     gateway,
                                     usingARPPing);
-            int interimRetCode2 = WriteDNSSettings(
+            int dnsResult = WriteDNSSettings(
                                     dnsServerSettingMethod,
                                     dnsServerIPAddress1,
                                     dnsServerIPAddress2,
                                     dnsServerIPAddress3);
 
-            if (interimRetCode == 0 && interimRetCode2 == 0)
+            if (tcpipResult == 0 && dnsResult == 0)
             {
                 ResetPrinter();
                 return 0;
@@ -753,7 +753,7 @@ namespace BriviBex
             string dnsServerIPAddress2,
             string dnsServerIPAddress3)
         {
-            int interimRetCode = WriteWirelessGeneralSettings(
+            int generalResult = WriteWirelessGeneralSettings(
                                     networkMode,
                                     ssid,
                                     adhocChannel,
@@ -772,19 +772,19 @@ namespace BriviBex
                                     eapCaCert,
                                     eapClCert,
                                     eapAnonymousIdentity);
-            int interimRetCode2 = WriteWirlessTCPIPSettings(
+            int tcpipResult = WriteWirlessTCPIPSettings(
                                     ipAddressSettingMethod,
                                     usingAPIPA,
                                     ipAddress,
                                     subnetMask,
                                     gateway,
                                     usingARPPing);
-            int interimRetCode3 = WriteDNSSettings(
+            int dnsResult = WriteDNSSettings(
                                     dnsServerSettingMethod,
                                     dnsServerIPAddress1,
                                     dnsServerIPAddress2,
                                     dnsServerIPAddress3);
-            if (interimRetCode == 0 && interimRetCode2 == 0 && interimRetCode3 == 0)
+            if (generalResult == 0 && tcpipResult == 0 && dnsResult == 0)
             {
                 ResetPrinter();
                 return 0;

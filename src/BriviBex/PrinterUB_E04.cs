@@ -772,7 +772,7 @@ namespace BriviBex
                                     eapCaCert,
                                     eapClCert,
                                     eapAnonymousIdentity);
-            int tcpipResult = WriteWirlessTCPIPSettings(
+            int tcpipResult = WriteWirelessTCPIPSettings(
                                     ipAddressSettingMethod,
                                     usingAPIPA,
                                     ipAddress,
@@ -1081,7 +1081,7 @@ namespace BriviBex
             }
             return retCode;
         }
-        private int WriteWirlessTCPIPSettings(
+        private int WriteWirelessTCPIPSettings(
                     string ipAddressSettingMethod,
                     string usingAPIPA,
                     string ipAddress,

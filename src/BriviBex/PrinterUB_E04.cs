@@ -1089,15 +1089,13 @@ namespace BriviBex
                     string gateway,
                     string usingARPPing)
         {
-            int zero = WriteWiredTCPIPSettings(
+            return WriteWiredTCPIPSettings(
                         ipAddressSettingMethod,
                         usingAPIPA,
                         ipAddress,
                         subnetMask,
                         gateway,
                         usingARPPing);
-
-            return zero;
         }
         private static string EncodeQueryValue(string value)
         {

@@ -217,7 +217,7 @@ namespace BriviBex
                 GeneralInfo.AdministratorName = Tools.GetSubString(html, "Administrator Name", "white-space\">", "</div>");
                 GeneralInfo.ActiveConnection = "Wired";
 
-                var serializedG = "{ \"General\": { " +
+                return "{ \"General\": { " +
                 "\"FriendlyName\": \"" + GeneralInfo.FriendlyName + "\", " +
                 "\"PrinterModel\": \"" + GeneralInfo.PrinterModel + "\", " +
                 "\"UIBModel\": \"" + GeneralInfo.UIBModel + "\", " +
@@ -230,7 +230,6 @@ namespace BriviBex
                 "\"AdministratorName\": " + Newtonsoft.Json.JsonConvert.ToString(GeneralInfo.AdministratorName) + ", " +
                 "\"ActiveConnection\": \"" + GeneralInfo.ActiveConnection + "\"" +
                 " } }";
-                return serializedG;
             }
         }
 

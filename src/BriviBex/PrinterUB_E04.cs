@@ -658,7 +658,7 @@ namespace BriviBex
                 postData = "W_DS1=0";
             }
 
-            string getDnsSettingsResult = "Enable";
+            string hostNameAuto = "Enable";
             string hostname = GeneralInfo.PrinterID;
             string domainName = "";
             string registerNetworkInterface = "Disable";
@@ -673,12 +673,12 @@ namespace BriviBex
                             60000);
             if (!string.IsNullOrEmpty(html))
             {
-                getDnsSettingsResult = Tools.GetSubString4(html, ">Acquire Host Name and Domain Name Automatically<", "<option SELECTED", ">", "</option>");
+                hostNameAuto = Tools.GetSubString4(html, ">Acquire Host Name and Domain Name Automatically<", "<option SELECTED", ">", "</option>");
                 hostname = Tools.GetSubString4(html, ">Host Name<", "name=\"W_DS9\"", "value=\"", "\"");
                 domainName = Tools.GetSubString4(html, ">Domain Name<", "name=\"W_DS10\"", "value=\"", "\"");
                 registerNetworkInterface = Tools.GetSubString4(html, ">Register the Network Interface's Address to DNS Server<", "<option SELECTED", ">", "</option>");
             }
-            if (getDnsSettingsResult.StartsWith("D"))
+            if (hostNameAuto.StartsWith("D"))
             {
                 postData = postData + "&W_DS5=1";
                 postData = postData + "&W_DS9=" + EncodeQueryValue(hostname);

@@ -208,7 +208,7 @@ namespace BriviBex
 
             // The JSON is built by concatenation; the scraped location and administrator name are
             // inserted as JSON strings (escaped), the other values exactly as received.
-            string jsonResult = "{ \"General\": { \"FriendlyName\": \"" + this.GeneralInfo.FriendlyName +
+            return "{ \"General\": { \"FriendlyName\": \"" + this.GeneralInfo.FriendlyName +
                 "\", \"PrinterModel\": \"" + this.GeneralInfo.PrinterModel +
                 "\", \"UIBModel\": \"" + this.GeneralInfo.UIBModel +
                 "\", \"SerialNumber\": \"" + this.GeneralInfo.SerialNumber +
@@ -219,7 +219,6 @@ namespace BriviBex
                 "\", \"LocationName\": " + Newtonsoft.Json.JsonConvert.ToString(this.GeneralInfo.LocationName) +
                 ", \"AdministratorName\": " + Newtonsoft.Json.JsonConvert.ToString(this.GeneralInfo.AdministratorName) +
                 ", \"ActiveConnection\": \"" + this.GeneralInfo.ActiveConnection + "\" } }";
-            return jsonResult;
 
         }
 

@@ -217,9 +217,7 @@ namespace BriviBex
                 return "";
             }
 
-            String result = "{ \"General\": { \"FriendlyName\": \"" + this.GeneralInfo.FriendlyName + "\", \"PrinterModel\": \"" + this.GeneralInfo.PrinterModel + "\", \"UIBModel\": \"" + this.GeneralInfo.UIBModel + "\", \"SerialNumber\": \"" + this.GeneralInfo.SerialNumber + "\", \"FirmwareVersion\": \"" + this.GeneralInfo.FirmwareVersion + "\", \"MACAddressWired\": \"" + this.GeneralInfo.MACAddressWired + "\", \"MACAddressWireless\": \"" + this.GeneralInfo.MACAddressWireless + "\", \"BluetoothAddress\": \"" + this.GeneralInfo.BluetoothAddress + "\", \"LocationName\": " + JsonConvert.ToString(this.GeneralInfo.LocationName) + ", \"AdministratorName\": " + JsonConvert.ToString(this.GeneralInfo.AdministratorName) + ", \"ActiveConnection\": \"" + this.GeneralInfo.ActiveConnection + "\" } }";
-
-            return result;
+            return "{ \"General\": { \"FriendlyName\": \"" + this.GeneralInfo.FriendlyName + "\", \"PrinterModel\": \"" + this.GeneralInfo.PrinterModel + "\", \"UIBModel\": \"" + this.GeneralInfo.UIBModel + "\", \"SerialNumber\": \"" + this.GeneralInfo.SerialNumber + "\", \"FirmwareVersion\": \"" + this.GeneralInfo.FirmwareVersion + "\", \"MACAddressWired\": \"" + this.GeneralInfo.MACAddressWired + "\", \"MACAddressWireless\": \"" + this.GeneralInfo.MACAddressWireless + "\", \"BluetoothAddress\": \"" + this.GeneralInfo.BluetoothAddress + "\", \"LocationName\": " + JsonConvert.ToString(this.GeneralInfo.LocationName) + ", \"AdministratorName\": " + JsonConvert.ToString(this.GeneralInfo.AdministratorName) + ", \"ActiveConnection\": \"" + this.GeneralInfo.ActiveConnection + "\" } }";
         }
 
         public override String ReadWiredLanSettings()

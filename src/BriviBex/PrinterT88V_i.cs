@@ -365,12 +365,12 @@ namespace BriviBex
             jsonResponse = jsonResponse.Replace("Enable", "True");
             jsonResponse = jsonResponse.Replace("Disable", "False");
 
-            MivolixJSONConfigTCPIPWirelessPage jsonData2 = null;
+            MivolixJSONConfigTCPIPWirelessPage tcpipJsonData = null;
 
-            jsonData2 = JsonConvert.DeserializeObject<MivolixJSONConfigTCPIPWirelessPage>(jsonResponse);
-            if (jsonData2 != null)
+            tcpipJsonData = JsonConvert.DeserializeObject<MivolixJSONConfigTCPIPWirelessPage>(jsonResponse);
+            if (tcpipJsonData != null)
             {
-                result = result + "\"IPAddressSettingMethod\": \"" + jsonData2.WirelessNetwork.IPAddressSettingMethod + "\", \"UsingAPIPA\": " + jsonData2.WirelessNetwork.APIPA.ToString().ToLower() + ", \"IPAddress\": \"" + jsonData2.WirelessNetwork.IPAddress + "\", \"SubnetMask\": \"" + jsonData2.WirelessNetwork.SubnetMask + "\", \"DefaultGateway\": \"" + jsonData2.WirelessNetwork.Gateway + "\", \"DNSServerSettingMethod\": \"" + jsonData2.WirelessNetwork.DNSServerSettingMethod + "\", \"DNSServerIPAddress1\": \"" + jsonData2.WirelessNetwork.DNSServerIPAddress1 + "\", \"DNSServerIPAddress2\": \"" + jsonData2.WirelessNetwork.DNSServerIPAddress2 + "\", \"DNSServerIPAddress3\": \"" + jsonData2.WirelessNetwork.DNSServerIPAddress3 + "\" } }";
+                result = result + "\"IPAddressSettingMethod\": \"" + tcpipJsonData.WirelessNetwork.IPAddressSettingMethod + "\", \"UsingAPIPA\": " + tcpipJsonData.WirelessNetwork.APIPA.ToString().ToLower() + ", \"IPAddress\": \"" + tcpipJsonData.WirelessNetwork.IPAddress + "\", \"SubnetMask\": \"" + tcpipJsonData.WirelessNetwork.SubnetMask + "\", \"DefaultGateway\": \"" + tcpipJsonData.WirelessNetwork.Gateway + "\", \"DNSServerSettingMethod\": \"" + tcpipJsonData.WirelessNetwork.DNSServerSettingMethod + "\", \"DNSServerIPAddress1\": \"" + tcpipJsonData.WirelessNetwork.DNSServerIPAddress1 + "\", \"DNSServerIPAddress2\": \"" + tcpipJsonData.WirelessNetwork.DNSServerIPAddress2 + "\", \"DNSServerIPAddress3\": \"" + tcpipJsonData.WirelessNetwork.DNSServerIPAddress3 + "\" } }";
             }
             else
             {

@@ -16,14 +16,14 @@ namespace BriviBex
             Int32 returnCode = -1;
             String postData = "";
             Configuration configuration = Configuration.Instance;
-            String jsonResponse = "";
+            String response = "";
 
             postData = "OldPassword=" + Uri.EscapeDataString(Mivolix.Encryption.AESEncryption.Decrypt(this.Password, Mivolix.REST.REST.PasswordKey, "SALT_PLACEHOLDER", "SHA1", 2, "IV_PLACEHOLDER16", 256));
             postData = postData + "&NewPassword=" + Uri.EscapeDataString(newPassword);
             postData = postData + "&ReinputPassword=" + Uri.EscapeDataString(newPassword);
-            jsonResponse = Mivolix.REST.REST.SendToPrinter(Mivolix.REST.REST.HTTPVerbs.POST, this.GeneralInfo.IPAddress + "/webconfig/set_password.cgi", postData, this.UserName, this.Password, "Digest", 60000);
+            response = Mivolix.REST.REST.SendToPrinter(Mivolix.REST.REST.HTTPVerbs.POST, this.GeneralInfo.IPAddress + "/webconfig/set_password.cgi", postData, this.UserName, this.Password, "Digest", 60000);
 
-            if (jsonResponse.IndexOf("OK") > -1)
+            if (response.IndexOf("OK") > -1)
             {
                 this.WriteToLogFile("Password change was successful.", "None");
                 this.Password = Mivolix.Encryption.AESEncryption.Encrypt(newPassword, Mivolix.REST.REST.PasswordKey, "SALT_PLACEHOLDER", "SHA1", 2, "IV_PLACEHOLDER16", 256);
@@ -32,7 +32,7 @@ namespace BriviBex
             }
             else
             {
-                this.WriteToLogFile("Error changing the password: " + jsonResponse, "None");
+                this.WriteToLogFile("Error changing the password: " + response, "None");
                 returnCode = -1;
             }
 
@@ -123,7 +123,7 @@ namespace BriviBex
             Int32 returnCode = -1;
             String postData = "";
             Configuration configuration = Configuration.Instance;
-            String jsonResponse = "";
+            String response = "";
 
             if (this.m_PrinterIsResetting == true)
             {
@@ -140,16 +140,16 @@ namespace BriviBex
             }
 
             postData = "Operation=FactoryDefault";
-            jsonResponse = Mivolix.REST.REST.SendToPrinter(Mivolix.REST.REST.HTTPVerbs.POST, this.GeneralInfo.IPAddress + "/webconfig/set_reset.cgi", postData, this.UserName, this.Password, "Digest", 120000);
+            response = Mivolix.REST.REST.SendToPrinter(Mivolix.REST.REST.HTTPVerbs.POST, this.GeneralInfo.IPAddress + "/webconfig/set_reset.cgi", postData, this.UserName, this.Password, "Digest", 120000);
 
-            if (jsonResponse.IndexOf("OK") > -1)
+            if (response.IndexOf("OK") > -1)
             {
                 this.WriteToLogFile("Factory-reset done.", "None");
                 returnCode = 0;
             }
             else
             {
-                this.WriteToLogFile("Error during factory-reset: " + jsonResponse, "None");
+                this.WriteToLogFile("Error during factory-reset: " + response, "None");
                 returnCode = -1;
             }
 
@@ -418,19 +418,19 @@ namespace BriviBex
 
             Int32 returnCode = -1;
 
-            String jsonResponse = Mivolix.REST.REST.SendToPrinter(Mivolix.REST.REST.HTTPVerbs.POST, this.GeneralInfo.IPAddress + "/webconfig/set_tcpip_wired.cgi", postData, this.UserName, this.Password, "Digest", 60000);
-            if (jsonResponse.IndexOf("Setting changes have been accepted") > -1)
+            String response = Mivolix.REST.REST.SendToPrinter(Mivolix.REST.REST.HTTPVerbs.POST, this.GeneralInfo.IPAddress + "/webconfig/set_tcpip_wired.cgi", postData, this.UserName, this.Password, "Digest", 60000);
+            if (response.IndexOf("Setting changes have been accepted") > -1)
             {
                 this.WriteToLogFile("Writing general wireless settings succeeded.", "None");
                 returnCode = 0;
             }
-            else if (jsonResponse.IndexOf("Operation has failed") > -1)
+            else if (response.IndexOf("Operation has failed") > -1)
             {
-                this.WriteToLogFile("Error writing general wireless settings to the printer: " + Printer.GetErrorMessage(jsonResponse), "None");
+                this.WriteToLogFile("Error writing general wireless settings to the printer: " + Printer.GetErrorMessage(response), "None");
             }
             else
             {
-                this.WriteToLogFile("Error writing general wireless settings to the printer: " + Mivolix.Tools.Tools.ExtractTextFromHTML(jsonResponse), "None");
+                this.WriteToLogFile("Error writing general wireless settings to the printer: " + Mivolix.Tools.Tools.ExtractTextFromHTML(response), "None");
             }
 
             return returnCode;
@@ -459,7 +459,7 @@ namespace BriviBex
         {
             Int32 returnCode = -1;
             String postData = "";
-            String jsonResponse = "";
+            String response = "";
             Configuration configuration = Configuration.Instance;
 
             this.WriteToLogFile("Writing wireless general settings to printer", "None");
@@ -544,19 +544,19 @@ namespace BriviBex
 
             postData = postData + "&EapAnonymousIdentity=" + Uri.EscapeDataString(eapAnonymousIdentity);
 
-            jsonResponse = Mivolix.REST.REST.SendToPrinter(Mivolix.REST.REST.HTTPVerbs.POST, this.GeneralInfo.IPAddress + "/webconfig/set_general_wireless.cgi", postData, this.UserName, this.Password, "Digest", 60000);
-            if (jsonResponse.IndexOf("Operation is complete") > -1)
+            response = Mivolix.REST.REST.SendToPrinter(Mivolix.REST.REST.HTTPVerbs.POST, this.GeneralInfo.IPAddress + "/webconfig/set_general_wireless.cgi", postData, this.UserName, this.Password, "Digest", 60000);
+            if (response.IndexOf("Operation is complete") > -1)
             {
                 this.WriteToLogFile("Writing general wireless settings succeeded.", "None");
                 returnCode = 0;
             }
-            else if (jsonResponse.IndexOf("Operation has failed") > -1)
+            else if (response.IndexOf("Operation has failed") > -1)
             {
-                this.WriteToLogFile("Error writing general wireless settings to the printer: " + Printer.GetErrorMessage(jsonResponse), "None");
+                this.WriteToLogFile("Error writing general wireless settings to the printer: " + Printer.GetErrorMessage(response), "None");
             }
             else
             {
-                this.WriteToLogFile("Error writing general wireless settings to the printer: " + Mivolix.Tools.Tools.ExtractTextFromHTML(jsonResponse), "None");
+                this.WriteToLogFile("Error writing general wireless settings to the printer: " + Mivolix.Tools.Tools.ExtractTextFromHTML(response), "None");
             }
 
             return returnCode;
@@ -596,20 +596,20 @@ namespace BriviBex
                 }
             }
 
-            String jsonResponse = Mivolix.REST.REST.SendToPrinter(Mivolix.REST.REST.HTTPVerbs.POST, this.GeneralInfo.IPAddress + "/webconfig/set_tcpip_wireless.cgi", postData, this.UserName, this.Password, "Digest", 60000);
+            String response = Mivolix.REST.REST.SendToPrinter(Mivolix.REST.REST.HTTPVerbs.POST, this.GeneralInfo.IPAddress + "/webconfig/set_tcpip_wireless.cgi", postData, this.UserName, this.Password, "Digest", 60000);
 
-            if (jsonResponse.IndexOf("Setting changes have been accepted") > -1)
+            if (response.IndexOf("Setting changes have been accepted") > -1)
             {
                 this.WriteToLogFile("Writing wireless TCP/IP settings succeeded.", "None");
                 returnCode = 0;
             }
-            else if (jsonResponse.IndexOf("Operation has failed") > -1)
+            else if (response.IndexOf("Operation has failed") > -1)
             {
-                this.WriteToLogFile("Error writing wireless TCP/IP settings to the printer: " + Printer.GetErrorMessage(jsonResponse), "None");
+                this.WriteToLogFile("Error writing wireless TCP/IP settings to the printer: " + Printer.GetErrorMessage(response), "None");
             }
             else
             {
-                this.WriteToLogFile("Error writing wireless TCP/IP settings to the printer: " + Mivolix.Tools.Tools.ExtractTextFromHTML(jsonResponse), "None");
+                this.WriteToLogFile("Error writing wireless TCP/IP settings to the printer: " + Mivolix.Tools.Tools.ExtractTextFromHTML(response), "None");
             }
 
             return returnCode;

@@ -70,38 +70,38 @@ namespace BriviBex
                 EscPos escPos = new EscPos(GeneralInfo.IPAddress);
                 retCode = escPos.openPrinter();
 
-                byte[] byteFirmwareUpdate = new byte[] {
-                    (byte)(0x1D),
-                    (byte)(0x28),
-                    (byte)(0x45),
-                    (byte)(0x03),
-                    (byte)(0x00),
-                    (byte)(0x01),
-                    (byte)(0x49),
-                    (byte)(0x4E)
+                byte[] enterSettingMode = new byte[] {
+                    0x1D,
+                    0x28,
+                    0x45,
+                    0x03,
+                    0x00,
+                    0x01,
+                    0x49,
+                    0x4E
                 };
 
                 if (retCode == 0)
                 {
-                    retCode = escPos.sendData(byteFirmwareUpdate);
+                    retCode = escPos.sendData(enterSettingMode);
                 }
                 Thread.Sleep(100);
 
-                byte[] byteReset = new byte[] {
-                    (byte)(0x1D),
-                    (byte)(0x28),
-                    (byte)(0x45),
-                    (byte)(0x04),
-                    (byte)(0x00),
-                    (byte)(0x02),
-                    (byte)(0x4F),
-                    (byte)(0x55),
-                    (byte)(0x54)
+                byte[] leaveSettingMode = new byte[] {
+                    0x1D,
+                    0x28,
+                    0x45,
+                    0x04,
+                    0x00,
+                    0x02,
+                    0x4F,
+                    0x55,
+                    0x54
                 };
 
                 if (retCode == 0)
                 {
-                    retCode = escPos.sendData(byteReset);
+                    retCode = escPos.sendData(leaveSettingMode);
                 }
                 escPos.closePrinter();
             }
@@ -217,7 +217,7 @@ namespace BriviBex
                 GeneralInfo.AdministratorName = Tools.GetSubString(html, "Administrator Name", "white-space\">", "</div>");
                 GeneralInfo.ActiveConnection = "Wired";
 
-                var serializedG = "{ \"General\": { " +
+                return "{ \"General\": { " +
                 "\"FriendlyName\": \"" + GeneralInfo.FriendlyName + "\", " +
                 "\"PrinterModel\": \"" + GeneralInfo.PrinterModel + "\", " +
                 "\"UIBModel\": \"" + GeneralInfo.UIBModel + "\", " +
@@ -230,7 +230,6 @@ namespace BriviBex
                 "\"AdministratorName\": " + Newtonsoft.Json.JsonConvert.ToString(GeneralInfo.AdministratorName) + ", " +
                 "\"ActiveConnection\": \"" + GeneralInfo.ActiveConnection + "\"" +
                 " } }";
-                return serializedG;
             }
         }
 
@@ -532,20 +531,20 @@ namespace BriviBex
             string dnsServerIPAddress2,
             string dnsServerIPAddress3)
         {
-            int interimRetCode = WriteWiredTCPIPSettings(
+            int tcpipResult = WriteWiredTCPIPSettings(
                                     ipAddressSettingMethod,
                                     usingAPIPA,
                                     ipAddress,
                                     subnetMask,
                                     gateway,
                                     usingARPPing);
-            int interimRetCode2 = WriteDNSSettings(
+            int dnsResult = WriteDNSSettings(
                                     dnsServerSettingMethod,
                                     dnsServerIPAddress1,
                                     dnsServerIPAddress2,
                                     dnsServerIPAddress3);
 
-            if (interimRetCode == 0 && interimRetCode2 == 0)
+            if (tcpipResult == 0 && dnsResult == 0)
             {
                 ResetPrinter();
                 return 0;
@@ -659,7 +658,7 @@ namespace BriviBex
                 postData = "W_DS1=0";
             }
 
-            string getDnsSettingsResult = "Enable";
+            string hostNameAuto = "Enable";
             string hostname = GeneralInfo.PrinterID;
             string domainName = "";
             string registerNetworkInterface = "Disable";
@@ -674,12 +673,12 @@ namespace BriviBex
                             60000);
             if (!string.IsNullOrEmpty(html))
             {
-                getDnsSettingsResult = Tools.GetSubString4(html, ">Acquire Host Name and Domain Name Automatically<", "<option SELECTED", ">", "</option>");
+                hostNameAuto = Tools.GetSubString4(html, ">Acquire Host Name and Domain Name Automatically<", "<option SELECTED", ">", "</option>");
                 hostname = Tools.GetSubString4(html, ">Host Name<", "name=\"W_DS9\"", "value=\"", "\"");
                 domainName = Tools.GetSubString4(html, ">Domain Name<", "name=\"W_DS10\"", "value=\"", "\"");
                 registerNetworkInterface = Tools.GetSubString4(html, ">Register the Network Interface's Address to DNS Server<", "<option SELECTED", ">", "</option>");
             }
-            if (getDnsSettingsResult.StartsWith("D"))
+            if (hostNameAuto.StartsWith("D"))
             {
                 postData = postData + "&W_DS5=1";
                 postData = postData + "&W_DS9=" + EncodeQueryValue(hostname);
@@ -753,7 +752,7 @@ namespace BriviBex
             string dnsServerIPAddress2,
             string dnsServerIPAddress3)
         {
-            int interimRetCode = WriteWirelessGeneralSettings(
+            int generalResult = WriteWirelessGeneralSettings(
                                     networkMode,
                                     ssid,
                                     adhocChannel,
@@ -772,19 +771,19 @@ namespace BriviBex
                                     eapCaCert,
                                     eapClCert,
                                     eapAnonymousIdentity);
-            int interimRetCode2 = WriteWirlessTCPIPSettings(
+            int tcpipResult = WriteWirelessTCPIPSettings(
                                     ipAddressSettingMethod,
                                     usingAPIPA,
                                     ipAddress,
                                     subnetMask,
                                     gateway,
                                     usingARPPing);
-            int interimRetCode3 = WriteDNSSettings(
+            int dnsResult = WriteDNSSettings(
                                     dnsServerSettingMethod,
                                     dnsServerIPAddress1,
                                     dnsServerIPAddress2,
                                     dnsServerIPAddress3);
-            if (interimRetCode == 0 && interimRetCode2 == 0 && interimRetCode3 == 0)
+            if (generalResult == 0 && tcpipResult == 0 && dnsResult == 0)
             {
                 ResetPrinter();
                 return 0;
@@ -1081,7 +1080,7 @@ namespace BriviBex
             }
             return retCode;
         }
-        private int WriteWirlessTCPIPSettings(
+        private int WriteWirelessTCPIPSettings(
                     string ipAddressSettingMethod,
                     string usingAPIPA,
                     string ipAddress,
@@ -1089,15 +1088,13 @@ namespace BriviBex
                     string gateway,
                     string usingARPPing)
         {
-            int zero = WriteWiredTCPIPSettings(
+            return WriteWiredTCPIPSettings(
                         ipAddressSettingMethod,
                         usingAPIPA,
                         ipAddress,
                         subnetMask,
                         gateway,
                         usingARPPing);
-
-            return zero;
         }
         private static string EncodeQueryValue(string value)
         {

@@ -321,11 +321,11 @@ namespace BriviBex
                             // Do Agent commands
 
                             // remaining part of string after /Agent
-                            string text = request.RawUrl.Substring(config.BASE_URL_AGENT.Length);
-                            if (text.StartsWith("/"))
-                                text = text.Substring(1);
+                            string path = request.RawUrl.Substring(config.BASE_URL_AGENT.Length);
+                            if (path.StartsWith("/"))
+                                path = path.Substring(1);
 
-                            if (text == "logfiles")
+                            if (path == "logfiles")
                             {
                                 WriteToLogFile("Received agent GET command: logfiles. Sending the last lines of the log file.");
 
@@ -337,7 +337,7 @@ namespace BriviBex
                                 response.Close();
                                 response = null;
                             }
-                            else if (text == "AllStoredPrinters")
+                            else if (path == "AllStoredPrinters")
                             {
                                 // Get Stored Printers command
 
@@ -400,36 +400,36 @@ namespace BriviBex
                         else if (request.Url.AbsolutePath.StartsWith(config.BASE_URL_PRINTER))
                         {
                             // Do printer commands
-                            string text;
+                            string path;
 
                             // remaining part of string after /Printer
-                            text = request.RawUrl.Substring(config.BASE_URL_PRINTER.Length);
-                            if (text.StartsWith("/"))
-                                text = text.Substring(1);
+                            path = request.RawUrl.Substring(config.BASE_URL_PRINTER.Length);
+                            if (path.StartsWith("/"))
+                                path = path.Substring(1);
 
                             string printerSerialNumber = "";
                             string command = "";
 
                             // split printer Serial Number and command
-                            int pos0 = text.IndexOf("/");
+                            int pos0 = path.IndexOf("/");
                             if (pos0 > -1)
                             {
                                 // both serialNumber and command are given in the request
-                                printerSerialNumber = text.Substring(0, pos0);
-                                int pos1 = text.IndexOf("/", pos0 + 1);
+                                printerSerialNumber = path.Substring(0, pos0);
+                                int pos1 = path.IndexOf("/", pos0 + 1);
                                 if (pos1 > -1)
                                 {
-                                    command = text.Substring(pos0 + 1, pos1 - (pos0 + 1));
+                                    command = path.Substring(pos0 + 1, pos1 - (pos0 + 1));
                                 }
                                 else
                                 {
-                                    command = text.Substring(pos0 + 1, text.Length - (pos0 + 1));
+                                    command = path.Substring(pos0 + 1, path.Length - (pos0 + 1));
                                 }
                             }
                             else
                             {
                                 // only the printerSerialNumber is given in the request
-                                printerSerialNumber = text;
+                                printerSerialNumber = path;
                             }
 
                             // search printer in database
@@ -797,15 +797,15 @@ namespace BriviBex
                         // Do printer commands
 
                         // remaining part of string after /Printer
-                        string text = request.RawUrl.Substring(config.BASE_URL_PRINTER.Length);
-                        if (text.StartsWith("/"))
-                            text = text.Substring(1);
+                        string path = request.RawUrl.Substring(config.BASE_URL_PRINTER.Length);
+                        if (path.StartsWith("/"))
+                            path = path.Substring(1);
 
                         // An empty serial number is answered with 400 (else below).
-                        if (text != "")
+                        if (path != "")
                         {
                             // search printer in database
-                            string printerSerialNumber = text;
+                            string printerSerialNumber = path;
                             Printer printer = Database.Instance.GetPrinter(printerSerialNumber);
                             if (printer != null)
                             {
@@ -1311,15 +1311,15 @@ namespace BriviBex
                         ///////////// PRINTER COMMANDS ////////////
 
                         // remaining part of string after /Printer
-                        string text = request.RawUrl.Substring(config.BASE_URL_PRINTER.Length);
-                        if (text.StartsWith("/"))
-                            text = text.Substring(1);
+                        string path = request.RawUrl.Substring(config.BASE_URL_PRINTER.Length);
+                        if (path.StartsWith("/"))
+                            path = path.Substring(1);
 
                         // only the printerSerialNumber is given in the request - Command must be in the command body
-                        if (text != "")
+                        if (path != "")
                         {
                             // search printer in database
-                            string printerSerialNumber = text;
+                            string printerSerialNumber = path;
                             Printer printer = Database.Instance.GetPrinter(printerSerialNumber);
 
                             if (printer != null)

@@ -146,17 +146,17 @@ namespace BriviBex
         private void update(ENPCMonitor m, EnpcStatusEventArgs e)
         {
             string ipAddress = e.ip.ToString();
-            PrinterStatus statusOrg = e.status;
+            PrinterStatus newStatus = e.status;
             string macAddress = "";
             Printer printer = null;
 
-            WriteToLogFile("Got status for printer: IP=" + ipAddress + ", Status=" + statusOrg);
+            WriteToLogFile("Got status for printer: IP=" + ipAddress + ", Status=" + newStatus);
 
             // The query object is scoped to the whole handler so new-printer identification below
             // can reuse it, and it is disposed at the end.
             using (ENPCQuery eq = new ENPCQuery(e.ip))
             {
-                if (!statusOrg.IsNoResponse())
+                if (!newStatus.IsNoResponse())
                 {
                     // An empty MAC string leaves printer null, so a responding printer whose MAC
                     // cannot be read is handled as a new printer in the else branch below.
@@ -179,7 +179,7 @@ namespace BriviBex
                     // The old status is captured before the database update so the transition
                     // checks below compare the previous state with the new one.
                     PrinterStatus oldPrinterStatus = printer.PrinterStatus;
-                    m_dataBase.UpdatePrinterStatus(printer.GeneralInfo.PrinterID, statusOrg);
+                    m_dataBase.UpdatePrinterStatus(printer.GeneralInfo.PrinterID, newStatus);
 
                     // Each pending-operation branch sends one completion message to every
                     // completion subscriber and then clears the operation. All subscribers in one
@@ -472,11 +472,11 @@ namespace BriviBex
                     // first seen raises nothing here. A null old status, for example a printer
                     // with no stored status yet, skips all alerts. SendAllAlerts reports the
                     // current conditions instead.
-                    if (oldPrinterStatus != null && oldPrinterStatus.IsStatusDifferent(statusOrg))
+                    if (oldPrinterStatus != null && oldPrinterStatus.IsStatusDifferent(newStatus))
                     {
                         // Each condition is checked in both directions, set and cleared. At most
                         // one branch of each pair fires for a given poll.
-                        if (statusOrg.IsNoResponse() && !oldPrinterStatus.IsNoResponse())
+                        if (newStatus.IsNoResponse() && !oldPrinterStatus.IsNoResponse())
                         {
                             String nextEventID = m_config.GetNextEventID();
                             // Alert messages use the alert subscriber lock, which is separate from
@@ -505,7 +505,7 @@ namespace BriviBex
 
 
                         }
-                        if (!statusOrg.IsNoResponse() && oldPrinterStatus.IsNoResponse())
+                        if (!newStatus.IsNoResponse() && oldPrinterStatus.IsNoResponse())
                         {
                             String nextEventID = m_config.GetNextEventID();
                             if (Monitor.TryEnter(Configuration.s_AlertEventSubscribersLock))
@@ -532,7 +532,7 @@ namespace BriviBex
 
                         }
 
-                        if (statusOrg.IsDrawerKickHigh() && !oldPrinterStatus.IsDrawerKickHigh())
+                        if (newStatus.IsDrawerKickHigh() && !oldPrinterStatus.IsDrawerKickHigh())
                         {
                             String nextEventID = m_config.GetNextEventID();
                             if (Monitor.TryEnter(Configuration.s_AlertEventSubscribersLock))
@@ -558,7 +558,7 @@ namespace BriviBex
 
 
                         }
-                        if (!statusOrg.IsDrawerKickHigh() && oldPrinterStatus.IsDrawerKickHigh())
+                        if (!newStatus.IsDrawerKickHigh() && oldPrinterStatus.IsDrawerKickHigh())
                         {
                             String nextEventID = m_config.GetNextEventID();
                             if (Monitor.TryEnter(Configuration.s_AlertEventSubscribersLock))
@@ -584,7 +584,7 @@ namespace BriviBex
 
                         }
 
-                        if (!statusOrg.IsOnline() && oldPrinterStatus.IsOnline())
+                        if (!newStatus.IsOnline() && oldPrinterStatus.IsOnline())
                         {
                             String nextEventID = m_config.GetNextEventID();
                             if (Monitor.TryEnter(Configuration.s_AlertEventSubscribersLock))
@@ -606,7 +606,7 @@ namespace BriviBex
                                 Monitor.Exit(Configuration.s_AlertEventSubscribersLock);
                             }
                         }
-                        if (statusOrg.IsOnline() && !oldPrinterStatus.IsOnline())
+                        if (newStatus.IsOnline() && !oldPrinterStatus.IsOnline())
                         {
                             String nextEventID = m_config.GetNextEventID();
                             if (Monitor.TryEnter(Configuration.s_AlertEventSubscribersLock))
@@ -629,7 +629,7 @@ namespace BriviBex
                                 Monitor.Exit(Configuration.s_AlertEventSubscribersLock);
                             }
                         }
-                        if (statusOrg.IsCoverOpen() && !oldPrinterStatus.IsCoverOpen())
+                        if (newStatus.IsCoverOpen() && !oldPrinterStatus.IsCoverOpen())
                         {
                             String nextEventID = m_config.GetNextEventID();
                             if (Monitor.TryEnter(Configuration.s_AlertEventSubscribersLock))
@@ -652,7 +652,7 @@ namespace BriviBex
                                 Monitor.Exit(Configuration.s_AlertEventSubscribersLock);
                             }
                         }
-                        if (!statusOrg.IsCoverOpen() && oldPrinterStatus.IsCoverOpen())
+                        if (!newStatus.IsCoverOpen() && oldPrinterStatus.IsCoverOpen())
                         {
                             String nextEventID = m_config.GetNextEventID();
                             if (Monitor.TryEnter(Configuration.s_AlertEventSubscribersLock))
@@ -675,7 +675,7 @@ namespace BriviBex
                                 Monitor.Exit(Configuration.s_AlertEventSubscribersLock);
                             }
                         }
-                        if (statusOrg.IsErrAutoCutter() && !oldPrinterStatus.IsErrAutoCutter())
+                        if (newStatus.IsErrAutoCutter() && !oldPrinterStatus.IsErrAutoCutter())
                         {
                             String nextEventID = m_config.GetNextEventID();
                             if (Monitor.TryEnter(Configuration.s_AlertEventSubscribersLock))
@@ -698,7 +698,7 @@ namespace BriviBex
                                 Monitor.Exit(Configuration.s_AlertEventSubscribersLock);
                             }
                         }
-                        if (!statusOrg.IsErrAutoCutter() && oldPrinterStatus.IsErrAutoCutter())
+                        if (!newStatus.IsErrAutoCutter() && oldPrinterStatus.IsErrAutoCutter())
                         {
                             String nextEventID = m_config.GetNextEventID();
                             if (Monitor.TryEnter(Configuration.s_AlertEventSubscribersLock))
@@ -721,7 +721,7 @@ namespace BriviBex
                             }
 
                         }
-                        if (statusOrg.IsErrUnrecoverable() && !oldPrinterStatus.IsErrUnrecoverable())
+                        if (newStatus.IsErrUnrecoverable() && !oldPrinterStatus.IsErrUnrecoverable())
                         {
                             String nextEventID = m_config.GetNextEventID();
                             if (Monitor.TryEnter(Configuration.s_AlertEventSubscribersLock))
@@ -744,7 +744,7 @@ namespace BriviBex
                             }
 
                         }
-                        if (!statusOrg.IsErrUnrecoverable() && oldPrinterStatus.IsErrUnrecoverable())
+                        if (!newStatus.IsErrUnrecoverable() && oldPrinterStatus.IsErrUnrecoverable())
                         {
                             String nextEventID = m_config.GetNextEventID();
                             if (Monitor.TryEnter(Configuration.s_AlertEventSubscribersLock))
@@ -766,7 +766,7 @@ namespace BriviBex
                                 Monitor.Exit(Configuration.s_AlertEventSubscribersLock);
                             }
                         }
-                        if (statusOrg.IsErrAutoRecoverable() && !oldPrinterStatus.IsErrAutoRecoverable())
+                        if (newStatus.IsErrAutoRecoverable() && !oldPrinterStatus.IsErrAutoRecoverable())
                         {
                             String nextEventID = m_config.GetNextEventID();
                             if (Monitor.TryEnter(Configuration.s_AlertEventSubscribersLock))
@@ -789,7 +789,7 @@ namespace BriviBex
                             }
 
                         }
-                        if (!statusOrg.IsErrAutoRecoverable() && oldPrinterStatus.IsErrAutoRecoverable())
+                        if (!newStatus.IsErrAutoRecoverable() && oldPrinterStatus.IsErrAutoRecoverable())
                         {
                             String nextEventID = m_config.GetNextEventID();
                             if (Monitor.TryEnter(Configuration.s_AlertEventSubscribersLock))
@@ -822,7 +822,7 @@ namespace BriviBex
                         // straight from normal to paper-out gets a single PaperOut alert. Example:
                         // old = not near end, new = near end and out, gives no PaperLow, only
                         // PaperOut.
-                        if (statusOrg.IsPaperNearEnd() && !statusOrg.IsPaperOut() && !oldPrinterStatus.IsPaperNearEnd())
+                        if (newStatus.IsPaperNearEnd() && !newStatus.IsPaperOut() && !oldPrinterStatus.IsPaperNearEnd())
                         {
                             String nextEventID = m_config.GetNextEventID();
                             if (Monitor.TryEnter(Configuration.s_AlertEventSubscribersLock))
@@ -849,7 +849,7 @@ namespace BriviBex
                         // This cleared check does not test IsPaperOut. Paper that goes from
                         // near-end to no longer near-end sends "PaperLow cleared" regardless of
                         // the out state.
-                        if (!statusOrg.IsPaperNearEnd() && oldPrinterStatus.IsPaperNearEnd())
+                        if (!newStatus.IsPaperNearEnd() && oldPrinterStatus.IsPaperNearEnd())
                         {
                             String nextEventID = m_config.GetNextEventID();
                             if (Monitor.TryEnter(Configuration.s_AlertEventSubscribersLock))
@@ -875,7 +875,7 @@ namespace BriviBex
 
                         }
 
-                        if (statusOrg.IsPaperOut() && !oldPrinterStatus.IsPaperOut())
+                        if (newStatus.IsPaperOut() && !oldPrinterStatus.IsPaperOut())
                         {
                             String nextEventID = m_config.GetNextEventID();
                             if (Monitor.TryEnter(Configuration.s_AlertEventSubscribersLock))
@@ -899,7 +899,7 @@ namespace BriviBex
                             }
 
                         }
-                        if (!statusOrg.IsPaperOut() && oldPrinterStatus.IsPaperOut())
+                        if (!newStatus.IsPaperOut() && oldPrinterStatus.IsPaperOut())
                         {
                             String nextEventID = m_config.GetNextEventID();
                             if (Monitor.TryEnter(Configuration.s_AlertEventSubscribersLock))
@@ -964,7 +964,7 @@ namespace BriviBex
                     macAddress = eq.QueryMACAddress();
                     // CreateNewPrinter returns null for unsupported types, which is handled by the
                     // final else branch.
-                    printer = Printer.CreateNewPrinter(ipAddress, "", statusOrg, PrinterType, UIBModel);
+                    printer = Printer.CreateNewPrinter(ipAddress, "", newStatus, PrinterType, UIBModel);
 
                     if (printer != null)
                     {

@@ -1432,8 +1432,8 @@ namespace BriviBex
                                                         }
                                                         else if (responseString.Contains("failed"))
                                                         {
-                                                            string html = Tools.ExtractTextFromHTML2(responseString);
-                                                            responseString = JSONTools.CreateErrorMessage("OtherError", "Certificate upload failed: " + html);
+                                                            string pageText = Tools.ExtractTextFromHTML2(responseString);
+                                                            responseString = JSONTools.CreateErrorMessage("OtherError", "Certificate upload failed: " + pageText);
                                                         }
                                                         else
                                                         {

@@ -83,12 +83,12 @@ namespace Mivolix.RTSC.ENPC
         /// <returns>String representation of MAC address. Returns an empty string on error or no response.</returns>
         public string QueryMACAddress()
         {
-            string s_value = "";
-            byte[] s_bytes = { 0x45, 0x50, 0x53, 0x4F, 0x4E, 0x51, 0x03, 0x00, 0x00, 0x01, 0x00, 0x00, 0x00, 0x00 };
+            string value = "";
+            byte[] request = { 0x45, 0x50, 0x53, 0x4F, 0x4E, 0x51, 0x03, 0x00, 0x00, 0x01, 0x00, 0x00, 0x00, 0x00 };
 
             try
             {
-				m_udp.Send (s_bytes, s_bytes.Length);
+				m_udp.Send (request, request.Length);
                 IPEndPoint ep = new IPEndPoint (IPAddress.Any, 0);
                 byte[] response = m_udp.Receive (ref ep);
  
@@ -96,115 +96,115 @@ namespace Mivolix.RTSC.ENPC
                 {
                     byte[] mac_bytes = new byte[6];
                     Array.Copy(response, 14, mac_bytes, 0, mac_bytes.Length);
-                    s_value = BitConverter.ToString(mac_bytes, 0).Replace("-", ":");
+                    value = BitConverter.ToString(mac_bytes, 0).Replace("-", ":");
                 }
                 else
                 {
-                    s_value = "";
+                    value = "";
                 }
             }
             catch (Exception)
             {
             }
 
-            return s_value;
+            return value;
         }
 
 		public string QueryUIBModel()
 		{
-			string s_value = "";
-			byte[] s_bytes = { 0x45, 0x50, 0x53, 0x4F, 0x4E, 0x51, 0x03, 0x00, 0x00, 0x01, 0x00, 0x00, 0x00, 0x00 };
+			string value = "";
+			byte[] request = { 0x45, 0x50, 0x53, 0x4F, 0x4E, 0x51, 0x03, 0x00, 0x00, 0x01, 0x00, 0x00, 0x00, 0x00 };
 
 			try
 			{
-				m_udp.Send (s_bytes, s_bytes.Length);
+				m_udp.Send (request, request.Length);
 				IPEndPoint ep = new IPEndPoint (IPAddress.Any, 0);
 				byte[] response = m_udp.Receive (ref ep);
 
 				if (response.Length >= (20+10))
 				{
-					s_value = System.Text.Encoding.ASCII.GetString (response);
-					s_value = s_value.Substring (20, s_value.IndexOf ('\0', 21) - 20);
+					value = System.Text.Encoding.ASCII.GetString (response);
+					value = value.Substring (20, value.IndexOf ('\0', 21) - 20);
 				}
 				else
 				{
-					s_value = "";
+					value = "";
 				}
 			}
 			catch (Exception)
 			{
-				s_value = "";
+				value = "";
 			}
 
-			return s_value;
+			return value;
 		}
 
 		public string QueryPrinterType()
 		{
-			string s_value = "";
-			byte[] s_bytes = { 0x45, 0x50, 0x53, 0x4F, 0x4E, 0x51, 0x03, 0x00, 0x00, 0x01, 0x00, 0x00, 0x00, 0x00 };
+			string value = "";
+			byte[] request = { 0x45, 0x50, 0x53, 0x4F, 0x4E, 0x51, 0x03, 0x00, 0x00, 0x01, 0x00, 0x00, 0x00, 0x00 };
 
 			try
 			{
-				m_udp.Send (s_bytes, s_bytes.Length);
+				m_udp.Send (request, request.Length);
 				IPEndPoint ep = new IPEndPoint (IPAddress.Any, 0);
 				byte[] response = m_udp.Receive (ref ep);
 
 				if (response.Length > 56+1)
 				{
-					s_value = System.Text.Encoding.ASCII.GetString (response);
-					s_value = s_value.Substring (56, s_value.IndexOf ('\0', 57) - 56);
+					value = System.Text.Encoding.ASCII.GetString (response);
+					value = value.Substring (56, value.IndexOf ('\0', 57) - 56);
 				}
 				else
 				{
-					s_value = "";
+					value = "";
 				}
 			}
 			catch (Exception)
 			{
-				s_value = "";
+				value = "";
 			}
 
-			return s_value;
+			return value;
 		}
 
 		public string QuerySerialNumber()
 		{
-			string s_value = "";
-			byte[] s_bytes = { 0x45, 0x50, 0x53, 0x4F, 0x4E, 0x51, 0x03, 0x00, 0x00, 0x50, 0x00, 0x00, 0x00, 0x00 };
+			string value = "";
+			byte[] request = { 0x45, 0x50, 0x53, 0x4F, 0x4E, 0x51, 0x03, 0x00, 0x00, 0x50, 0x00, 0x00, 0x00, 0x00 };
 
 			try
 			{
-				m_udp.Send (s_bytes, s_bytes.Length);
+				m_udp.Send (request, request.Length);
 				IPEndPoint ep = new IPEndPoint (IPAddress.Any, 0);
 				byte[] response = m_udp.Receive (ref ep);
 
 				if (response.Length > 20+1)
 				{
-					s_value = System.Text.Encoding.ASCII.GetString (response);
-					s_value = s_value.Substring (20, s_value.IndexOf ('\0', 21) - 20);
+					value = System.Text.Encoding.ASCII.GetString (response);
+					value = value.Substring (20, value.IndexOf ('\0', 21) - 20);
 				}
 				else
 				{
-					s_value = "";
+					value = "";
 				}
 			}
 			catch (Exception)
 			{
-				s_value = "";
+				value = "";
 			}
 
-			return s_value;
+			return value;
 		}
 
 		public string QueryPrinterASBStatus()
 		{
-			string s_value = "";
-			byte[] s_bytes = { 0x45, 0x50, 0x53, 0x4F, 0x4E, 0x51, 0x03, 0x00, 0x00, 0x10, 0x00, 0x00, 0x00, 0x00 };
+			string value = "";
+			byte[] request = { 0x45, 0x50, 0x53, 0x4F, 0x4E, 0x51, 0x03, 0x00, 0x00, 0x10, 0x00, 0x00, 0x00, 0x00 };
 
 			try
 			{
-				m_udp.Send (s_bytes, s_bytes.Length);
+				m_udp.Send (request, request.Length);
 				IPEndPoint ep = new IPEndPoint (IPAddress.Any, 0);
 				byte[] response = m_udp.Receive (ref ep);
 
@@ -216,19 +216,19 @@ namespace Mivolix.RTSC.ENPC
 						s.Append (response [i].ToString ("X2"));
 					}
 
-					s_value = s.ToString ();
+					value = s.ToString ();
 				}
 				else
 				{
-					s_value = "";
+					value = "";
 				}
 			}
 			catch (Exception)
 			{
-				s_value = "Error";
+				value = "Error";
 			}
 
-			return s_value;
+			return value;
 		}
 
         private void Send(int enpcFunction)
